@@ -47,6 +47,50 @@ namespace rendara
         public const string DOWNLOADS_PATH = USB_MOUNT_PATH + "/downloads";
         public const ulong MS_NOATIME = 1u << 10;
 
+        // file names as loaded at run time (appended to the working directory)
+        public const string FACTORY_DEFAULT_PATH = "/factory";
+        public const string COMMON_LIB_FILE_NAME = "/falcon_common.dll";
+        public const string HARDWARE_LIB_FILE_NAME = "/falcon_hardware.dll";
+        public const string LOGIC_LIB_FILE_NAME = "/falcon_logic.dll";
+        public const string FALCON_CONTROL_FILE_NAME = "/falcon_control.exe";
+        public const string FALCON_SETUP_FILE_NAME = "/falcon_setup.exe";
+        public const string FALCON_FACTORY_TEST_FILE_NAME = "/falcon_factory_test.exe";
+        public const string FALCON_CONFIG_FILE_NAME = "/falcon.cfg";
+        public const string FALCON_CONFIG_DEFAULT_FILE_NAME = "/falcon.def";
+        public const string FACTORY_TEST_VERSION = FIRMWARE_VERSION;
+
+        // modem AT response keys (the text before the ':' of a reply line)
+        public const string MODEM_AT_RESPONSE_OKAY = "OK";
+        public const string MODEM_AT_RESPONSE_ERROR = "ERROR";
+        public const string MODEM_AT_RESPONSE_SERIAL = "+GSN";
+        public const string MODEM_AT_RESPONSE_TYPE = "+GMM";
+        public const string MODEM_AT_RESPONSE_VERSION = "+GMR";
+        public const string MODEM_UPGRADE_UNNECESSARY_RESULT = "Unnecessary";
+
+        // LED intensities and sequences (sLEDControl)
+        public const int OFF = 0;
+        public const int ON_HALF_INTENSITY = LED_LEVEL_NORMAL;
+        public const int ON_FULL_INTENSITY = LED_LEVEL_BRIGHT;
+        public const int LED_SEQUENCE_ZERO = 0;
+        public const int LED_SEQUENCE_ONE = 1;
+        public const int LED_SEQUENCE_TWO = 2;
+
+        // Bluetooth module serial commands
+        public const int BAUD_9600 = 9600;
+        public const string ASCII_CARRIAGE_RETURN = "\r";
+        public const string ASCII_LINE_FEED = "\n";
+        public const string BLUETOOTH_AT_COMMAND = "AT";
+        public const string BLE_AT_NAME_REQUEST = "AT+NAME?";
+        public const string BLE_AT_VERSION_REQUEST = "AT+VERS?";
+        public const string BLE_AT_VERN_REQUEST = "AT+VERR?";
+        public const string BLE_AT_SERVER_ROLE = "AT+ROLE0";
+        public const string BLUETOOTH_NAME_PREFIX = "Falcon";
+
+        public static class apiRESULTS
+        {
+            public const string OK = "OK";
+        }
+
         #region STATIC PATHS
 
         public static string CONFIG_PATH = System.Environment.CurrentDirectory + "/config";
@@ -106,7 +150,24 @@ namespace rendara
             Buttons = 512,
             Operations = 1024,
             Timers = 2048,
-            EventStream = 4096
+            EventStream = 4096,
+            // names used by the parts
+            ALL = Always, NONE = Always, Critical = Always,
+            normal = General, api = General, Basic = General, basic = General, Minimal = General, STATUS = General,
+            gps = GPS, Custom1 = GPS, diagGeofence = GPS,
+            modem = Modem, MODEM = Modem, SATELLITE = Modem, satellite = Modem, SATELLITE_SEND_QUEUES = Modem, QUEUE_IN_PROCESSES = Modem,
+            MODEMTRACE = Modem, diagSerialPort = Modem, mobilemessage = Modem, detail = Modem,
+            power = Voltage, POWER = Voltage, VOLT = Voltage, EXTREME = Voltage,
+            bluetooth = Bluetooth, BT = Bluetooth, Bluetoothy = Bluetooth, BLUETOOTH_TX_RX = Bluetooth, historylocation = Bluetooth,
+            wifi = Wifi, WIFI = Wifi, WiFi = Wifi, diagWiFi = Wifi, Serial1 = Wifi, enhanced = Wifi,
+            file = File, FILE = File, usb = File, INIT = File,
+            cfg = Config, CFG = Config, CONFIG = Config,
+            leds = LEDs, LED = LEDs, BRIGHTNESS = LEDs,
+            buttons = Buttons, BTN = Buttons,
+            ops = Operations, OPS = Operations, notification = Operations, UPGRADE = Operations, diags = Operations,
+            Detailed = Operations, Verbose = Operations, Debug = Operations,
+            timer = Timers, TIMER = Timers,
+            stream = EventStream, evstr = EventStream
         }
 
 
@@ -127,8 +188,16 @@ namespace rendara
         public enum ePowerMode
         {
             Normal,
-            Shutdown,
-            ShutdownAbnormalPowerLoss
+            Shutdown = Normal, // read as the running state (ShutdownMode, LED getters)
+            ShutdownAbnormalPowerLoss,
+            Active = Normal, mains = Normal, eRUNNING = Normal,
+            falling = ShutdownAbnormalPowerLoss,
+            Unknown = 2,
+            Sleep = 3,
+            Locked = 4,
+            Honeycomb = 5,
+            ActiveTracking = 6,
+            eRESET = 7
         }
 
         public enum eEventType
@@ -142,7 +211,8 @@ namespace rendara
         {
             Ignore,
             MustStayInside,
-            MustStayOutside
+            MustStayOutside,
+            None = Ignore, Inside = MustStayInside, Outside = MustStayOutside
         }
 
         public enum eTransmitStatus
@@ -154,13 +224,24 @@ namespace rendara
             Sending = 5, // sending
             Completed=6,  // completed modem transmission - not a valid number - tells the process_queue to setfilepath to the sent directory
             Failed = 7, // no retries left in modem message object
-            Undetermined = 8 //step left the message_id undetermined
+            Undetermined = 8, //step left the message_id undetermined
+            eWAITSEND = NotQueued, Queued = NotQueued,
+            eWAITSENDRESEND = Requeued,
+            eRECEIVING = Queueing, Pending = Queueing,
+            eQUEUED = Ready,
+            eTRANSMITTING = Sending, Transmitting = Sending,
+            eACKNOWLEDGED = Completed,
+            eERROR = Failed,
+            eSENTNOACK = Undetermined, Unknown = Undetermined
         }
         public enum eReceiveStatus
         {
             Available=1,
             Retrieved=2,  // retrieved from device buffer
-            Read=3  // read from queue
+            Read=3,  // read from queue
+            eRETRIEVE = Available, Pending = Available,
+            Successful = Retrieved, NotDelivered = Retrieved,
+            Verified = Read
         }
 
         public enum eBluetoothBufferStatus
@@ -170,7 +251,14 @@ namespace rendara
             Processed=3,
             Sent=4,
             Acknowledged=5,
-            Failed=6
+            Failed=6,
+            Empty = 0,
+            InProcess = Buffering,
+            Complete = Ready,
+            eQUEUED = Processed, ReadyToTransmit = Processed, waitingforresponse = Processed,
+            eSENT = Sent, Transmitted = Sent,
+            eACKNOWLEDGED = Acknowledged,
+            eERROR = Failed, TransmissionFailed = Failed
         }
 
         public enum eWifiBufferStatus
@@ -180,7 +268,10 @@ namespace rendara
             Processed=3,
             Sent=4,
             Acknowledged=5,
-            Failed=6
+            Failed=6,
+            InProcess = Buffering, Unread = Buffering,
+            Complete = Ready,
+            eQUEUED = Processed, eWifiBufferStatusWaiting = Processed, esWaiting = Processed
         }
         public class sConfig
         {
@@ -1090,7 +1181,13 @@ namespace rendara
             Unknown,
             SkywaveIDP,
             OGi,
-            QuakeIridium
+            QuakeIridium,
+            None = Unknown, NONE = Unknown, UNKNOWN = Unknown,
+            Skywave = SkywaveIDP, SKYWAVE_IDP = SkywaveIDP, Isat = SkywaveIDP, inmarsat = SkywaveIDP, ISatDataProMT6225 = SkywaveIDP,
+            ISatDataProMT6228 = 4,
+            OGI = OGi, OgiImmersatV16 = OGi, QUAKE = OGi,
+            Quake = QuakeIridium, quake = QuakeIridium, Iridium = QuakeIridium, iridium = QuakeIridium, IRIDIUM = QuakeIridium,
+            IridiumModem = QuakeIridium, nal = QuakeIridium, SignalGenerics = QuakeIridium
         }
         #endregion
 
@@ -1933,7 +2030,8 @@ namespace rendara
             Unknown,
             OK,
             Warning,
-            Critical
+            Critical,
+            Ok = OK, Blocked = Critical
         }
 
         public struct sAntennaStatus
@@ -1977,7 +2075,22 @@ namespace rendara
             RedBlueFlashing,
             AmberBlueFlashing,
             QuietMode,
-            GreenWhiteFlashing
+            GreenWhiteFlashing,
+            Red = RedSolid, Green = GreenSolid, Blue = BlueSolid, White = WhiteSolid, Amber = AmberSolid,
+            Yellow = 20,
+            Cyan = 21,
+            Orange = 22,
+            Purple = 23,
+            Pink = 24,
+            Magenta = 25,
+            Violet = 26,
+            Teal = 27,
+            Lime = 28,
+            Grey = 29,
+            Any = 30,
+            COLOR_LIGHTBLUE = 31,
+            COLOR_NONE = Off, COLOR_RED = Red, COLOR_BLUE = Blue, COLOR_WHITE = White, COLOR_YELLOW = Yellow,
+            COLOR_CYAN = Cyan, COLOR_ORANGE = Orange, COLOR_PURPLE = Purple
         }
 
         #region LED1 - ALERT
@@ -1992,7 +2105,8 @@ namespace rendara
             Off,
             NormalMode,
             AlertMode,
-            EMMAlertMode
+            EMMAlertMode,
+            Flash1s = Error, Simpletrax = NormalMode, Disbatch = AlertMode, MobileContacts = EMMAlertMode
         }
         #endregion        
 
@@ -2010,7 +2124,8 @@ namespace rendara
             ZeroSignal,
             LowSignal,
             MediumSignal,
-            GoodSignal
+            GoodSignal,
+            FlashFull = Error, SignalOne = ZeroSignal, SignalTwo = LowSignal, SignalThree = MediumSignal, SignalFour = GoodSignal
         }
         #endregion        
 
@@ -2027,7 +2142,9 @@ namespace rendara
             NotReady,
             Ready,
             Connected,
-            MessageWaiting
+            MessageWaiting,
+            FlashFull = Error, Red = Unavailable, DefaultEmailNotification = Unavailable, Off = NotReady, DefaultOff = Ready,
+            DefaultOn = Connected, DefaultDataTransfer = MessageWaiting
         }
         #endregion                        
 
@@ -2042,7 +2159,9 @@ namespace rendara
             Error,
             NotPaired,
             Paired,
-            MessageWaiting
+            MessageWaiting,
+            FlashFull = Error, Off = NotPaired, IDLE_OFF = NotPaired, ConnectedOn = Paired, IDLE_ON = Paired,
+            DataTransfer = MessageWaiting, DATA_TO_SEND = MessageWaiting
         }
         #endregion
 
@@ -2060,7 +2179,9 @@ namespace rendara
             InternalPowerGood,
             InternalPowerMedium,
             InternalPowerLow,
-            InternalPowerShutdown
+            InternalPowerShutdown,
+            FlashFull = Error, ChargingPile = ExternalPower, Charge75 = InternalPowerGood, Charge50 = InternalPowerMedium,
+            Charge25 = InternalPowerLow, AlmostDead = InternalPowerShutdown
 
         }
         #endregion
@@ -2101,7 +2222,29 @@ namespace rendara
             GeofenceViolation=28,
             DiagnosticError=29,
             LoadGeofences = 30,
-            Submessage = 31
+            Submessage = 31,
+            NA = Position, eDeviceDataStatusInfo = Position,
+            PostFirmwareUpgrade = FirmwareUpdated,
+            eSerialisedMobileConfig = Configuration,
+            Config = ConfigChanged, ConfigConfirm = ConfigChanged,
+            AlertModeOn = Alert,
+            AlertCancel = AlertCancelled, AlertModeOff = AlertCancelled,
+            Power = PowerUp,
+            TakeOff = Takeoff,
+            CourseChange = ChangeOfCourse,
+            ROCAscent = RateOfChangeAscent, RateOfAscent = RateOfChangeAscent,
+            ROCDescent = RateOfChangeDescent, RateOfDescent = RateOfChangeDescent,
+            Sysinfo = SystemInfo, Acknowledge = SystemInfo,
+            TXT = UserText, SuccessfullPollWithData = UserText,
+            TXTOnly = UserTextNoPosition, SuccessfullPollWithNoData = UserTextNoPosition,
+            ExcessG = ExcessGPositive,
+            AbnormalPowerLoss = AbnormalLossOfPower,
+            SpecialMarker = Marker,
+            EctmData = ECTMData,
+            GeofenceExcursion = GeofenceViolation,
+            SystemDiagnosticError = DiagnosticError,
+            RequestGeofences = LoadGeofences,
+            SubTypedMessage = Submessage, satellite = Submessage
         }
         
         public enum eFalconMessageTypeFromDevice
@@ -2134,7 +2277,36 @@ namespace rendara
             Reinitialize=24,
             BluetoothResponseAcknowledged=25,
             ResendMessageFrame=26,
-            PaymentRequest=27
+            PaymentRequest=27,
+            // request types (the type attribute of a <command>) and original types of queued messages
+            None = Unknown, NONE = Unknown, unknown = Unknown,
+            eDeviceDataStatus = StatusRequest,
+            eDeviceGetConfig = CurrentConfig, GetConfiguration = CurrentConfig,
+            eDeviceDataConfigUpdate = Reconfigure, ConfigConfirmationAcknowledge = Reconfigure,
+            eDeviceDataResetToFactory = ResetToFactory,
+            eDeviceReportNow = PositionRequest, SendPosition = PositionRequest,
+            eDeviceDataSendText = SendText,
+            eDeviceDataSendMarker = SendMarker,
+            eDeviceSendECTM = SendECTM, ECTMtoServer = SendECTM,
+            eDeviceDataMessageList = MessageList,
+            eDeviceDataAlert = AlertRequest, Ok = AlertRequest,
+            eDeviceDataDepartureInfo = DepartureInfo, SendDepartureInfo = DepartureInfo,
+            eDeviceDataArrivalInfo = ArrivalInfo, ArrivalInfotoServer = ArrivalInfo,
+            eDeviceDataWBInfo = WBInfo, WBInfotoServer = WBInfo,
+            eDeviceDataPrepareUpgrade = PrepareUpgrade,
+            eDeviceDataReceiveFile = ReceiveFile,
+            eDeviceDataCompleteUpgrade = CompleteUpgrade,
+            eDeviceDataCurrentGeofences = CurrentGeofences,
+            eDeviceDataReloadGeofences = ReloadGeofences, GeofenceList = ReloadGeofences,
+            eDeviceDataMedicalInfo = MedicalInfo, MedicalInfotoServer = MedicalInfo,
+            eDeviceDataMessageStatusInfo = MessageStatus,
+            eDeviceDataGetMarkerList = MarkerList,
+            eDeviceDataFlightTimesInfo = FlightTimesInfo,
+            eDeviceDataCompleteFolioInfo = CompleteFolioInfo, SendCFI = CompleteFolioInfo,
+            eDeviceDataSendStatusInfo = SendStatusInfo, Registrations = SendStatusInfo,
+            eDeviceDataReinitialize = Reinitialize,
+            eBTAcknowledged = BluetoothResponseAcknowledged,
+            eDeviceDataResendMessageFrame = ResendMessageFrame
         }
 
         public enum eFalconMessageTypeToMobile
@@ -2148,7 +2320,29 @@ namespace rendara
             CurrentConfig=5,
             Markers=6,
             Geofences=7,
-            PaymentRequestResponse=8
+            PaymentRequestResponse=8,
+            // satellite message types
+            eDeviceDataStatusResponse = Poll,
+            eDeviceDataConfigUpdateResponse = Config,
+            eDeviceDataFirmwareUpdateResponse = SystemInfoRequest,
+            eDeviceDataTextFromUserResponse = CustomText, Configuration = CustomText,
+            eDeviceDataMobileDetailsResponse = Registration,
+            eDeviceDataRequestPendingResponse = CurrentConfig,
+            eDeviceDataMapMarkersResponse = Markers,
+            eDeviceDataGeofencesResponse = Geofences,
+            eDeviceDataPaymentRequestResponse = PaymentRequestResponse,
+            // response types of an <fbto> to the device (values of eFalconMessageTypeToDevice)
+            Reconfigure = (int)eFalconMessageTypeToDevice.ReconfigureResponse,
+            ResetToFactory = (int)eFalconMessageTypeToDevice.ResetResponse,
+            SendPosition = (int)eFalconMessageTypeToDevice.PositionResponse,
+            SendText = (int)eFalconMessageTypeToDevice.SendTextResponse,
+            MessageList = (int)eFalconMessageTypeToDevice.MessageListResponse,
+            SendDepartureInfo = (int)eFalconMessageTypeToDevice.DepartureInfoResponse,
+            GeofenceList = (int)eFalconMessageTypeToDevice.CurrentGeofencesResponse,
+            UploadGeofences = (int)eFalconMessageTypeToDevice.ReloadGeofencesResponse,
+            MessageStatus = (int)eFalconMessageTypeToDevice.MessageStatusResponse,
+            FlightTimesInfo = (int)eFalconMessageTypeToDevice.FlightTimesInfoResponse,
+            SendCFI = (int)eFalconMessageTypeToDevice.CompleteFolioInfoResponse
         }
 
         public enum eFalconMessageTypeToDevice
@@ -2180,7 +2374,20 @@ namespace rendara
             SendStatusInfoResponse=24,
             ReinitializeResponse=25,
             ResendMessageFrameResponse=26,
-            PaymentRequestResponse=27
+            PaymentRequestResponse=27,
+            SendMarker = SendMarkerReponse,
+            ECTMtoServer = SendECTMResponse,
+            ArrivalInfotoServer = ArrivalInfoResponse,
+            WBInfotoServer = WBInfoResponse,
+            UpgradePreparedtoServer = PrepareUpgradeResponse,
+            UpgradeFiletoServer = ReceivedFileResponse,
+            UpgradeCompletedtoServer = CompleteUpgradeResponse,
+            MedicalInfotoServer = MedicalInfoResponse,
+            MarkerlisttoServer = MarkerListResponse,
+            InfotoServer = SendStatusInfoResponse,
+            Reinitializehardware = ReinitializeResponse,
+            ResendtoServer = ResendMessageFrameResponse,
+            SentPaymentRequestResult = PaymentRequestResponse
         }
 
         public enum eFalconSubMessageTypeFromMobile
@@ -2188,7 +2395,10 @@ namespace rendara
             None = 0,
             ModemReset = 1,
             EMMAlertActive = 2,
-            EMMAlertReset = 3
+            EMMAlertReset = 3,
+            NA = None, NONE = None, NotApplicable = None, Undefined = None,
+            RequestedConfiguration = ModemReset,
+            carbonMonoxide2 = EMMAlertActive, carbonMonoxide3 = EMMAlertReset
         }
 
 
@@ -2200,7 +2410,10 @@ namespace rendara
             Critical = 1, 
             High = 2, 
             Normal = 3,
-            Low = 4
+            Low = 4,
+            Emergency = Critical, Force = Critical, eEMMAlert = Critical,
+            Urgent = High,
+            normal = Normal
         }
         #endregion
 
@@ -2211,7 +2424,8 @@ namespace rendara
         {
             Falling,
             Static,
-            Rising
+            Rising,
+            NoChange = Static, Same = Static
         }
 
         public enum eFlightPhase
@@ -2224,7 +2438,13 @@ namespace rendara
             Cruise,//4, rotor or prop or jet in forward flight
             Descent,//5, reducing altitude approaching landing
             Landing,//6 rotor or prop or jet rotating above ground or slowing to taxi
-            Hover //7 helo rotor in the air move less than 40 ft and less than 5kts...
+            Hover, //7 helo rotor in the air move less than 40 ft and less than 5kts...
+            Frozen = 8,
+            Unknown = NotConfigured,
+            Ground = Taxi,
+            FlightStarting = Takeoff,
+            Ascent = Climb,
+            Decent = Descent
         }
 
         #endregion // VOLTAGE STUFF AND FLIGHT PHASES
@@ -2237,7 +2457,8 @@ namespace rendara
             Restart, // just restart
             Failure, // restart with wait
             Shutdown,
-            Passthru
+            Passthru,
+            NORMAL = Normal, RESTART = Restart, ERROR = Failure, PASSTHRU = Passthru
         }
 
         #endregion // EXIT CODES
@@ -2250,7 +2471,8 @@ namespace rendara
         {
             None,
             Pressed,
-            Held
+            Held,
+            Normal = None
         }
 
         public enum eButtonStates
@@ -2278,7 +2500,29 @@ namespace rendara
             Battery = 4,
             InternalStorage = 8,
             Bluetooth = 16,
-            Antenna = 32
+            Antenna = 32,
+            AllOK = None,
+            ModemSerialNo = Modem,
+            InvalidModemSettings = ModemConfig,
+            BatteryChargeLow = Battery,
+            InternalStorageError = InternalStorage,
+            BluetoothRange = Bluetooth,
+            IncorrectAntenna = Antenna
+        }
+
+        // masks over the eDiagnosticError bits (DiagnosticsOK)
+        public enum eDiagnostics
+        {
+            SignalError = eDiagnosticError.Modem,
+            ApiUnavailable = eDiagnosticError.ModemConfig,
+            AnyDiagError = eDiagnosticError.Modem | eDiagnosticError.ModemConfig | eDiagnosticError.Battery | eDiagnosticError.InternalStorage | eDiagnosticError.Bluetooth | eDiagnosticError.Antenna
+        }
+
+        // notification settings of sConfig ('.' none, 'L' log only, 'N' send)
+        public static class eNotificationType
+        {
+            public const char None = '.';
+            public const char GPS = 'N';
         }
 
         public enum eConnectedDeviceType
