@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Xml;
-using rendara.Hardware;
 
 namespace rendara
 {

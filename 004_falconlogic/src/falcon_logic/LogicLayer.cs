@@ -1,5 +1,3 @@
-using falconcommon;
-using falconhardware;
 using System;
 using System.Xml.Serialization;
 

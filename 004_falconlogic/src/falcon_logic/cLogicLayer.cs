@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using rendara;
 
 using System.Runtime.InteropServices;
-using static falcon_hardware.HWDLL;
 using System.Runtime.InteropServices.ComTypes;
 
 namespace rendara {
@@ -913,6 +912,219 @@ namespace rendara {
             WriteDebugLog("500ms tick", cCommon.eDebugLevels.MODEMTRACE);
             if (_powerMode != cCommon.ePowerMode.Sleep)
                 cHardwareAPI.SetLEDs(_ledBrightnessLevel, LED1Alert.Color, LED2SatelliteSignal.Color, LED3Wifi.Color, LED4Bluetooth.Color, LED5Power.Color);
+        }
+
+        /// <summary>
+        ///     Take a reading of the external and internal voltages and the ambient light - the last 5 seconds of them are kept, most recent first
+        /// </summary>
+        public static void GetVoltages()
+        {
+            try
+            {
+                _currentVoltage = cHardwareAPI.GetVoltages();
+
+                lock (_voltages)
+                {
+                    Array.Copy(_voltages, 0, _voltages, 1, _voltages.Length - 1);
+                    _voltages[0] = _currentVoltage.External;
+                }
+
+                lock (_ambient)
+                {
+                    Array.Copy(_ambient, 0, _ambient, 1, _ambient.Length - 1);
+                    _ambient[0] = _currentVoltage.Ambient;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " ERROR: Exception in GetVoltages - " + e.ToString());
+            }
+        }
+
+        /// <summary>
+        ///     Condense the readings (taken every 200 milliseconds, most recent first) into one average per second - a second without readings is double.MinValue
+        /// </summary>
+        private static double[] CondenseVoltages(double[] pReadings)
+        {
+            int perSecond = Convert.ToInt32(1.0 / 0.2);
+            double[] condensed = new double[pReadings.Length / perSecond];
+
+            for (int i = 0; i < condensed.Length; i++)
+            {
+                double total = 0;
+                int count = 0;
+                for (int j = i * perSecond; j < (i + 1) * perSecond; j++)
+                {
+                    if (pReadings[j] != double.MinValue)
+                    {
+                        total += pReadings[j];
+                        count++;
+                    }
+                }
+                condensed[i] = (count > 0) ? total / count : double.MinValue;
+            }
+
+            return condensed;
+        }
+
+        /// <summary>
+        ///     Check the voltages of the last 5 seconds: engine on/off from a rise or fall of the voltage, and low voltage
+        /// </summary>
+        private static void CheckVoltage()
+        {
+            double[] volts;
+            lock (_voltages)
+            {
+                volts = CondenseVoltages(_voltages);
+            }
+
+            // wait for 5 seconds of readings before deciding anything
+            _voltageStable = !volts.Contains(double.MinValue);
+            if (!_voltageStable)
+            {
+                WriteDebugLog("VOLTAGE: waiting for 5 seconds of readings...", cCommon.eDebugLevels.POWER);
+                return;
+            }
+
+            double average = volts.Average();
+
+            // the first stable voltage is the one the unit was started on
+            if (_startVoltage == 0)
+            {
+                _startVoltage = average;
+                WriteDebugLog("VOLTAGE: start voltage " + _startVoltage.ToString("0.0") + " Vdc", cCommon.eDebugLevels.POWER);
+            }
+
+            // an engine's alternator raises the voltage by more than a volt, and it falls back when the engine stops
+            double change = volts[0] - volts[volts.Length - 1];
+            _voltageDelta = (change > 1.0) ? cCommon.eVoltageDelta.Rising : ((change < -1.0) ? cCommon.eVoltageDelta.Falling : cCommon.eVoltageDelta.Static);
+
+            WriteDebugLog("VOLTAGE: " + string.Join(",", volts.Select(v => v.ToString("0.0"))) + " AVG: " + average.ToString("0.0") + " " + _voltageDelta.ToString() + " (start " + _startVoltage.ToString("0.0") + ", low " + Config.LowVoltage.ToString() + ")", cCommon.eDebugLevels.POWER);
+
+            if (!_engineRunning && _voltageDelta == cCommon.eVoltageDelta.Rising)
+            {
+                _engineRunning = true;
+                _engineStarted.CopyFrom(_currentPos);
+                WriteDebugLog("ENGINE ON TRIGGERED (" + average.ToString("0.0") + " Vdc)", cCommon.eDebugLevels.POWER);
+
+                if (Config.EngineNotification != '.')
+                {
+                    if (Config.EngineNotification == 'N')
+                        QueueMessage(cCommon.eFalconMessageTypeFromMobile.EngineOn, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, average.ToString("0.0"), cCommon.ePriority.Normal);
+                    WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.EngineOn), average.ToString("0.0"), IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
+                }
+            }
+            else if (_engineRunning && _voltageDelta == cCommon.eVoltageDelta.Falling)
+            {
+                _engineRunning = false;
+                _engineStopped.CopyFrom(_currentPos);
+                WriteDebugLog("ENGINE OFF TRIGGERED (" + average.ToString("0.0") + " Vdc)", cCommon.eDebugLevels.POWER);
+
+                if (Config.EngineNotification != '.')
+                {
+                    if (Config.EngineNotification == 'N')
+                        QueueMessage(cCommon.eFalconMessageTypeFromMobile.EngineOff, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, average.ToString("0.0"), cCommon.ePriority.Normal);
+                    WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.EngineOff), average.ToString("0.0"), IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
+                }
+            }
+
+            // low voltage: the voltage fell below the configured limit from a start above it, while there is still external power (over 9 volts)
+            if (!_warnedVoltage && _startVoltage > Config.LowVoltage && average < Config.LowVoltage && average > 9)
+            {
+                _warnedVoltage = true;
+                WriteDebugLog("LOW VOLTAGE TRIGGERED (" + average.ToString("0.0") + " Vdc < " + Config.LowVoltage.ToString() + ")", cCommon.eDebugLevels.POWER);
+
+                if (Config.LowVoltageNotification != '.')
+                {
+                    if (Config.LowVoltageNotification == 'N')
+                        QueueMessage(cCommon.eFalconMessageTypeFromMobile.LowVoltage, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, average.ToString("0.0"), cCommon.ePriority.High);
+                    WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.LowVoltage), average.ToString("0.0"), IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
+                }
+            }
+            else if (_warnedVoltage && average >= Config.LowVoltage)
+            {
+                // the voltage has recovered - warn again the next time it falls
+                _warnedVoltage = false;
+                WriteDebugLog("VOLTAGE: recovered to " + average.ToString("0.0") + " Vdc", cCommon.eDebugLevels.POWER);
+            }
+        }
+
+        /// <summary>
+        ///     Check the accelerometer for excess G - reported once each time the configured positive or negative limit is passed
+        /// </summary>
+        private static void CheckG()
+        {
+            _previousG = _currentG;
+            _currentG = cHardwareAPI.GetAccelerometer();
+
+            cCommon.eFalconMessageTypeFromMobile excess;
+            if (_currentG.Z > Config.ExcessGPositive && _previousG.Z <= Config.ExcessGPositive)
+                excess = cCommon.eFalconMessageTypeFromMobile.ExcessGPositive;
+            else if (_currentG.Z < -Config.ExcessGNegative && _previousG.Z >= -Config.ExcessGNegative)
+                excess = cCommon.eFalconMessageTypeFromMobile.ExcessGNegative;
+            else
+                return;
+
+            string g = _currentG.X.ToString("0.0") + ";" + _currentG.Y.ToString("0.0") + ";" + _currentG.Z.ToString("0.0");
+            WriteDebugLog("EXCESS G TRIGGERED (" + g + ")", cCommon.eDebugLevels.notification);
+
+            if (Config.ExcessGNotification != '.')
+            {
+                if (Config.ExcessGNotification == 'N')
+                    QueueMessage(excess, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, g, cCommon.ePriority.High);
+                WriteDataLog(MessageTypeToString(excess), g, IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
+            }
+        }
+
+        /// <summary>
+        ///     Check the buttons (every 200 milliseconds): holding the alert button for 3 seconds switches alert mode on or off; any press wakes the LEDs from quiet mode
+        /// </summary>
+        private static void CheckButtons()
+        {
+            int buttons = cHardwareAPI.ButtonStates;
+
+            if (CheckButton("ALERT", (buttons & (int)cCommon.eButtonStates.AlertPressed) != 0, ref _lastAlertPressed, ref _pressCountAlert, ref _buttonStateAlert) == cCommon.eButtonState.Held)
+                ChangeAlertStatus(string.Empty);
+            CheckButton("SATELLITE", (buttons & (int)cCommon.eButtonStates.SatelliteSignalPressed) != 0, ref _lastSatelliteSignalPressed, ref _pressCountWifiSignal, ref _buttonStateSatelliteSignal);
+            CheckButton("WIFI", (buttons & (int)cCommon.eButtonStates.WifiPressed) != 0, ref _lastWifiPressed, ref _pressCountWifi, ref _buttonStateWifi);
+            CheckButton("BLUETOOTH", (buttons & (int)cCommon.eButtonStates.BluetoothPressed) != 0, ref _lastBluetoothPressed, ref _pressCountBluetooth, ref _buttonStateBluetooth);
+            CheckButton("POWER", (buttons & (int)cCommon.eButtonStates.PowerPressed) != 0, ref _lastPowerPressed, ref _pressCountPower, ref _buttonStatePower);
+        }
+
+        /// <summary>
+        ///     Follows one button: returns Pressed when it is released before 3 seconds, Held once when it has been down for 3 seconds, else Normal
+        /// </summary>
+        private static cCommon.eButtonState CheckButton(string pName, bool pDown, ref DateTime pLastPressed, ref int pPressCount, ref cCommon.eButtonState pState)
+        {
+            cCommon.eButtonState result = cCommon.eButtonState.Normal;
+
+            if (pDown && pState == cCommon.eButtonState.Normal)
+            {
+                // a new press - wake the LEDs from quiet mode
+                pPressCount = ((SatelliteTime - pLastPressed).TotalSeconds < 2) ? pPressCount + 1 : 1;
+                pLastPressed = SatelliteTime;
+                pState = cCommon.eButtonState.Pressed;
+                _quietModeNextBlip = DateTime.MaxValue;
+                _quietMode = false;
+                _quietModeTrigger = SatelliteTime.AddSeconds(120);
+            }
+            else if (pDown && pState == cCommon.eButtonState.Pressed && (SatelliteTime - pLastPressed).TotalSeconds >= 3)
+            {
+                pState = cCommon.eButtonState.Held;
+                result = cCommon.eButtonState.Held;
+                WriteDebugLog("BUTTON: " + pName + " held", cCommon.eDebugLevels.normal);
+            }
+            else if (!pDown && pState != cCommon.eButtonState.Normal)
+            {
+                if (pState == cCommon.eButtonState.Pressed)
+                {
+                    result = cCommon.eButtonState.Pressed;
+                    WriteDebugLog("BUTTON: " + pName + " pressed (" + pPressCount.ToString() + ")", cCommon.eDebugLevels.normal);
+                }
+                pState = cCommon.eButtonState.Normal;
+            }
+
+            return result;
         }
     }
 }

@@ -440,7 +440,7 @@ namespace rendara
             File.Copy(Environment.CurrentDirectory + cCommon.FALCON_CONTROL_FILE_NAME, Environment.CurrentDirectory + cCommon.FACTORY_DEFAULT_PATH + cCommon.FALCON_CONTROL_FILE_NAME, true);
             File.Copy(Environment.CurrentDirectory + cCommon.FALCON_SETUP_FILE_NAME, Environment.CurrentDirectory + cCommon.FACTORY_DEFAULT_PATH + cCommon.FALCON_SETUP_FILE_NAME, true);
             File.Copy(Environment.CurrentDirectory + cCommon.FALCON_FACTORY_TEST_FILE_NAME, Environment.CurrentDirectory + cCommon.FACTORY_DEFAULT_PATH + cCommon.FALCON_FACTORY_TEST_FILE_NAME, true);
-            File.Copy(Environment.CurrentDirectory + cCommon.CONFIG_PATH + cCommon.FALCON_CONFIG_FILE_NAME, Environment.CurrentDirectory + cCommon.FACTORY_DEFAULT_PATH + cCommon.FALCON_CONFIG_DEFAULT_FILE_NAME, true);
+            File.Copy(cCommon.CONFIG_PATH + cCommon.FALCON_CONFIG_FILE_NAME, Environment.CurrentDirectory + cCommon.FACTORY_DEFAULT_PATH + cCommon.FALCON_CONFIG_DEFAULT_FILE_NAME, true);
             Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Completed Falcon Factory Default file creation...");
         }
 

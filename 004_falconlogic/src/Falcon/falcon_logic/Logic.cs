@@ -13,6 +13,7 @@ namespace rendara
 				{
 					System.Console.WriteLine("Aborting shutdown process...");
 					_shutdownInProgress = false;
+					ShutdownComplete = false;
 				}//if(_shutdownInProas
 
 				// set modes to default
@@ -405,6 +406,79 @@ namespace rendara
 				return false;
 			}//catch(System.Exception ex)
 		}//private static bool inPowerUpRoutine()
+
+		/// <summary>
+		/// Conducts the power down after the external power is lost: the power down messages are queued and given time to
+		/// be sent, then the shutdown is complete (returns true). Called again each power tick until then.
+		/// </summary>
+		private static bool PowerDownRoutine()
+		{
+			try
+			{
+				if(_powerMode != cCommon.ePowerMode.falling)
+				{
+					_powerMode = cCommon.ePowerMode.falling;
+
+					// time allowed for the messages to be sent before shutting down
+					_timeout = SatelliteTime.AddSeconds(30);
+
+					WriteDebugLog("POWER DOWN TRIGGERED (" + _currentVoltage.External.ToString() + " Vdc)", cCommon.eDebugLevels.Detailed);
+
+					if(!_passthruMode)
+					{
+						if(Config.PowerNotification != '.')
+						{
+							if(Config.PowerNotification == 'N')
+							{
+								QueueMessage(cCommon.eFalconMessageTypeFromMobile.PowerDown, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, string.Empty, cCommon.ePriority.Normal);
+							}
+							WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.PowerDown), string.Empty, IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
+						}
+
+						// losing the power in flight is abnormal
+						if(Config.AbnormalPower && _inFlight)
+						{
+							QueueMessage(cCommon.eFalconMessageTypeFromMobile.AbnormalLossOfPower, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, _currentVoltage.External.ToString(), cCommon.ePriority.High);
+						}
+					}
+				}
+
+				// wait for the queued messages to go
+				if(OutgoingQueueSize > 0 && SatelliteTime < _timeout)
+				{
+					WriteDebugLog("POWER DOWN: waiting for " + OutgoingQueueSize.ToString() + " messages until " + _timeout.ToString(), cCommon.eDebugLevels.Detailed);
+					return false;
+				}
+
+				_shutdownInProgress = true;
+				if(!_passthruMode)
+					CloseDataLog();
+
+				WriteDebugLog("Completed power down routine.", cCommon.eDebugLevels.Detailed);
+				return true;
+			}
+			catch (System.Exception ex)
+			{
+				WriteDebugLog("Error in PowerDownRoutine: " + ex.ToString(), cCommon.eDebugLevels.Minimal);
+				_shutdownInProgress = true;
+				return true;
+			}//catch(System.Exception ex)
+		}//private static bool PowerDownRoutine()
+
+		/// <summary>
+		/// Shows the shutdown countdown on the LEDs: one LED less each second, the power LED last.
+		/// </summary>
+		public static void IndicateShutdown(int pCount)
+		{
+			WriteDebugLog("SHUTDOWN: " + pCount.ToString() + "...", cCommon.eDebugLevels.Detailed);
+
+			cHardwareAPI.SetLEDs(_ledBrightnessLevel,
+									pCount >= 5 ? cCommon.eLEDColors.Red : cCommon.eLEDColors.Off,
+									pCount >= 4 ? cCommon.eLEDColors.Red : cCommon.eLEDColors.Off,
+									pCount >= 3 ? cCommon.eLEDColors.Red : cCommon.eLEDColors.Off,
+									pCount >= 2 ? cCommon.eLEDColors.Red : cCommon.eLEDColors.Off,
+									pCount >= 1 ? cCommon.eLEDColors.Red : cCommon.eLEDColors.Off);
+		}//public static void IndicateShutdown(int pCount)
 
 		/// <summary>
 		/// loads geofence definitions from /config/falcon.geo
@@ -1060,5 +1134,149 @@ namespace rendara
 				default:	return 0;
 			}//switch(pValue)
 		}//private static uint GetMappingTextLimit(int pValue)
+
+		/// <summary>
+		/// Indicates the number of seconds between position reports.
+		/// </summary>
+		private static uint GetMappingTrackingInterval(int pValue)
+		{
+			switch (pValue)
+			{
+				case 0: return 0;		// Off
+				case 1: return 15;		// 15s
+				case 2: return 30;		// 30s
+				case 3: return 45;		// 45s
+				case 4: return 60;		// 1min
+				case 5: return 90;		// 1.5min
+				case 6: return 120;		// 2min
+				case 7: return 180;		// 3min
+				case 8: return 240;		// 4min
+				case 9: return 300;		// 5min
+				case 10: return 360;	// 6min
+				case 11: return 600;	// 10min
+				case 12: return 900;	// 15min
+				case 13: return 1200;	// 20min
+				case 14: return 1800;	// 30min
+				case 15: return 3600;	// 1hr
+				default: return 0;
+			}//switch(pValue)
+		}//private static uint GetMappingTrackingInterval(int pValue)
+
+		/// <summary>
+		/// Indicates the number of seconds between position reports.
+		/// </summary>
+		private static int GetMappingTrackingIntervalReverse(uint pValue)
+		{
+			for(int i = 0; i <= 0xF; i++)
+				if(GetMappingTrackingInterval(i) == pValue)
+					return i;
+			return 0;
+		}//private static int GetMappingTrackingIntervalReverse(uint pValue)
+
+		/// <summary>
+		/// Indicates the block start/end speed in km/h: 5 knots to 42.5 knots in 2.5 knot steps.
+		/// </summary>
+		private static int GetMappingBlockSpeed(int pValue)
+		{
+			return System.Convert.ToInt32(System.Math.Floor((5 + (pValue & 0xF) * 2.5) / 0.5396));
+		}//private static int GetMappingBlockSpeed(int pValue)
+
+		/// <summary>
+		/// Indicates the block start/end speed in km/h: 5 knots to 42.5 knots in 2.5 knot steps.
+		/// </summary>
+		private static int GetMappingBlockSpeedReverse(int pValue)
+		{
+			for(int i = 0; i <= 0xF; i++)
+				if(GetMappingBlockSpeed(i) == pValue)
+					return i;
+			return 0;
+		}//private static int GetMappingBlockSpeedReverse(int pValue)
+
+		/// <summary>
+		/// Indicates the takeoff/landing speed in km/h: 5 knots to 320 knots in 5 knot steps.
+		/// </summary>
+		private static int GetMappingTakeoffSpeed(int pValue)
+		{
+			return System.Convert.ToInt32(System.Math.Floor(((pValue & 0x3F) + 1) * 5 / 0.5396));
+		}//private static int GetMappingTakeoffSpeed(int pValue)
+
+		/// <summary>
+		/// Indicates the takeoff/landing speed in km/h: 5 knots to 320 knots in 5 knot steps.
+		/// </summary>
+		private static int GetMappingTakeoffSpeedReverse(int pValue)
+		{
+			for(int i = 0; i <= 0x3F; i++)
+				if(GetMappingTakeoffSpeed(i) == pValue)
+					return i;
+			return 0;
+		}//private static int GetMappingTakeoffSpeedReverse(int pValue)
+
+		/// <summary>
+		/// Indicates the minimum cruise speed in km/h: 10 knots to 320 knots in 10 knot steps.
+		/// </summary>
+		private static int GetMappingCruiseSpeed(int pValue)
+		{
+			return System.Convert.ToInt32(System.Math.Floor(((pValue & 0x1F) + 1) * 10 / 0.5396));
+		}//private static int GetMappingCruiseSpeed(int pValue)
+
+		/// <summary>
+		/// Indicates the minimum cruise speed in km/h: 10 knots to 320 knots in 10 knot steps.
+		/// </summary>
+		private static int GetMappingCruiseSpeedReverse(int pValue)
+		{
+			for(int i = 0; i <= 0x1F; i++)
+				if(GetMappingCruiseSpeed(i) == pValue)
+					return i;
+			return 0;
+		}//private static int GetMappingCruiseSpeedReverse(int pValue)
+
+		/// <summary>
+		/// Indicates the minimum cruise altitude: 0 to 63000 in steps of 1000.
+		/// </summary>
+		private static int GetMappingAltitude(int pValue)
+		{
+			return (pValue & 0x3F) * 1000;
+		}//private static int GetMappingAltitude(int pValue)
+
+		/// <summary>
+		/// Indicates the minimum cruise altitude: 0 to 63000 in steps of 1000.
+		/// </summary>
+		private static int GetMappingAltitudeReverse(int pValue)
+		{
+			for(int i = 0; i <= 0x3F; i++)
+				if(GetMappingAltitude(i) == pValue)
+					return i;
+			return 0;
+		}//private static int GetMappingAltitudeReverse(int pValue)
+
+		/// <summary>
+		/// Indicates the altitude change in metres.
+		/// </summary>
+		private static int GetMappingAltitudeChange(int pValue)
+		{
+			switch (pValue)
+			{
+				case 0: return 152;		// 500ft
+				case 1: return 304;		// 1000ft
+				case 2: return 457;		// 1500ft
+				case 3: return 609;		// 2000ft
+				case 4: return 761;		// 2500ft
+				case 5: return 914;		// 3000ft
+				case 6: return 1219;	// 4000ft
+				case 7: return 1523;	// 5000ft
+				default: return 152;
+			}//switch(pValue)
+		}//private static int GetMappingAltitudeChange(int pValue)
+
+		/// <summary>
+		/// Indicates the altitude change in metres.
+		/// </summary>
+		private static int GetMappingAltitudeChangeReverse(int pValue)
+		{
+			for(int i = 0; i <= 0x7; i++)
+				if(GetMappingAltitudeChange(i) == pValue)
+					return i;
+			return 0;
+		}//private static int GetMappingAltitudeChangeReverse(int pValue)
 	}//public static class cLogicLayer
 }//namespace rendara

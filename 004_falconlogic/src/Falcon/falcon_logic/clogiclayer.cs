@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using apexlib;
 using rendara;
-using Serializer = apexlib.cXmlSerializer;
-using CommSms = apexlib.cCommSms;
-using Common = apexlib.cCommon;
-using GPS = apexlib.cGPS;
-using DateTimeLib = apexlib.cDateTimeLib;
+using Common = rendara.cCommon;
 using Newtonsoft.Json;
-using apexhardware;
 
 namespace rendara
 {
@@ -120,8 +114,46 @@ namespace rendara
 
             return result;
         }
+
+        public static void InitWifi()
+        {
+            WriteDebugLog("WIFI: initialising the access point...", Common.eDebugLevels.diagWiFi);
+            if (WifiQueues == null)
+            {
+                WifiQueues = new Dictionary<string, cWifiIncomingQueue>();
+            }
+            cHardwareAPI.WifiInit("Falcon WiFi");
+            _wifiConnect = true;
+        }
+
+        public static void DisconnectWifi(int pPortNumber)
+        {
+            WriteDebugLog("WIFI (" + pPortNumber.ToString() + "): disconnecting...", Common.eDebugLevels.diagWiFi);
+            _wifiConnect = false;
+            if (WifiQueues != null)
+            {
+                WifiQueues.Clear();
+            }
+            WiFiSetState(Common.eLED3State.Off);
+        }
+
+        public static void WiFiSetState(Common.eLED3State pState)
+        {
+            WriteDebugLog("WIFI: LED state " + _led3Wifi.State.ToString() + " -> " + pState.ToString(), Common.eDebugLevels.diagWiFi);
+            _led3Wifi.State = pState;
+        }
         #endregion
         #region BLUETOOTH METHODS
+
+        public static void InitBluetooth()
+        {
+            WriteDebugLog("BT: initialising bluetooth...", Common.eDebugLevels.diagSerialPort);
+            if (BluetoothQueue == null)
+            {
+                BluetoothQueue = new cBluetoothIncomingQueue(0);
+            }
+            cHardwareAPI.BluetoothInit(false);
+        }
 
         public static void CheckForBluetoothData()
         {

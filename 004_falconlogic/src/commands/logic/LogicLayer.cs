@@ -46,105 +46,55 @@ namespace rendara
         /// If the debug flag is one (1) - then there is debug logging output to a unique date named file in the logs folder.  
         /// If the debug flag is set to zero (0) - there as no debug logging output.
         /// </summary>
-        private static int _debug;
-        public static bool ShutdownOnExit;
 
         /// <summary>
         /// Debug flag set true when the API is run from the command line.
         /// </summary>
-        static bool _consoleOut;
-        static bool _passthruMode;
-        private static cCommon.ePowerMode _powerMode = cCommon.ePowerMode.Shutdown;
-        private static bool _shutdownInProgress;
-        public static bool ShutdownComplete;
 
-        private static DateTime _startTime;
-        private static DateTime _satelliteTime;
-        private static DateTime _satelliteTimeBasemark;
 
         /// <summary>
         /// Array to hold values for power testing in honeycomb.
         /// </summary>
-        private static double[] _voltages;
 
         /// <summary>
         /// Holds the results of the diagnostics at startup. 0 if no errors detected in order that they are listed in an enumerator.
         /// </summary>
-        public static int _diagResult;
 
         // hardware information
-        private static string _modemSerial;
-        private static cCommon.eModemTypes _modemType;
-        private static int _modemBaudRate;
-        private static string _modemFirmwareRevision;
-        private static string _modemHardwareRevision;
-        private static string _modemDetails;
-        private static bool _wifiConnect;
 
         // indicates whether an error has been found and should be transmitted with the next message to simple track
-        private static bool _transmitSystemError;
 
         // current satellite information
-        private static double _satelliteSignal;
-        private static bool _satelliteLocked;
-        private static int _currentTrafficChannelId;
-        private static int _currentDoppler;
-        private static int _currentBeam;
-        private static string _satelliteState;
 
         // current position tracking information
-        private static uint _activeTrackingInterval;
-        private static int _nextPositionTrigger; // this is a [unix ticks] value =  new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); as the system is polled each second then we have little need for precision - in fact we're looking to wash the datetime out down to the nearest round second value and compare that to the datetime differential.  
-        private static cCommon.eFlightPhase _flightPhase;
 
         // persistent configuration
-        static cCommon.sConfig _config;
 
-        private static bool _geofenceViolation;
-        private static cGPSDatum _iridiumPos;
-        private static cGPSDatum _currentPos;
 
         // sensor information
-        private static double _temperature;
-        private static bool _proximityLock;
 
         // message queues
-        public static cFromMobileMessageQueue OutgoingQueue;
-        public static cFromMobileMessageQueue CompletedQueue;
-        public static cToMobileMessageQueue IncomingQueue;
-        public static cToMobileMessageQueue ReceivedQueue;
 
         // emm device information
-        private static cEMMDeviceArray EMMDevices;
 
         // usb mounted
-        private static bool _usbMounted;
 
         // alert mode
-        private static bool _alertMode;
-        public static bool EMMAlertMode;
 
         // external led handling
         // led 1
-        private static cCommon.sLED1Alert _led1Alert;
 
         // led 2
-        static cCommon.sLED2SatelliteSignal _led2SatelliteSignal;
 
         // led 3
-        static cCommon.sLED3Wifi _led3Wifi;
 
         // led 4
-        static cCommon.sLED4Bluetooth _led4Bluetooth;
 
         // led 5
-        static cCommon.sLED5Power _led5Power;
 
         // quiet mode
-        private static DateTime _quietModeNextBlip;
 
         // usb logging
-        public static string _usbLogName = string.Empty;
 
         #endregion
 
@@ -297,7 +247,7 @@ namespace rendara
                     int l_now = MillisecondsSinceStart;
 
                     // see if we don't have anything in the buffer
-                    if (_previousVoltage.External == 0)
+                    if (_previousVoltage.External == 0 && _previousVoltageTimestamp == 0)
                     {
                         // if we don't have anything in the buffer
                         WriteDebugLog("POWER: no previous voltage recorded - setting to " + _currentVoltage.External + " at " + l_now, cCommon.eDebugLevels.POWER);

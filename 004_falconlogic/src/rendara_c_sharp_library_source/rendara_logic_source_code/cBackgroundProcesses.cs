@@ -12,6 +12,59 @@ namespace rendara
     public static partial class cLogicLayer
     {
         /// <summary>
+        /// This method fetches the list of forward messages waiting in the satellite modem (AT%MGFN) and queues each new one for retrieval (AT%MGFG in ReceiveMessage)
+        /// </summary>
+        private static void CheckForIncomingSatellite()
+        {
+            try
+            {
+                if (SatelliteLocked == false || _modemType == cCommon.eModemTypes.Iridium)
+                {
+                    return;
+                }
+
+                Dictionary<string, string> result = SendATCommand("AT%MGFN", true, true, 10);
+                foreach (KeyValuePair<string, string> entry in result)
+                {
+                    // %MGFN: <name>,<msgNum>,<priority>,<sin>,<state>,<length>,<bytesReceived> (further messages on lines of their own) - state 2 is completely received by the modem
+                    string[] data = entry.Value.Split(',');
+                    if (!(entry.Key.Contains("%MGFN") || entry.Key.Contains(",")) || data.Length < 7 || data[4].Trim() != "2")
+                    {
+                        continue;
+                    }
+                    string name = data[0].Trim();
+                    lock (IncomingQueue)
+                    {
+                        if (IncomingQueue[name] == null && ReceivedQueue[name] == null)
+                        {
+                            IncomingQueue.AddMessage(new cToMobileMessage(cCommon.eReceiveStatus.eRETRIEVE, name, Convert.ToInt32(data[5].Trim()), SatelliteTime));
+                            WriteDebugLog("RX: Forward message " + name + " waiting in the modem", cCommon.eDebugLevels.QUEUE_IN_PROCESSES);
+                        }
+                    }
+                }
+            }
+            catch (Exception er)
+            {
+                Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " CheckForIncomingSatellite error: " + er.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Decompresses a message for the unit flagged compressed (one character per byte, GZip).
+        /// </summary>
+        public static string Decompress(string pMessage)
+        {
+            Encoding latin1 = Encoding.GetEncoding("iso-8859-1");
+            using (System.IO.MemoryStream input = new System.IO.MemoryStream(latin1.GetBytes(pMessage)))
+            using (GZipStream zip = new GZipStream(input, CompressionMode.Decompress))
+            using (System.IO.MemoryStream output = new System.IO.MemoryStream())
+            {
+                zip.CopyTo(output);
+                return latin1.GetString(output.ToArray());
+            }
+        }
+
+        /// <summary>
         /// This method process all messages waiting for processing from the satellite modem
         /// </summary>
         private static void ProcessIncomingMessagesSatellite()

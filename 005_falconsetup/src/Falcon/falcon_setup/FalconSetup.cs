@@ -323,6 +323,7 @@ namespace rendara
 						{
 							WriteDebug("copying " + xFile.FullName, cCommon.eDebugLevels.ALL);
 							File.Copy(xFile.FullName, Environment.CurrentDirectory + "/bin/" + xFile.Name, true);
+							File.Delete(Environment.CurrentDirectory + "/" + xFile.Name);	// a new file: Mono maps a loaded assembly, overwriting it in place crashes the process
 							File.Copy(xFile.FullName, Environment.CurrentDirectory + "/" + xFile.Name, true);
 						}
 					}else if(xFile.Name.ToUpper() == "FALCON.DEF")
@@ -464,6 +465,7 @@ namespace rendara
 							if(xVersion > xOldVersion)
 							{
 								WriteDebug("copying " + xFile.FullName + " to " + Environment.CurrentDirectory + "/" + xFile.Name, cCommon.eDebugLevels.ALL);
+								File.Delete(Environment.CurrentDirectory + "/" + xFile.Name);	// a new file: Mono maps a loaded assembly, overwriting it in place crashes the process
 								File.Copy(xFile.FullName, Environment.CurrentDirectory + "/" + xFile.Name, true);
 							}
 						}

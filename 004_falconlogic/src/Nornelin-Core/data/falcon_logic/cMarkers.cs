@@ -4,8 +4,6 @@ using System.Text;
 using System.Xml;
 
 using rendara;
-using falconhardware.IO;
-using falconhardware.Protocol;
 
 namespace rendara
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using rendara;
-using falconhardware.IO;
-using falconhardware.Protocol;
 
 namespace rendara
 {

@@ -280,6 +280,20 @@ namespace rendara
             }
         }
 
+        /// <summary>
+        /// Appends one line to a log file (created when missing).
+        /// </summary>
+        public static void WriteLineToFile(string pFileName, string pLine)
+        {
+            lock (_logWriter)
+            {
+                using (StreamWriter lFile = new StreamWriter(pFileName, true))
+                {
+                    lFile.WriteLine(pLine);
+                }
+            }
+        }
+
         public static void WriteEventStream()
         {
             if ((_debug & (int)cCommon.eDebugLevels.evstr) == (int)cCommon.eDebugLevels.evstr)
@@ -378,7 +392,7 @@ namespace rendara
         }
         #endregion
         #region AT command processing
-        private static Dictionary<string, string> SendATCommand(string pATCommand, bool pCanDiscard, bool pRemoveOlderDuplicates, int pTimeout)
+        private static Dictionary<string, string> SendATCommand(string pATCommand, bool pCanDiscard, bool pRemoveOlderDuplicates, int pTimeout = 10, int retryCountMax = 0)
         {
             if (_passthruMode)
             {
@@ -468,6 +482,91 @@ namespace rendara
             WriteDebugLog("modem unlocked", cCommon.eDebugLevels.modem);
             return returnValue;
         }
+
+        private static int _modemQID = 0;
+        private static readonly object _modemQueueLocker = new object();
+        private static readonly object _modemProcessLocker = new object();
+
+        /// <summary>
+        /// Adds an AT command to the modem queue and waits for ProcessModemQueue to hand back the modem's response.
+        /// Returns "skipped" when a newer duplicate replaced the command in the queue, "timeout" when it was not answered within pTimeout seconds.
+        /// </summary>
+        private static string QueueATCommand(string pATCommand, bool pCanDiscard, bool pRemoveOlderDuplicates, int pTimeout)
+        {
+            int lQID = Interlocked.Increment(ref _modemQID);
+            lock (_modemQueueLocker)
+            {
+                if (ModemQueue == null)
+                    ModemQueue = new cModemQueue(10);
+                ModemQueue.Add(lQID, pATCommand, pCanDiscard, pRemoveOlderDuplicates, pTimeout);
+            }
+            WriteDebugLog("MODEM: queued [" + pATCommand + "] (QID " + lQID.ToString() + ")", cCommon.eDebugLevels.modem);
+
+            DateTime lLimit = DateTime.UtcNow.AddSeconds(pTimeout);
+            while (true)
+            {
+                lock (_modemQueueLocker)
+                {
+                    string lResponse = ModemQueue.GetModemResponse(lQID);
+                    if (lResponse == "not found")
+                        return "skipped";
+                    if (lResponse != string.Empty)
+                    {
+                        ModemQueue.RemoveMessage(lQID);
+                        return lResponse;
+                    }
+                    if (DateTime.UtcNow > lLimit && !ModemQueue.GetProcessing(lQID))
+                    {
+                        ModemQueue.RemoveMessage(lQID);
+                        return "timeout";
+                    }
+                }
+                Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// Sends the queued AT commands to the modem in turn (modem timer, every second) and stores each response for its waiting caller.
+        /// </summary>
+        public static void ProcessModemQueue()
+        {
+            if (ModemQueue == null || !Monitor.TryEnter(_modemProcessLocker))
+                return;
+            try
+            {
+                while (true)
+                {
+                    int lQID;
+                    string lATCommand;
+                    int lTimeout;
+                    lock (_modemQueueLocker)
+                    {
+                        lQID = ModemQueue.NextToProcess();
+                        if (lQID == 0)
+                            break;
+                        ModemQueue.SetProcessing(lQID);
+                        lATCommand = ModemQueue.GetATCommand(lQID);
+                        lTimeout = ModemQueue.GetTimeout(lQID);
+                    }
+                    string lResponse = cModemSingleton.Instance.ProcessATCommand(_modemType, lATCommand, _modemBaudRate, lTimeout);
+                    lock (_modemQueueLocker)
+                    {
+                        ModemQueue.UpdateResponse(lQID, lResponse);
+                    }
+                    // no answer from the modem: try again on the next tick
+                    if (lResponse == string.Empty)
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " ProcessModemQueue error: " + ex.ToString());
+            }
+            finally
+            {
+                Monitor.Exit(_modemProcessLocker);
+            }
+        }
         #endregion
         #region Add to queue functions
         public static void AddFirmwareUpgradeMessage()
@@ -488,7 +587,24 @@ namespace rendara
             QueueMessage(cCommon.eFalconMessageTypeFromMobile.PostFirmwareUpgrade, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, false, false, null, returnValue.ToString(), returnValue.ToString(), cCommon.ePriority.normal);
         }
 
-        private static void AddSystemInfoMessage(string pDeviceMsgID, bool pRegistering)
+        /// <summary>
+        /// Free bytes on the filesystem holding the firmware (false) or the log archive on the SD card (true).
+        /// </summary>
+        public static long RemainingSpace(bool pLogSpace)
+        {
+            string lPath = pLogSpace ? Config.LogArchivePath : Environment.CurrentDirectory;
+            DriveInfo lDrive = null;
+            foreach (DriveInfo info in DriveInfo.GetDrives())
+            {
+                if (lPath.StartsWith(info.Name) && (lDrive == null || info.Name.Length > lDrive.Name.Length))
+                {
+                    lDrive = info;
+                }
+            }
+            return lDrive != null && lDrive.IsReady ? lDrive.AvailableFreeSpace : 0;
+        }
+
+        private static void AddSystemInfoMessage(string pDeviceMsgID = "", bool pRegistering = false)
         {
             try
             {
@@ -641,7 +757,7 @@ namespace rendara
             return;
         }
 
-        public static void QueueMessage(cCommon.eFalconMessageTypeFromMobile pMessageType, cCommon.eFalconSubMessageTypeFromMobile pSubMessageType, cCommon.eFalconMessageTypeFromDevice pOriginalMessageType, string pDeviceMsgID, bool pNeedsPosition, bool pIsCurrentPosition, cGPSDatum pPosition, string pMessage, string pData, cCommon.ePriority pPriority)
+        public static void QueueMessage(cCommon.eFalconMessageTypeFromMobile pMessageType, cCommon.eFalconSubMessageTypeFromMobile pSubMessageType, cCommon.eFalconMessageTypeFromDevice pOriginalMessageType, string pDeviceMsgID, bool pNeedsPosition, bool pIsCurrentPosition, cGPSDatum pPosition, string pMessage, string pData, cCommon.ePriority pPriority = cCommon.ePriority.normal)
         {
             if (pNeedsPosition && pIsCurrentPosition && pPosition.Time < _satelliteTime.AddSeconds(-5))
             {

@@ -383,6 +383,20 @@ namespace rendara
 
             return best;
         }
+        private static void CheckGPS()
+        {
+            // take a new fix and check it for flight events and geofences
+            cGPSDatum fix = RefreshGPS();
+            if (fix.Valid && fix.Time > _currentPos.Time)
+            {
+                _previousPos.CopyFrom(_currentPos);
+                _currentPos.CopyFrom(fix);
+                WriteDebugLog("GPS: new fix " + _currentPos.Time + " " + _currentPos.Latitude + ";" + _currentPos.Longitude + " " + _currentPos.Speed + "km/h " + _currentPos.Altitude + "m", cCommon.eDebugLevels.GPS);
+
+                CheckNotifications();
+                CheckGeofenceViolations();
+            }
+        }
         private static cGPSDatum DecodeGPSString(string pGPSLine)
         {
             string gpsString = string.Empty;
