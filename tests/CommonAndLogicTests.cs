@@ -100,7 +100,7 @@ public class CommonAndLogicTests
     {
         // needs the modem stand-in and the serial-line preload that the README's test command (bash stubs/test) sets up
         string exe = Environment.GetEnvironmentVariable("FALCON_MODEM_EXE");
-        if (exe == null) { Console.WriteLine("modem queue test not run: FALCON_MODEM_EXE unset (run bash stubs/test)"); return; }
+        Assert.True(exe != null, "FALCON_MODEM_EXE unset: run the tests with bash stubs/test");
         string dir = Path.Combine(Path.GetTempPath(), "falcon_modem_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Process modem = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --state " + dir) { UseShellExecute = false, RedirectStandardOutput = true });

@@ -225,10 +225,10 @@ namespace rendara
             Completed=6,  // completed modem transmission - not a valid number - tells the process_queue to setfilepath to the sent directory
             Failed = 7, // no retries left in modem message object
             Undetermined = 8, //step left the message_id undetermined
-            eWAITSEND = NotQueued, Queued = NotQueued,
+            eWAITSEND = NotQueued,
             eWAITSENDRESEND = Requeued,
             eRECEIVING = Queueing, Pending = Queueing,
-            eQUEUED = Ready,
+            eQUEUED = Ready, Queued = Ready,
             eTRANSMITTING = Sending, Transmitting = Sending,
             eACKNOWLEDGED = Completed,
             eERROR = Failed,

@@ -397,6 +397,7 @@ namespace rendara
                 if (pMsg.GetType() == typeof(cBluetoothMessage))
                 {
                     ((cBluetoothMessage)pMsg).RequestType = requestType;
+                    ((cBluetoothMessage)pMsg).Id = i;
                 }
 
                 if (pMsg.GetType() == typeof(cWifiMessage))

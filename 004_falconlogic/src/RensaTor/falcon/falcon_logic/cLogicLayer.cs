@@ -771,7 +771,7 @@ namespace rendara
             }
 
             WriteDebugLog(pMessageType.ToString() + " @ " + (pPosition != null ? pPosition.Time.ToString() : "?"), cCommon.eDebugLevels.evstr);
-            cFromMobileMessage qMessage = new cFromMobileMessage(cCommon.eTransmitStatus.Queued, pPriority, pMessageType, pSubMessageType, pOriginalMessageType, pDeviceMsgID, _satelliteTime, DateTime.MinValue, pNeedsPosition, (pPosition != null && pPosition.Time != DateTime.MinValue && pPosition.Valid), pPosition, Math.Floor(MillisecondsSinceStart / 1000.0), pMessage, pData, _flightPhase, _alertMode, _acknowledged);
+            cFromMobileMessage qMessage = new cFromMobileMessage(cCommon.eTransmitStatus.NotQueued, pPriority, pMessageType, pSubMessageType, pOriginalMessageType, pDeviceMsgID, _satelliteTime, DateTime.MinValue, pNeedsPosition, (pPosition != null && pPosition.Time != DateTime.MinValue && pPosition.Valid), pPosition, Math.Floor(MillisecondsSinceStart / 1000.0), pMessage, pData, _flightPhase, _alertMode, _acknowledged);
             lock (OutgoingQueue)
             {
                 OutgoingQueue.AddMessage(qMessage);
