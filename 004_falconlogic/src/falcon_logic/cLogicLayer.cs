@@ -942,7 +942,7 @@ namespace rendara {
         }
 
         /// <summary>
-        ///     Condense the readings (taken every 200 milliseconds, most recent first) into one average per second - a second without readings is double.MinValue
+        ///     Condense the readings (taken every 200 milliseconds, most recent first) into one average per second - readings not yet taken (double.MinValue) are left out
         /// </summary>
         private static double[] CondenseVoltages(double[] pReadings)
         {
@@ -961,7 +961,7 @@ namespace rendara {
                         count++;
                     }
                 }
-                condensed[i] = (count > 0) ? total / count : double.MinValue;
+                condensed[i] = (count > 0) ? total / count : 0;
             }
 
             return condensed;
@@ -975,11 +975,11 @@ namespace rendara {
             double[] volts;
             lock (_voltages)
             {
+                // wait for 5 seconds of readings before deciding anything
+                _voltageStable = !_voltages.Contains(double.MinValue);
                 volts = CondenseVoltages(_voltages);
             }
 
-            // wait for 5 seconds of readings before deciding anything
-            _voltageStable = !volts.Contains(double.MinValue);
             if (!_voltageStable)
             {
                 WriteDebugLog("VOLTAGE: waiting for 5 seconds of readings...", cCommon.eDebugLevels.POWER);
@@ -1071,7 +1071,7 @@ namespace rendara {
             if (Config.ExcessGNotification != '.')
             {
                 if (Config.ExcessGNotification == 'N')
-                    QueueMessage(excess, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, g, cCommon.ePriority.High);
+                    QueueMessage(excess, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, _currentG.Z.ToString("0.0"), cCommon.ePriority.High);
                 WriteDataLog(MessageTypeToString(excess), g, IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
             }
         }

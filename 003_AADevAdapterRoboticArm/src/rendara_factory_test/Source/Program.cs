@@ -403,7 +403,7 @@ namespace rendara
                 int mountResult = mount(usbDevicePath, USB_MOUNT_PATH, "vfat", 
                     new System.UIntPtr(MS_NOATIME), System.IntPtr.Zero);
 
-                if (mountResult == 0)
+                if (mountResult == 0 || Stdlib.GetLastError() == Errno.EBUSY)   // TestUSB has just mounted it
                 {
                     errors = cHardwareAPI.CheckIDPFirmware(filePaths);
                     if (errors == cCommon.MODEM_UPGRADE_UNNECESSARY_RESULT)

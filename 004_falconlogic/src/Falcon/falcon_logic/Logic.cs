@@ -1073,7 +1073,7 @@ namespace rendara
 			b[13] = System.Convert.ToByte(n);
 
 			n = (GetMappingAltitudeReverse(Config.CruiseMinimumAltitude) & 0x3F) >> 2;
-			n += (Config.CourseChange & 0x1F) << 4;
+			n += (Config.CourseChange & 0xF) << 4;
 			b[14] = System.Convert.ToByte(n);
 
 			n = (Config.CourseChange & 0xFF) >> 4;

@@ -1126,7 +1126,7 @@ namespace rendara
           {
             string xFileName = xFile.Replace(Environment.CurrentDirectory + "/logs/", string.Empty);
             WriteDebug("Found local file for download: " + xFileName + " " + xFileName.Length.ToString(), cCommon.eDebugLevels.ALL);
-            if(xFileName.Length >= 15)
+            if(xFileName.Length > 15)
             {
               // File name contains yyyymmdd in it
               if(Convert.ToInt32(xFileName.Substring(xFileName.IndexOf(".") + 1, 8)) >= xStart && Convert.ToInt32(xFileName.Substring(xFileName.IndexOf(".") + 1, 8)) <= xFinish)
@@ -1152,7 +1152,7 @@ namespace rendara
           {
             string xFileName = xFile.Replace("/mount/sdcard/logs/", string.Empty);
             WriteDebug("Found SD card file for download: " + xFileName + " " + xFileName.Length.ToString(), cCommon.eDebugLevels.ALL);
-            if(xFileName.Length >= 15)
+            if(xFileName.Length > 15)
             {
               // File name contains yyyymmdd in it
               if(Convert.ToInt32(xFileName.Substring(xFileName.IndexOf(".") + 1, 8)) >= xStart && Convert.ToInt32(xFileName.Substring(xFileName.IndexOf(".") + 1, 8)) <= xFinish)

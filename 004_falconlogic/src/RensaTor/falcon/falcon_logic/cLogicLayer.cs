@@ -58,11 +58,11 @@ namespace rendara
                     }
 
 
-                    if (!_quietMode && _satelliteTime > _quietModeTrigger && _powerMode == cCommon.ePowerMode.mains)
+                    if (!_quietMode && SatelliteTime > _quietModeTrigger && _powerMode == cCommon.ePowerMode.mains)
                     {
                         WriteDebugLog("Entering quiet mode...", cCommon.eDebugLevels.diags);
                         _quietMode = true;
-                        _quietModeNextBlip = _satelliteTime.AddSeconds(15);
+                        _quietModeNextBlip = SatelliteTime.AddSeconds(15);
                     }
 
 

@@ -385,16 +385,23 @@ namespace rendara
         }
         private static void CheckGPS()
         {
-            // take a new fix and check it for flight events and geofences
-            cGPSDatum fix = RefreshGPS();
-            if (fix.Valid && fix.Time > _currentPos.Time)
+            try
             {
-                _previousPos.CopyFrom(_currentPos);
-                _currentPos.CopyFrom(fix);
-                WriteDebugLog("GPS: new fix " + _currentPos.Time + " " + _currentPos.Latitude + ";" + _currentPos.Longitude + " " + _currentPos.Speed + "km/h " + _currentPos.Altitude + "m", cCommon.eDebugLevels.GPS);
+                // take a new fix and check it for flight events and geofences
+                cGPSDatum fix = RefreshGPS();
+                if (fix.Valid && fix.Time > _currentPos.Time)
+                {
+                    _previousPos.CopyFrom(_currentPos);
+                    _currentPos.CopyFrom(fix);
+                    WriteDebugLog("GPS: new fix " + _currentPos.Time + " " + _currentPos.Latitude + ";" + _currentPos.Longitude + " " + _currentPos.Speed + "km/h " + _currentPos.Altitude + "m", cCommon.eDebugLevels.GPS);
 
-                CheckNotifications();
-                CheckGeofenceViolations();
+                    CheckNotifications();
+                    CheckGeofenceViolations();
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteDebugLog("GPS: Exception in CheckGPS...\r\n" + ex, cCommon.eDebugLevels.GPS);
             }
         }
         private static cGPSDatum DecodeGPSString(string pGPSLine)
@@ -501,7 +508,7 @@ namespace rendara
                                         bool isSouth = (gpsDT.Month > 9 || gpsDT.Month < 4);
                                         if (latitude < 0) isSouth = !isSouth;
 
-                                        int hourAdjust = SatelliteTime.Hour + ((longitude > 0) ? 1 : -1) * Convert.ToInt32(Math.Floor(Math.Abs(longitude) / 15));
+                                        int hourAdjust = (SatelliteTime.Hour + 24 + ((longitude > 0) ? 1 : -1) * Convert.ToInt32(Math.Floor(Math.Abs(longitude) / 15))) % 24;
                                         if (isSouth)
                                             _isDaytime = (hourAdjust >= 8 && hourAdjust < 16);
                                         else
