@@ -43,6 +43,7 @@ public class SatelliteTests : IDisposable
         Set("_modemType", cCommon.eModemTypes.Skywave);
         Set("_diagRun", true); Set("_diagResult", 0); Set("_lastSignalCheck", DateTime.MinValue); // the signal is asked for
         Set("_currentPos", new cGPSDatum()); Set("_previousPos", new cGPSDatum());
+        cLogicLayer.SatelliteTime = DateTime.UtcNow; // as the power-up leaves it (AT%UTC)
         cLogicLayer.PassthruMode = false;
         cLogicLayer.OutgoingQueue = new cFromMobileMessageQueue(0);
         cLogicLayer.CompletedQueue = new cFromMobileMessageQueue(0);
@@ -179,6 +180,7 @@ public class SatelliteTests : IDisposable
         string from = string.Empty;
         for (int i = 0; i < 2; i++)
         {
+            Thread.Sleep(i * 1100); // a second later
             File.AppendAllText(_dir + "/modem_inbox", "128 3 " + (i == 0 ? "text " : "gzip ") + texts[i] + "\n");
             Call("CheckForIncomingSatellite");
             Call("ProcessIncomingMessagesSatellite"); // AT%MGFG, decoded
@@ -190,7 +192,6 @@ public class SatelliteTests : IDisposable
             string sent = File.ReadAllText("device/phone_out");
             Assert.EndsWith(">" + texts[i] + "</m></fbto>", sent);
             from = sent.Substring(sent.LastIndexOf("e='") + 3, 20); // the phone asks for what came after
-            Thread.Sleep(2000);
         }
     }
 
