@@ -71,7 +71,7 @@ public class SatelliteTests : IDisposable
         cLogicLayer.Config = c;
     }
 
-    // C5: the 1 s tick queues a position at the config's interval; sent (AT%MGRT) once, followed (AT%MGRS) until complete,
+    // C5: the 1 s tick queues a position, with the time it was queued, at the config's interval; sent (AT%MGRT) once, followed (AT%MGRS) until complete,
     // moved to the completed queue; the data log records both
     [Fact]
     public void PositionReportIsQueuedAtTheIntervalSentFollowedAndCompleted()
@@ -80,9 +80,11 @@ public class SatelliteTests : IDisposable
         cLogicLayer.LoadConfig();
         Call("CheckGPS");
         Set("_nextPositionTrigger", 0); Set("_correctedTime", true); Set("_shutdownInProgress", false); Set("_powerMode", cCommon.ePowerMode.Sleep);
+        Set("_satelliteTime", DateTime.UtcNow.AddMinutes(-1)); Set("_satelliteTimeBasemark", DateTime.UtcNow.AddMinutes(-1)); // clock corrected a minute ago
         cLogicLayer.Handle1000msTick();
         cFromMobileMessage position = Outgoing.Queue.Single();
         Assert.Equal(cCommon.eFalconMessageTypeFromMobile.NA, position.MessageType);
+        Assert.All(new[] { position.Position.Time, position.Queued }, t => Assert.InRange((DateTime.UtcNow - t).TotalSeconds, 0, 5)); // the time it was queued
         Assert.InRange(cLogicLayer.NextReport - cLogicLayer.MillisecondsSinceStart, 25000, 30000);
 
         Call("ProcessOutgoingMessagesSatellite");

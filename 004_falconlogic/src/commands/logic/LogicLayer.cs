@@ -536,7 +536,7 @@ namespace rendara
         {
             get
             {
-                return (_satelliteTimeBasemark != DateTime.MinValue || _satelliteTimeBasemark.Year < 2015 || _satelliteTimeBasemark.Year > 2100) ? _satelliteTime.AddMilliseconds((DateTime.UtcNow - _satelliteTimeBasemark).TotalMilliseconds) : _satelliteTime;
+                return (_satelliteTimeBasemark != DateTime.MinValue) ? _satelliteTime.AddMilliseconds((DateTime.UtcNow - _satelliteTimeBasemark).TotalMilliseconds) : _satelliteTime;
             }
             set
             {

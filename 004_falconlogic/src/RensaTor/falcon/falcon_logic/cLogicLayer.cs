@@ -21,9 +21,9 @@ namespace rendara
                 // If the message cycle has changed then reset the session message number.
                 if (_correctedTime && !_upgrading)
                 {
-                    if (_satelliteTime.Hour != _messageCycle)
+                    if (SatelliteTime.Hour != _messageCycle)
                     {
-                        _messageCycle = _satelliteTime.Hour;
+                        _messageCycle = SatelliteTime.Hour;
                         _sessionMessageNumber = 1;
                     }
                 }
@@ -72,12 +72,12 @@ namespace rendara
                         int interval = (int)ActiveTrackingInterval * 1000;
                         if (interval > 0)
                         {
-                            _currentPos.Time = _satelliteTime;
+                            _currentPos.Time = SatelliteTime;
                             QueueMessage(cCommon.eFalconMessageTypeFromMobile.NA, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, null, null, cCommon.ePriority.normal);
                             _nextPositionTrigger = (MillisecondsSinceStart) + interval;
                             WriteDebugLog("QUEUED POSITION - flight phase " + _flightPhase.ToString() +
                                         " (" + interval.ToString() + ") next position " +
-                                         _nextPositionTrigger.ToString() + " (" + _satelliteTime.AddMilliseconds(interval).ToString("HH:mm:ss") + ")", cCommon.eDebugLevels.diags);
+                                         _nextPositionTrigger.ToString() + " (" + SatelliteTime.AddMilliseconds(interval).ToString("HH:mm:ss") + ")", cCommon.eDebugLevels.diags);
                         }
                     }
                     WriteDebugLog("1s tick end", cCommon.eDebugLevels.satellite);
@@ -220,22 +220,22 @@ namespace rendara
                 {
                     try
                     {
-                        if (!_usbLogName.Contains(_satelliteTime.ToString("yyyyMMdd")))
+                        if (!_usbLogName.Contains(SatelliteTime.ToString("yyyyMMdd")))
                         {
                             // Set the new file name.
                             string fromname;
-                            string newname = _usbLogName + "." + _satelliteTime.ToString("yyyyMMdd");
+                            string newname = _usbLogName + "." + SatelliteTime.ToString("yyyyMMdd");
 
                             fromname = System.IO.File.ReadAllText("/mount/usb/logs/db_" + _usbLogName + ".log");
-                            fromname = System.Text.RegularExpressions.Regex.Replace(fromname, "<NODATE>", _satelliteTime.ToString("dd MMM yyyy"));
+                            fromname = System.Text.RegularExpressions.Regex.Replace(fromname, "<NODATE>", SatelliteTime.ToString("dd MMM yyyy"));
                             System.IO.File.WriteAllText("/mount/usb/logs/db_" + newname + ".log", fromname);
-                            System.IO.File.SetCreationTimeUtc("/mount/usb/logs/db_" + newname + ".log", _satelliteTime.AddMilliseconds(-MillisecondsSinceStart));
+                            System.IO.File.SetCreationTimeUtc("/mount/usb/logs/db_" + newname + ".log", SatelliteTime.AddMilliseconds(-MillisecondsSinceStart));
                             System.IO.File.Delete("/mount/usb/logs/db_" + _usbLogName + ".log");
 
                             if (System.IO.File.Exists("/mount/usb/logs/db_" + _usbLogName + ".log"))
                             {
                                 System.IO.File.Move("/mount/usb/logs/db_" + _usbLogName + ".log", "/mount/usb/logs/db_" + newname + ".log");
-                                System.IO.File.SetCreationTimeUtc("/mount/usb/logs/db_" + newname + ".log", _satelliteTime.AddMilliseconds(-MillisecondsSinceStart));
+                                System.IO.File.SetCreationTimeUtc("/mount/usb/logs/db_" + newname + ".log", SatelliteTime.AddMilliseconds(-MillisecondsSinceStart));
                             }
 
                             _usbLogName = newname;
@@ -265,13 +265,13 @@ namespace rendara
         {
             if ((_debug & (int)pLevel) == (int)pLevel || pLevel == 0)
             {
-                System.Console.WriteLine(_satelliteTime.ToString("dd MMM yyyy HH:mm:ss.ffff") + " [" + MillisecondsSinceStart.ToString() + "-" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + pLogData);
+                System.Console.WriteLine(SatelliteTime.ToString("dd MMM yyyy HH:mm:ss.ffff") + " [" + MillisecondsSinceStart.ToString() + "-" + Thread.CurrentThread.ManagedThreadId.ToString() + "] " + pLogData);
             }
             if (_usbMounted && !_usbLogName.Equals(string.Empty))
             {
                 try
                 {
-                    WriteLineToFile("/mount/usb/logs/db_" + _usbLogName + ".log", _satelliteTime.ToString("dd MMM yyyy HH:mm:ss.ffff") + " " + Thread.CurrentThread.ManagedThreadId.ToString() + " " + pLogData);
+                    WriteLineToFile("/mount/usb/logs/db_" + _usbLogName + ".log", SatelliteTime.ToString("dd MMM yyyy HH:mm:ss.ffff") + " " + Thread.CurrentThread.ManagedThreadId.ToString() + " " + pLogData);
                 }
                 catch
                 {
@@ -355,7 +355,7 @@ namespace rendara
             try
             {
                 string
-                logString = _satelliteTime.ToString("dd MMM yyyy HH:mm:ss.ffff") + "\t" +               // 1 - the current system time.
+                logString = SatelliteTime.ToString("dd MMM yyyy HH:mm:ss.ffff") + "\t" +               // 1 - the current system time.
                               _satelliteState.ToString() + "\t" + _satelliteLocked.ToString() + "\t" + _satelliteSignal.ToString() + "\t" +           // 1 - Satellite signal information.
                              _flightPhase.ToString() + "\t" + (_currentPos.Time > new DateTime(2014, 01, 01) ? Math.Floor((SatelliteTime - _currentPos.Time).TotalMilliseconds).ToString() : "-") + "\t" + _currentPos.Time.ToString("HH:mm:ss.ffff") + "\t" +  // 2 - the flight phase, the age, current system time and datum time of the coordinates.
                              _currentPos.Latitude.ToString() + "\t" + _currentPos.Longitude.ToString() + "\t" +                                         // 2 - the coordinates, speed, altitude and bearing.
@@ -386,7 +386,7 @@ namespace rendara
 
         private static void CloseDataLog()
         {
-            string logString = "CYCLE END DATE: " + _satelliteTime.ToString("dd MMM yyyy") +
+            string logString = "CYCLE END DATE: " + SatelliteTime.ToString("dd MMM yyyy") +
                                 "\r\n--------------------- END OF LOG CYCLE ---------------------------";
             WriteLineToFile(Config.LogPath + "fd_" + _dataLogName + ".log", logString);
         }
@@ -759,7 +759,7 @@ namespace rendara
 
         public static void QueueMessage(cCommon.eFalconMessageTypeFromMobile pMessageType, cCommon.eFalconSubMessageTypeFromMobile pSubMessageType, cCommon.eFalconMessageTypeFromDevice pOriginalMessageType, string pDeviceMsgID, bool pNeedsPosition, bool pIsCurrentPosition, cGPSDatum pPosition, string pMessage, string pData, cCommon.ePriority pPriority = cCommon.ePriority.normal)
         {
-            if (pNeedsPosition && pIsCurrentPosition && pPosition.Time < _satelliteTime.AddSeconds(-5))
+            if (pNeedsPosition && pIsCurrentPosition && pPosition.Time < SatelliteTime.AddSeconds(-5))
             {
                 // Refresh the GPS datum for the current fix time.
                 cGPSDatum currentLocation = RefreshGPS();
@@ -771,7 +771,7 @@ namespace rendara
             }
 
             WriteDebugLog(pMessageType.ToString() + " @ " + (pPosition != null ? pPosition.Time.ToString() : "?"), cCommon.eDebugLevels.evstr);
-            cFromMobileMessage qMessage = new cFromMobileMessage(cCommon.eTransmitStatus.NotQueued, pPriority, pMessageType, pSubMessageType, pOriginalMessageType, pDeviceMsgID, _satelliteTime, DateTime.MinValue, pNeedsPosition, (pPosition != null && pPosition.Time != DateTime.MinValue && pPosition.Valid), pPosition, Math.Floor(MillisecondsSinceStart / 1000.0), pMessage, pData, _flightPhase, _alertMode, _acknowledged);
+            cFromMobileMessage qMessage = new cFromMobileMessage(cCommon.eTransmitStatus.NotQueued, pPriority, pMessageType, pSubMessageType, pOriginalMessageType, pDeviceMsgID, SatelliteTime, DateTime.MinValue, pNeedsPosition, (pPosition != null && pPosition.Time != DateTime.MinValue && pPosition.Valid), pPosition, Math.Floor(MillisecondsSinceStart / 1000.0), pMessage, pData, _flightPhase, _alertMode, _acknowledged);
             lock (OutgoingQueue)
             {
                 OutgoingQueue.AddMessage(qMessage);
