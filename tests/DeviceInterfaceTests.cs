@@ -107,6 +107,24 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Contains("<fbto id='0'", PhoneOut);
 	}
 
+	// C8: the flight-times request gives the time of each event the flight has recorded, empty until it has happened
+	[Fact]
+	public void FlightTimesGiveTheTakeoffTimeAndNothingForEventsNotYetHappened()
+	{
+		cCommon.sConfig c = cLogicLayer.Config;
+		c.FlightNotification = 'N';
+		cLogicLayer.Config = c;
+		foreach (string xEvent in new[] { "_reportedBlockStart", "_reportedTakeoff", "_reportedLanding", "_reportedBlockEnd", "_blockStart", "_blockEnd", "_hoverStart", "_previousPosForCruise" })
+			Set(xEvent, new cGPSDatum()); // as the power up leaves them
+		DateTime xTakeoff = new DateTime(2026, 12, 11, 2, 0, 0);
+		Set("_inBlock", true); Set("_inFlight", false);
+		Set("_previousPos", new cGPSDatum(xTakeoff.AddSeconds(-5), -27.4, 153.0, 40, 20, 90, 1.2, '3', 8));
+		Set("_currentPos", new cGPSDatum(xTakeoff, -27.4, 153.0, 150, 500, 90, 1.2, '3', 8));
+		Call("CheckNotifications");
+		Phone("<fbti id=\"4\"><command type=\"21\"></command></fbti>");
+		Assert.Contains("<fts><bs></bs><to>" + xTakeoff + "</to><ld></ld><be></be></fts>", PhoneOut);
+	}
+
 	// C10: the 500 ms tick writes the colours of the unit's state, at the brightness of the ambient light
 	[Fact]
 	public void LedsFollowTheStateAndTheAmbientLight()

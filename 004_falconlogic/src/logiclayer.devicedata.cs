@@ -549,16 +549,16 @@ namespace rendara
                              ((int) cCommon.eFalconMessageTypeToMobile.FlightTimesInfo).ToString() + "'>");
             objDevice.Append("<fts>");
             objDevice.Append("<bs>" +
-                             ((_reportedBlockStart != new cGPSDatum()) ? _reportedBlockStart.Time.ToString() : string.Empty) +
+                             ((_reportedBlockStart.Time != DateTime.MinValue) ? _reportedBlockStart.Time.ToString() : string.Empty) +
                              "</bs>");
                 // This differs from falcon.cs ftsBS where for this initial startup of the Falcon they would not be seen.
             objDevice.Append("<to>" +
-                             ((_reportedTakeoff != new cGPSDatum()) ? _reportedTakeoff.ToString() : string.Empty) +
+                             ((_reportedTakeoff.Time != DateTime.MinValue) ? _reportedTakeoff.Time.ToString() : string.Empty) +
                              "</to>");
-            objDevice.Append("<ld>" + ((_reportedLanding != new cGPSDatum()) ? _reportedLanding.ToString() : string.Empty) +
+            objDevice.Append("<ld>" + ((_reportedLanding.Time != DateTime.MinValue) ? _reportedLanding.Time.ToString() : string.Empty) +
                              "</ld>");
             objDevice.Append("<be>" +
-                             ((_reportedBlockEnd != new cGPSDatum()) ? _reportedBlockEnd.ToString() : string.Empty) +
+                             ((_reportedBlockEnd.Time != DateTime.MinValue) ? _reportedBlockEnd.Time.ToString() : string.Empty) +
                              "</be>");
             objDevice.Append("</fts>");
             objDevice.Append("</fbto>");
