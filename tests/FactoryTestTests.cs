@@ -65,6 +65,15 @@ public class FactoryTestTests
         if (!had) File.Delete(factory + cCommon.FALCON_CONFIG_DEFAULT_FILE_NAME);
     }
 
+    // W on a unit without WiFi says so and comes back to the menu
+    [Fact]
+    public void WifiTestWithoutWifiComesBack()
+    {
+        Directory.CreateDirectory("device");
+        File.WriteAllText("device/wifi_available", "0");
+        Assert.True(System.Threading.Tasks.Task.Run(() => Call("TestWiFi")).Wait(10000));
+    }
+
     [Fact]
     public void LedControlForAmberFlashing()
     {

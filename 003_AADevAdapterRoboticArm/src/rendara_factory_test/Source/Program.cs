@@ -295,6 +295,7 @@ namespace rendara
             Console.WriteLine("WIFI: created new listener thread...");
 
             Console.WriteLine("WIFI: AddWifiListener completed...");
+            _runWifi = true;
             t.Start();
 
             while (_runWifi == true)
@@ -360,6 +361,7 @@ namespace rendara
                 else
                 {
                     Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Unable to initialize WiFi");
+                    _runWifi = false;
                 }
             }
             catch(Exception ex)
