@@ -1001,30 +1001,19 @@ namespace rendara {
 
             WriteDebugLog("VOLTAGE: " + string.Join(",", volts.Select(v => v.ToString("0.0"))) + " AVG: " + average.ToString("0.0") + " " + _voltageDelta.ToString() + " (start " + _startVoltage.ToString("0.0") + ", low " + Config.LowVoltage.ToString() + ")", cCommon.eDebugLevels.POWER);
 
-            if (!_engineRunning && _voltageDelta == cCommon.eVoltageDelta.Rising)
+            // the engine starts when the voltage rises while it is off, and stops when it falls while it runs
+            if (_voltageDelta == (_engineRunning ? cCommon.eVoltageDelta.Falling : cCommon.eVoltageDelta.Rising))
             {
-                _engineRunning = true;
-                _engineStarted.CopyFrom(_currentPos);
-                WriteDebugLog("ENGINE ON TRIGGERED (" + average.ToString("0.0") + " Vdc)", cCommon.eDebugLevels.POWER);
+                _engineRunning = !_engineRunning;
+                (_engineRunning ? _engineStarted : _engineStopped).CopyFrom(_currentPos);
+                cCommon.eFalconMessageTypeFromMobile engine = _engineRunning ? cCommon.eFalconMessageTypeFromMobile.EngineOn : cCommon.eFalconMessageTypeFromMobile.EngineOff;
+                WriteDebugLog("ENGINE " + (_engineRunning ? "ON" : "OFF") + " TRIGGERED (" + average.ToString("0.0") + " Vdc)", cCommon.eDebugLevels.POWER);
 
                 if (Config.EngineNotification != '.')
                 {
                     if (Config.EngineNotification == 'N')
-                        QueueMessage(cCommon.eFalconMessageTypeFromMobile.EngineOn, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, average.ToString("0.0"), cCommon.ePriority.Normal);
-                    WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.EngineOn), average.ToString("0.0"), IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
-                }
-            }
-            else if (_engineRunning && _voltageDelta == cCommon.eVoltageDelta.Falling)
-            {
-                _engineRunning = false;
-                _engineStopped.CopyFrom(_currentPos);
-                WriteDebugLog("ENGINE OFF TRIGGERED (" + average.ToString("0.0") + " Vdc)", cCommon.eDebugLevels.POWER);
-
-                if (Config.EngineNotification != '.')
-                {
-                    if (Config.EngineNotification == 'N')
-                        QueueMessage(cCommon.eFalconMessageTypeFromMobile.EngineOff, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, average.ToString("0.0"), cCommon.ePriority.Normal);
-                    WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.EngineOff), average.ToString("0.0"), IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
+                        QueueMessage(engine, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.Unknown, string.Empty, true, true, _currentPos, string.Empty, average.ToString("0.0"), cCommon.ePriority.Normal);
+                    WriteDataLog(MessageTypeToString(engine), average.ToString("0.0"), IncomingQueueSize, ReceivedQueueSize, OutgoingQueueSize, CompletedQueueSize, WifiQueueStatus);
                 }
             }
 
