@@ -52,6 +52,31 @@ public class CommonAndLogicTests
     }
 
     [Fact]
+    public void CorruptConfigComesBackFromBackupWhichStays()
+    {
+        FreshConfigFolder();
+        cCommon.ConfigSave(Config("11111"), "test");
+        cCommon.ConfigSave(Config("22222"), "test");
+        File.WriteAllText(Cfg, "<config><serialNumber>22222</serialNumber>"); // cut short
+        Assert.Equal("11111", cCommon.ConfigLoad(new cCommon.sConfig(false)).SerialNumber); // as cLogicLayer loads it
+        Assert.Contains("11111", File.ReadAllText(Bak, Encoding.Unicode));
+    }
+
+    [Fact]
+    public void ConfigLoadEndsWhenNoConfigCanBeWritten()
+    {
+        string folder = cCommon.CONFIG_PATH;
+        cCommon.CONFIG_PATH = folder + "/missing";
+        try
+        {
+            Task<cCommon.sConfig> load = Task.Run(() => cCommon.ConfigLoad(null));
+            Assert.True(load.Wait(20000), "ConfigLoad did not return");
+            Assert.Equal("00000", load.Result.SerialNumber);
+        }
+        finally { cCommon.CONFIG_PATH = folder; }
+    }
+
+    [Fact]
     public void HardwareVersionConvertsAndDecodes()
     {
         int v06 = cCommon.ConvertHardwareVersion("06");

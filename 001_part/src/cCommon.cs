@@ -99,7 +99,7 @@ namespace rendara
         #endregion
 
         #region SHARED DLL VERSIONS
-        public static string LIBRARY_VERSION = System.Reflection.Assembly.LoadFile(System.Environment.CurrentDirectory + "/falcon_logic.dll").GetName().Version.ToString();
+        public static string LIBRARY_VERSION => System.Reflection.Assembly.LoadFile(System.Environment.CurrentDirectory + "/falcon_logic.dll").GetName().Version.ToString();
         #endregion
         #endregion
 
@@ -1221,6 +1221,7 @@ namespace rendara
                 proc.Start();
                 string kernelVersion = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
+                proc.Dispose();
                 return kernelVersion;
             }
             catch (System.Exception ex)
@@ -1394,7 +1395,7 @@ namespace rendara
             }
         }
 
-        public static void WriteFile(string pSource, string pFilepath, string pContents)
+        public static bool WriteFile(string pSource, string pFilepath, string pContents)
         {
             int retries = 0;
             while (true)
@@ -1432,9 +1433,11 @@ namespace rendara
                         continue;
                     }
                     Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Failure in writing to file " + pFilepath + " from " + pSource + "\r\n" + e.ToString());
+                    return false;
                 }
                 break;
             }
+            return true;
         }
 
         public static sConfig LoadConfigDefaults(bool pSave)
@@ -1488,6 +1491,14 @@ namespace rendara
                     Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " FAILURE: Loading the configuration from the XML file.\r\n" + e.ToString());
                 }
                 result = pCurrentConfig;
+                try
+                {   // the last good configuration is the backup: load it and put it back, so no save copies the corrupt file over it
+                    result = ConfigLoadFromXML(ReadFile(CONFIG_PATH + "/falcon.bak"));
+                    File.Copy(CONFIG_PATH + "/falcon.bak", CONFIG_PATH + "/falcon.cfg", true);
+                }
+                catch (Exception)
+                {
+                }
                 if (e.ToString().Contains("unexpected end of file") || (e.ToString().Contains("System.Xml.XmlException") && e.ToString().Contains("is expected")))
                 {
                     // save the corrupted config anyway....
@@ -1538,6 +1549,7 @@ namespace rendara
         public static string ConfigLoadXMLFromFile()
         {
             string result;
+            int restores = 0;   // a config that cannot be put back (e.g. its folder missing) ends the loop empty
             while (true)
             {
                 result = String.Empty;
@@ -1545,7 +1557,7 @@ namespace rendara
                 {
                     result = ReadFile(CONFIG_PATH + "/falcon.cfg");
                 }
-                if (result.Trim() == String.Empty)
+                if (result.Trim() == String.Empty && restores++ < 3)
                 {
                     FileInfo backupFile = new FileInfo(CONFIG_PATH + "/falcon.bak");
                     if (backupFile.Exists && backupFile.Length > 0)
@@ -1562,7 +1574,7 @@ namespace rendara
                 }
                 else {
                     break;
-                } // didn't need to restore from backup, so stop the loop.
+                } // didn't need to (or cannot) restore from backup, so stop the loop.
 
             }
 
@@ -1786,11 +1798,11 @@ namespace rendara
             {
                 result.MessagesPath = "/mount/sdcard/messages/";
             }
-            if (result.LogPath == String.Empty)
+            if (result.LogPath == String.Empty || result.LogPath == null)
             {
                 result.LogPath = cCommon.ROOT_PATH + "/logs/";
             }
-            if (result.LogArchivePath == String.Empty)
+            if (result.LogArchivePath == String.Empty || result.LogArchivePath == null)
             {
                 result.LogArchivePath = "/mount/sdcard/logs/";
             }
@@ -1812,9 +1824,9 @@ namespace rendara
                 sb.Append(String.Format("<messagesPath>{0}</messagesPath>", _config.MessagesPath));
                 sb.Append(String.Format("<logPath>{0}</logPath>", _config.LogPath));
                 sb.Append(String.Format("<logArchivePath>{0}</logArchivePath>", _config.LogArchivePath));
-                sb.Append(String.Format("<registration>{0}</registration>", _config.Registration));
-                sb.Append(String.Format("<callSign>{0}</callSign>", _config.CallSign));
-                sb.Append(String.Format("<aircraftType>{0}</aircraftType>", _config.AircraftType));
+                sb.Append(String.Format("<registration>{0}</registration>", System.Security.SecurityElement.Escape(_config.Registration)));
+                sb.Append(String.Format("<callSign>{0}</callSign>", System.Security.SecurityElement.Escape(_config.CallSign)));
+                sb.Append(String.Format("<aircraftType>{0}</aircraftType>", System.Security.SecurityElement.Escape(_config.AircraftType)));
                 sb.Append(String.Format("<fuelConsumption>{0}</fuelConsumption>", _config.FuelConsumption.ToString()));
                 sb.Append(String.Format("<pilotConfig>{0}</pilotConfig>", _config.PilotConfig.ToString()));
                 sb.Append(String.Format("<fixedWing>{0}</fixedWing>", _config.FixedWing.ToString()));
@@ -1876,9 +1888,9 @@ namespace rendara
                     sb.Append(String.Format("<dp>{0}</dp>", String.Empty));
                     sb.Append(String.Format("<lap>{0}</lap>", _config.LogArchivePath));
                     sb.Append(String.Format("<dap>{0}</dap>", String.Empty));
-                    sb.Append(String.Format("<r>{0}</r>", _config.Registration));
-                    sb.Append(String.Format("<cs>{0}</cs>", _config.CallSign));
-                    sb.Append(String.Format("<at>{0}</at>", _config.AircraftType));
+                    sb.Append(String.Format("<r>{0}</r>", System.Security.SecurityElement.Escape(_config.Registration)));
+                    sb.Append(String.Format("<cs>{0}</cs>", System.Security.SecurityElement.Escape(_config.CallSign)));
+                    sb.Append(String.Format("<at>{0}</at>", System.Security.SecurityElement.Escape(_config.AircraftType)));
                     sb.Append(String.Format("<fc>{0}</fc>", _config.FuelConsumption.ToString()));
                     sb.Append(String.Format("<pc>{0}</pc>", _config.PilotConfig.ToString()));
                     sb.Append(String.Format("<fw>{0}</fw>", _config.FixedWing.ToString()));
@@ -1951,8 +1963,7 @@ namespace rendara
                     File.Copy(CONFIG_PATH + "/falcon.cfg", CONFIG_PATH + "/falcon.bak", true);
                 }
 
-                WriteFile("ConfigSave", CONFIG_PATH + "/falcon.cfg", configAsXML);
-                return true;
+                return WriteFile("ConfigSave", CONFIG_PATH + "/falcon.cfg", configAsXML);
             }
             catch (Exception ex)
             {
