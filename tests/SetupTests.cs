@@ -70,9 +70,34 @@ public class SetupTests
 			string xV1 = typeof(FalconSetup).Assembly.Location, xV2 = typeof(FactAttribute).Assembly.Location;
 			File.Copy(xV1, xDir + "/falcon_a.dll"); File.Copy(xV2, xDir + "/bin/falcon_a.dll");
 			File.Copy(xV2, xDir + "/falcon_b.dll"); File.Copy(xV1, xDir + "/bin/falcon_b.dll");
+			File.Copy(xV1, xDir + "/bin/falcon_c.dll");	// new in the upgrade: none running yet
 			Call("CheckRunningVersion");
 			Assert.Equal(new FileInfo(xV2).Length, new FileInfo(xDir + "/falcon_a.dll").Length);
 			Assert.Equal(new FileInfo(xV2).Length, new FileInfo(xDir + "/falcon_b.dll").Length);
+			Assert.True(File.Exists(xDir + "/falcon_c.dll"));
+		});
+	}
+
+	// S5: the third start of an upgrade that never ran puts the backed-up version back, running too
+	[Fact]
+	public void ThirdFailedUpgradeStartRollsBack()
+	{
+		InFolder(xDir =>
+		{
+			string xUploads = "/home/falcon/uploads";	// the step reads this folder (absolute): it must hold no upgrade
+			bool xHadUploads = Directory.Exists(xUploads);
+			Assert.False(xHadUploads && Directory.GetFiles(xUploads).Length > 0, xUploads + " holds files");
+			string xV1 = typeof(FalconSetup).Assembly.Location, xV2 = typeof(FactAttribute).Assembly.Location;
+			Directory.CreateDirectory(xDir + "/backup");
+			File.Copy(xV1, xDir + "/backup/falcon_a.dll"); File.Copy(xV2, xDir + "/bin/falcon_a.dll"); File.Copy(xV2, xDir + "/falcon_a.dll");
+			File.WriteAllText(xDir + "/newversion.txt", "3");
+			FieldInfo xModem = typeof(FalconSetup).GetField("_modemType", BindingFlags.NonPublic | BindingFlags.Static);
+			xModem.SetValue(null, cCommon.eModemTypes.SKYWAVE_IDP);
+			try { Assert.False((bool)Call("UpgradeFoundAndProcessed")); }
+			finally { xModem.SetValue(null, cCommon.eModemTypes.NONE); if(!xHadUploads) Directory.Delete(xUploads); }
+			Call("CheckRunningVersion");
+			Assert.Equal(new FileInfo(xV1).Length, new FileInfo(xDir + "/falcon_a.dll").Length);
+			Assert.False(File.Exists(xDir + "/newversion.txt"));
 		});
 	}
 }

@@ -188,7 +188,7 @@ namespace rendara
 					if((xButtonState & 2) == 2 && (xButtonState & 8) == 8)
 					{
 						WriteDebug("Triggering factory reset from buttons...", cCommon.eDebugLevels.BTN);
-						File.CreateText(Environment.CurrentDirectory + "/factoryrestore.txt");
+						File.CreateText(Environment.CurrentDirectory + "/factoryrestore.txt").Close();
 					}
 								
 					// check for the pre-loaded USB device
@@ -459,7 +459,7 @@ namespace rendara
 						if(xFile.Name.Contains(".exe") || xFile.Name.Contains(".dll"))
 						{
 							// Version file must have a newer version
-							Version xOldVersion = Assembly.LoadFile(Environment.CurrentDirectory + "/" + xFile.Name).GetName().Version;
+							Version xOldVersion = File.Exists(Environment.CurrentDirectory + "/" + xFile.Name) ? Assembly.LoadFile(Environment.CurrentDirectory + "/" + xFile.Name).GetName().Version : new Version(0, 0);	// a new file: none running yet
 							Version xVersion = Assembly.LoadFile(xFile.FullName).GetName().Version;
 							WriteDebug("Checking file " + xFile.Name + " version: " + xOldVersion.ToString() + " vs " + xVersion.ToString(), cCommon.eDebugLevels.ALL);
 							if(xVersion > xOldVersion)
@@ -819,7 +819,7 @@ namespace rendara
               {
                 // Version file must have a newer version
                 Version xVersion = Assembly.LoadFile(xFile.FullName).GetName().Version;
-                Version xOldVersion = Assembly.LoadFile(Environment.CurrentDirectory + "/" + xFile.Name).GetName().Version;
+                Version xOldVersion = File.Exists(Environment.CurrentDirectory + "/" + xFile.Name) ? Assembly.LoadFile(Environment.CurrentDirectory + "/" + xFile.Name).GetName().Version : new Version(0, 0);	// a new file: none running yet
                 if(xVersion > xOldVersion)
                 {
                   WriteDebug("copying " + xFile.FullName + " to " + Environment.CurrentDirectory + "/bin/" + xFile.Name, cCommon.eDebugLevels.ALL);
@@ -886,6 +886,12 @@ namespace rendara
                 foreach(FileInfo xFile in xBackupFiles)
                 {
                   File.Copy(xFile.FullName, Environment.CurrentDirectory + "/bin/" + xFile.Name, true);
+                  if(xFile.Name.ToUpper().IndexOf("FALCON_") == 0 && (xFile.Name.Contains(".exe") || xFile.Name.Contains(".dll")))
+                  {
+                    // and the running copy: CheckRunningVersion takes only newer files from bin
+                    File.Delete(Environment.CurrentDirectory + "/" + xFile.Name);	// a new file: Mono maps a loaded assembly, overwriting it in place crashes the process
+                    File.Copy(xFile.FullName, Environment.CurrentDirectory + "/" + xFile.Name, true);
+                  }
                 }
                 //	Remove newversion.txt file
                 WriteDebug("removing new version file...", cCommon.eDebugLevels.ALL);
@@ -948,11 +954,11 @@ namespace rendara
 			//		COMMAND~<command to run>
 			//		SNIPPET~<parameter>~<value>|<parameter>~<value>...	// pipe-seperated parameter/value pairs
 			
+			StreamReader xCommands = null;
 			try{
         cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_YELLOW, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 
 				// search for command file
-				StreamReader xCommands;
 				if(File.Exists(pScriptPath + "/falcon.cmd")){
 					xCommands = new StreamReader(pScriptPath + "/falcon.cmd");
 				}else{
@@ -1010,6 +1016,9 @@ namespace rendara
 			}catch(Exception ex)
 			{
 				Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " ERROR: Exception in ProcessScripts - " + ex.ToString());
+				if(xCommands != null){
+					xCommands.Dispose();	// else the stick stays busy and cannot be unmounted
+				}
 				throw ex;
 			}
 			return xConfigChanges;
@@ -1109,7 +1118,7 @@ namespace rendara
 						try{
 							xStart = xParameters[0] != string.Empty ? Convert.ToInt32(xParameters[0]) : 0;
 							xFinish = xParameters[1] != string.Empty ? Convert.ToInt32(xParameters[1]) : int.MaxValue;
-							xDelete = Convert.ToBoolean(xParameters[2]);
+							xDelete = xParameters[2] == "1" || xParameters[2].ToLower() == "true";	// 0/1, blank for no deletion
 						}catch(Exception ex){
 							Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Encountered error in processing download parameters from [" + pDateParameters + "]\r\n" + ex.ToString());
 						}
