@@ -1,7 +1,11 @@
 // falcon_control (002) with falcon_logic: the power jobs through their own code, the device files in a temporary working folder.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using rendara;
 using Xunit;
 
@@ -19,7 +23,8 @@ public class ControlTests
 	}
 
 	// C13: falcon_control's power tick decides on the external power over 5 seconds, then runs the power down;
-	// the power back (as the countdown sees it) runs the power up again
+	// the power back (as the countdown sees it) runs the power up again, and the power tick that sees it switched
+	// replaces its timer
 	[Fact]
 	public void PowerLostForFiveSecondsPowersDownAndPowerBackPowersUp()
 	{
@@ -30,15 +35,19 @@ public class ControlTests
 		cCommon.sConfig xConfig = new cCommon.sConfig(true);
 		xConfig.LogPath = xDir + "/";
 		cLogicLayer.Config = xConfig;
+		Timer xPowerTimer = new Timer(_ => { }, null, Timeout.Infinite, Timeout.Infinite);
+		object xPowerCallBack = Get(xControl, "_powerCallBack");
 		try
 		{
 			Environment.CurrentDirectory = xDir;
 			Set(xLogic, "_firstPowerUp", false);
 			Set(xLogic, "_previousVoltageTimestamp", 0);
 			Set(xLogic, "_previousVoltage", new cHardwareAPI.sVoltage());
-			// no timers started by the test
+			// no timers started by the test (the power timer a power switch starts does nothing)
 			Set(xControl, "tm1000msActive", true);
 			Set(xControl, "tmPowerActive", true);
+			Set(xControl, "tmPower", xPowerTimer);
+			Set(xControl, "_powerCallBack", new TimerCallback(_ => { }));
 
 			Power(xDir, 12500);
 			Call(xControl, "PowerSwitched", true);
@@ -65,12 +74,53 @@ public class ControlTests
 			Call(xControl, "PowerSwitched", true);
 			Assert.False(cLogicLayer.ShutdownComplete);
 			Assert.Equal(cCommon.ePowerMode.Active, Get(xLogic, "_powerMode"));
+
+			Call(xControl, "tmPowerCallback", (object)null);
+			Assert.Throws<ObjectDisposedException>(() => xPowerTimer.Change(0, 1000));
 		}
 		finally
 		{
+			((Timer)Get(xControl, "tmPower")).Dispose();
+			Set(xControl, "_powerCallBack", xPowerCallBack);
 			Environment.CurrentDirectory = xOld;
 			Directory.Delete(xDir, true);
 		}
+	}
+
+	// C9: a client that drops its connection (a reset) leaves the WiFi listener answering the next one
+	[Fact]
+	public void WifiListenerAnswersTheNextClientAfterOneDrops()
+	{
+		if (cLogicLayer.WifiQueues == null) cLogicLayer.WifiQueues = new Dictionary<string, cWifiIncomingQueue>();
+		cLogicLayer.MonitorWifi = true;
+		Thread xListener = new Thread(() => Call(typeof(FalconControl), "LaunchWiFiListener"));
+		xListener.Start();
+		try
+		{
+			for (int i = 0; i < 2; i++)
+				using (TcpClient xClient = Connect())
+				{
+					byte[] xRecord = Encoding.ASCII.GetBytes("POST /emm HTTP/1.1\r\n\r\n{\"serialNumber\":\"ABC_1\"}<EOF>"), xReply = new byte[256];
+					xClient.GetStream().Write(xRecord, 0, xRecord.Length);
+					Assert.StartsWith("{\"s\":false", Encoding.ASCII.GetString(xReply, 0, xClient.GetStream().Read(xReply, 0, xReply.Length)));
+					xClient.LingerState = new LingerOption(true, 0);
+					xClient.Client.Close();
+				}
+		}
+		finally
+		{
+			cLogicLayer.MonitorWifi = false;
+			try { Connect().Close(); } catch (SocketException) { }
+			xListener.Join();
+			cLogicLayer.MonitorWifi = true;
+		}
+	}
+
+	static TcpClient Connect()
+	{
+		for (int i = 0; ; i++)
+			try { return new TcpClient("127.0.0.1", 13000); }
+			catch (SocketException) when (i < 50) { Thread.Sleep(100); }
 	}
 
 	// C3: a modem that does not answer fails the diagnostics (the power up stops there)

@@ -324,13 +324,13 @@ public class FalconControl
                 if (cLogicLayer.RestartQuit)
                 {
                     cLogicLayer.WriteDebugLog("Restart quit triggered...", cCommon.eDebugLevels.normal);
-                    tm200ms.Dispose();
-                    tm500ms.Dispose();
-                    tm5000ms.Dispose();
-                    tm1min.Dispose();
-                    tmLog.Dispose();
+                    if (tm200ms != null) tm200ms.Dispose();
+                    if (tm500ms != null) tm500ms.Dispose();
+                    if (tm5000ms != null) tm5000ms.Dispose();
+                    if (tm1min != null) tm1min.Dispose();
+                    if (tmLog != null) tmLog.Dispose();
                     tmPower.Dispose();
-                    tmGPS.Dispose();
+                    if (tmGPS != null) tmGPS.Dispose();
                     tmModem.Dispose();
                     Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Timers disposed...");
 
@@ -418,6 +418,8 @@ public class FalconControl
                 if (bakInfo.Exists && cfgInfo.Exists && cfgInfo.Length == 0 && bakInfo.Length > 0)
                 {
                     File.Copy(cCommon.CONFIG_PATH + "/falcon.bak", cCommon.CONFIG_PATH + "/falcon.cfg", true);
+                    restart = true;
+                    powerOn = false;
                     goto restart;
                 }
             }
@@ -560,6 +562,7 @@ public class FalconControl
             if (!tmPowerActive)
             {
                 cLogicLayer.WriteDebugLog("POWER: Starting power management timer...", cCommon.eDebugLevels.power);
+                if (tmPower != null) tmPower.Dispose();
                 tmPower = new System.Threading.Timer(_powerCallBack, null, 0, 1000);
                 tmPowerActive = true;
             }
@@ -626,19 +629,26 @@ public class FalconControl
                     NetworkStream stream = client.GetStream();
                     IPAddress clientIpAddress = ((IPEndPoint)client.Client.RemoteEndPoint).Address;
                     int len;
-                    while ((len = stream.Read(bytes, 0, bytes.Length)) != 0)
+                    try
                     {
-                        dataString = System.Text.Encoding.ASCII.GetString(bytes, 0, len);
+                        while ((len = stream.Read(bytes, 0, bytes.Length)) != 0)
+                        {
+                            dataString = System.Text.Encoding.ASCII.GetString(bytes, 0, len);
 
-                        // log the response
-                        cLogicLayer.WriteDebugLog("Received: " + dataString, cCommon.eDebugLevels.wifi);
+                            // log the response
+                            cLogicLayer.WriteDebugLog("Received: " + dataString, cCommon.eDebugLevels.wifi);
 
-                        string sResponse = cLogicLayer.ProcessWifiData(clientIpAddress.ToString(), 13000, dataString);
+                            string sResponse = cLogicLayer.ProcessWifiData(clientIpAddress.ToString(), 13000, dataString);
 
-                        // log the response
-                        cLogicLayer.WriteDebugLog(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " sending reply: " + sResponse, cCommon.eDebugLevels.wifi);
-                        var data = System.Text.Encoding.ASCII.GetBytes(sResponse);
-                        stream.Write(data, 0, data.Length);
+                            // log the response
+                            cLogicLayer.WriteDebugLog(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " sending reply: " + sResponse, cCommon.eDebugLevels.wifi);
+                            var data = System.Text.Encoding.ASCII.GetBytes(sResponse);
+                            stream.Write(data, 0, data.Length);
+                        }
+                    }
+                    catch (IOException e)
+                    {
+                        cLogicLayer.WriteDebugLog(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " WiFi client dropped: " + e.Message, cCommon.eDebugLevels.wifi);
                     }
                     client.Close();
                     cLogicLayer.WriteDebugLog(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Completed wifi loop...", cCommon.eDebugLevels.wifi);
