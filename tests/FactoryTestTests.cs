@@ -1,6 +1,8 @@
 extern alias factorytest;
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using rendara;
 using Xunit;
@@ -72,6 +74,18 @@ public class FactoryTestTests
         Directory.CreateDirectory("device");
         File.WriteAllText("device/wifi_available", "0");
         Assert.True(System.Threading.Tasks.Task.Run(() => Call("TestWiFi")).Wait(10000));
+    }
+
+    // W with the listener's port already taken says so and comes back to the menu
+    [Fact]
+    public void WifiTestWithThePortTakenComesBack()
+    {
+        Directory.CreateDirectory("device");
+        File.WriteAllText("device/wifi_available", "1");
+        TcpListener taken = new TcpListener(IPAddress.Any, 13000);
+        taken.Start();
+        try { Assert.True(System.Threading.Tasks.Task.Run(() => Call("TestWiFi")).Wait(10000)); }
+        finally { taken.Stop(); File.WriteAllText("device/wifi_available", "0"); }
     }
 
     [Fact]

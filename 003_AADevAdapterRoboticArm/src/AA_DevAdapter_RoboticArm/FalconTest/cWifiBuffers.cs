@@ -126,7 +126,7 @@ namespace rendara
 
                 for (int i = 0; i < _queue.Length; i++)
                 {
-                    if (_queue[i].Status == cCommon.eWifiBufferStatus.esWaiting)
+                    if (_queue[i] != null && _queue[i].Status == cCommon.eWifiBufferStatus.esWaiting)
                     {
                         lWaiting++;
                     }
@@ -143,7 +143,7 @@ namespace rendara
             {
                 for (int i = 0; i < _queue.Length; i++)
                 {
-                    if (_queue[i].Id.ToString() == itemKey)
+                    if (_queue[i] != null && _queue[i].Id.ToString() == itemKey)
                     {
                         return _queue[i];
                     }
@@ -216,7 +216,7 @@ namespace rendara
         {
             for (int lLoop = _queue.Length - 1; lLoop >= 0; lLoop--)
             {
-                if (_queue[lLoop].Id != -1 && _queue[lLoop].RequestType == pType)
+                if (_queue[lLoop] != null && _queue[lLoop].Id != -1 && _queue[lLoop].RequestType == pType)
                 {
                     Console.WriteLine("WIFI: found message " + _queue[lLoop].Id + " of type " + pType + " with timestamp " + _queue[lLoop].Received);
                     return _queue[lLoop].Received;

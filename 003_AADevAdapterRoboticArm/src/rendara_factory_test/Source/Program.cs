@@ -315,6 +315,7 @@ namespace rendara
 
             IPEndPoint ep = null;
             TcpListener server = null;
+            TcpClient client = null;
 
             try
             {
@@ -332,7 +333,16 @@ namespace rendara
                     while(true)
                     {
                         Console.WriteLine("waiting for next wifi connection...");
-                        TcpClient client = server.AcceptTcpClient();
+                        while (server.Pending() == false)
+                        {
+                            if (Console.KeyAvailable == true && Console.ReadKey().Key == ConsoleKey.X)
+                            {
+                                _runWifi = false;
+                                return;
+                            }
+                            Thread.Sleep(100);
+                        }
+                        client = server.AcceptTcpClient();
                         Console.WriteLine("connection received!");
                         data = null;
                         NetworkStream stream = client.GetStream();
@@ -367,9 +377,12 @@ namespace rendara
             catch(Exception ex)
             {
                 Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " WiFi exception:\r\n" + ex.ToString());
+                _runWifi = false;
             }
             finally
             {
+                if (client != null)
+                    client.Close();
                 if (server != null)
                 {
                     server.Stop();
@@ -508,8 +521,8 @@ namespace rendara
 
         public static string ReadFile(string pFilepath)
         {
-            StreamReader sr = new StreamReader(pFilepath);
-            return sr.ReadToEnd();
+            using (StreamReader sr = new StreamReader(pFilepath))
+                return sr.ReadToEnd();
         }
 
         private static void LoadFalconConfig()
