@@ -171,6 +171,32 @@ public class SatelliteTests : IDisposable
         Assert.Equal(new[] { true, false }, new[] { fence.Violation(0.5, 0.5, 100), fence.Violation(1.5, 0.5, 100) });
     }
 
+    // geofences from the satellite are kept in falcon.geo and loaded back as they came: the polygon's vertices, each
+    // permission, and an ellipse long in latitude (a point 0.3 deg south of its centre is inside the fence to stay out of)
+    [Fact]
+    public void GeofencesFromTheSatelliteAreSavedAndLoadedBack()
+    {
+        Call("ProcessGeofences", "<geofence><fences><fence type='poly'><name>YBBN</name><permission>I</permission><vertices>" +
+            "<v><lat>-27.4</lat><lng>152.9</lng></v><v><lat>-27.4</lat><lng>153.1</lng></v><v><lat>-27.6</lat><lng>153.1</lng></v><v><lat>-27.6</lat><lng>152.9</lng></v></vertices></fence>" +
+            "<fence type='ellipse'><name>North</name><permission>O</permission><lat>-26.0</lat><lng>153.0</lng><radX>0.1</radX><radY>0.5</radY><angle>0</angle></fence></fences></geofence>");
+        cLogicLayer.GeofencesLoad();
+        cGeofence[] fences = ((cGeofences)typeof(cLogicLayer).GetField("_geofences", Any).GetValue(null)).Items;
+        Assert.Equal(2, fences.Length);
+        Assert.Equal(new[] { -27.4, -27.4, -27.6, -27.6 }, fences[0].Latitudes);
+        Assert.Equal(new[] { cCommon.eGeofencePermission.Inside, cCommon.eGeofencePermission.Outside }, fences.Select(f => f.Permission).ToArray());
+        Assert.True(fences[1].Violation(-26.3, 153.0, 100));
+    }
+
+    // the marker list from the satellite is kept in falcon.mrk and loaded back, an ampersand and all
+    [Fact]
+    public void MarkersFromTheSatelliteAreSavedAndLoadedBack()
+    {
+        Call("ProcessMarkersList", "Fuel & Oil|Gate <3>|c|d|e|f|g|h|i|j|k|l|m|n|o|p");
+        cLogicLayer.MarkersLoad();
+        cMarkers markers = (cMarkers)typeof(cLogicLayer).GetField("_markers", Any).GetValue(null);
+        Assert.Equal(new[] { "Fuel & Oil", "Gate <3>", "p" }, new[] { markers.Marker1, markers.Marker2, markers.Marker16 });
+    }
+
     // C7: two forward messages, the second compressed, are fetched, decoded and kept until the phone lists them over Bluetooth
     [Fact]
     public void ForwardMessagesAreFetchedDecodedAndListedToThePhone()

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -57,16 +58,16 @@ namespace rendara
             if (GeoType == "poly") // polygonal fence
             {
                 // first find bounds
-                float tLatitude, tLongitude;
+                double tLatitude, tLongitude;
                 foreach (double aLatitude in Latitudes)
                 {
-                    tLatitude = (float)aLatitude;
+                    tLatitude = aLatitude;
                     if (tLatitude > _top) _top = tLatitude;
                     if (tLatitude < _bottom) _bottom = tLatitude;
                 }
                 foreach (double aLongitude in Longitudes)
                 {
-                    tLongitude = (float)aLongitude;
+                    tLongitude = aLongitude;
                     if (tLongitude < _left) _left = tLongitude;
                     if (tLongitude > _right) _right = tLongitude;
                 }
@@ -117,8 +118,8 @@ namespace rendara
                             // use algorithm to check violation
                             double aX = CenterLng;
                             double aY = CenterLat;
-                            double bX = Math.Max(RadiusX, RadiusY);
-                            double bY = Math.Min(RadiusX, RadiusY);
+                            double bX = RadiusX;
+                            double bY = RadiusY;
 
                             double cosAngle = Math.Cos(Angle);
                             double sinAngle = Math.Sin(Angle);
@@ -207,16 +208,16 @@ namespace rendara
                                         tFence.MaxAltitude = Convert.ToSingle(tNode2.InnerText);
                                         break;
                                     case "lat":
-                                        tFence.CenterLat = Convert.ToSingle(tNode2.InnerText);
+                                        tFence.CenterLat = Convert.ToDouble(tNode2.InnerText);
                                         break;
                                     case "lng":
-                                        tFence.CenterLng = Convert.ToSingle(tNode2.InnerText);
+                                        tFence.CenterLng = Convert.ToDouble(tNode2.InnerText);
                                         break;
                                     case "radX":
-                                        tFence.RadiusX = Convert.ToSingle(tNode2.InnerText);
+                                        tFence.RadiusX = Convert.ToDouble(tNode2.InnerText);
                                         break;
                                     case "radY":
-                                        tFence.RadiusY = Convert.ToSingle(tNode2.InnerText);
+                                        tFence.RadiusY = Convert.ToDouble(tNode2.InnerText);
                                         break;
                                     case "angle":
                                         tFence.Angle = Convert.ToInt32(tNode2.InnerText);
@@ -226,12 +227,12 @@ namespace rendara
                                         {
                                             Array.Resize(ref tFence.Latitudes, tFence.Latitudes.Length+1);
                                             Array.Resize(ref tFence.Longitudes, tFence.Longitudes.Length+1);
-                                            tFence.Latitudes[tFence.Latitudes.Length-1] = Convert.ToSingle(tNode3.FirstChild.InnerText);
-                                            tFence.Longitudes[tFence.Longitudes.Length-1] = Convert.ToSingle(tNode3.FirstChild.NextSibling.InnerText);
+                                            tFence.Latitudes[tFence.Latitudes.Length-1] = Convert.ToDouble(tNode3.FirstChild.InnerText);
+                                            tFence.Longitudes[tFence.Longitudes.Length-1] = Convert.ToDouble(tNode3.FirstChild.NextSibling.InnerText);
                                         }
                                         break;
                                     default:
-                                        Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff")+" WARNING: Unknown element in geofence xml: <"+tNode1.Name+">");
+                                        Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff")+" WARNING: Unknown element in geofence xml: <"+tNode2.Name+">");
                                         break;
                                 }
                             }
@@ -273,9 +274,9 @@ namespace rendara
                 tXML.Append(string.Format("<fence xsi:type='{0}'>", tFence.GeoType));
                 // each fence definition gets a unique Id number
                 tXML.Append(string.Format("<id>{0}</id>", i));
-                tXML.Append(string.Format("<name>{0}</name>", tFence.Name));
-                tXML.Append(string.Format("<color>{0}</color>", tFence.Color));
-                tXML.Append(string.Format("<permission>{0}</permission>", tFence.Permission.ToString()));
+                tXML.Append(string.Format("<name>{0}</name>", SecurityElement.Escape(tFence.Name)));
+                tXML.Append(string.Format("<color>{0}</color>", SecurityElement.Escape(tFence.Color)));
+                tXML.Append(string.Format("<permission>{0}</permission>", tFence.Permission == cCommon.eGeofencePermission.Inside ? "I" : (tFence.Permission == cCommon.eGeofencePermission.Outside ? "O" : "N")));
                 tXML.Append(string.Format("<minAlt>{0}</minAlt>", tFence.MinAltitude.ToString()));
                 tXML.Append(string.Format("<maxAlt>{0}</maxAlt>", tFence.MaxAltitude.ToString()));
                 if (tFence.GeoType == "poly")
@@ -283,8 +284,8 @@ namespace rendara
                     tXML.Append("<vertices>");
                     for (int j = 0; j < tFence.Latitudes.Length; j++)
                     {
-                        tXML.Append(string.Format("<lat>{0}</lat>", tFence.Latitudes[j].ToString()));
-                        tXML.Append(string.Format("<lng>{0}</lng>", tFence.Longitudes[j].ToString()));
+                        tXML.Append(string.Format("<vertex><lat>{0}</lat>", tFence.Latitudes[j].ToString()));
+                        tXML.Append(string.Format("<lng>{0}</lng></vertex>", tFence.Longitudes[j].ToString()));
                     }
                     tXML.Append("</vertices>");
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -100,7 +101,7 @@ namespace rendara
                                     Marker16=tNode2.InnerText.Trim();
                                     break;
                                 default:
-                                    Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " WARNING: Unknown element in markers xml: <" + tNode1.Name + ">");
+                                    Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " WARNING: Unknown element in markers xml: <" + tNode2.Name + ">");
                                     break;
                             }
                         }
@@ -127,22 +128,22 @@ namespace rendara
             // <markers><m1>value</m1></markers>
             StringBuilder tXML = new StringBuilder();
             tXML.Append("<markers>");
-            tXML.Append(string.Format("<m1>{0}</m1>",Marker1));
-            tXML.Append(string.Format("<m2>{0}</m2>",Marker2));
-            tXML.Append(string.Format("<m3>{0}</m3>",Marker3));
-            tXML.Append(string.Format("<m4>{0}</m4>",Marker4));
-            tXML.Append(string.Format("<m5>{0}</m5>",Marker5));
-            tXML.Append(string.Format("<m6>{0}</m6>",Marker6));
-            tXML.Append(string.Format("<m7>{0}</m7>",Marker7));
-            tXML.Append(string.Format("<m8>{0}</m8>",Marker8));
-            tXML.Append(string.Format("<m9>{0}</m9>",Marker9));
-            tXML.Append(string.Format("<m10>{0}</m10>",Marker10));
-            tXML.Append(string.Format("<m11>{0}</m11>",Marker11));
-            tXML.Append(string.Format("<m12>{0}</m12>",Marker12));
-            tXML.Append(string.Format("<m13>{0}</m13>",Marker13));
-            tXML.Append(string.Format("<m14>{0}</m14>",Marker14));
-            tXML.Append(string.Format("<m15>{0}</m15>",Marker15));
-            tXML.Append(string.Format("<m16>{0}</m16>",Marker16));
+            tXML.Append(string.Format("<m1>{0}</m1>",SecurityElement.Escape(Marker1)));
+            tXML.Append(string.Format("<m2>{0}</m2>",SecurityElement.Escape(Marker2)));
+            tXML.Append(string.Format("<m3>{0}</m3>",SecurityElement.Escape(Marker3)));
+            tXML.Append(string.Format("<m4>{0}</m4>",SecurityElement.Escape(Marker4)));
+            tXML.Append(string.Format("<m5>{0}</m5>",SecurityElement.Escape(Marker5)));
+            tXML.Append(string.Format("<m6>{0}</m6>",SecurityElement.Escape(Marker6)));
+            tXML.Append(string.Format("<m7>{0}</m7>",SecurityElement.Escape(Marker7)));
+            tXML.Append(string.Format("<m8>{0}</m8>",SecurityElement.Escape(Marker8)));
+            tXML.Append(string.Format("<m9>{0}</m9>",SecurityElement.Escape(Marker9)));
+            tXML.Append(string.Format("<m10>{0}</m10>",SecurityElement.Escape(Marker10)));
+            tXML.Append(string.Format("<m11>{0}</m11>",SecurityElement.Escape(Marker11)));
+            tXML.Append(string.Format("<m12>{0}</m12>",SecurityElement.Escape(Marker12)));
+            tXML.Append(string.Format("<m13>{0}</m13>",SecurityElement.Escape(Marker13)));
+            tXML.Append(string.Format("<m14>{0}</m14>",SecurityElement.Escape(Marker14)));
+            tXML.Append(string.Format("<m15>{0}</m15>",SecurityElement.Escape(Marker15)));
+            tXML.Append(string.Format("<m16>{0}</m16>",SecurityElement.Escape(Marker16)));
             tXML.Append("</markers>");
             return tXML.ToString();
         }
