@@ -45,11 +45,14 @@ namespace rendara
         public int NextToProcess ()
         {
             int lQID = 0;
-            foreach (cModemQueueItem lQItem in _queue)
+            lock (locker)
             {
-                if ((lQItem != null) && (lQItem.ModemResponse == string.Empty) && (lQItem.Processing == false))
+                foreach (cModemQueueItem lQItem in _queue)
                 {
-                    return lQItem.QID;
+                    if ((lQItem != null) && (lQItem.ModemResponse == string.Empty) && (lQItem.Processing == false))
+                    {
+                        return lQItem.QID;
+                    }
                 }
             }
             return lQID;
@@ -58,12 +61,15 @@ namespace rendara
         public string GetModemResponse(int pQID)
         {
             string lResponse = "not found";
-            foreach (cModemQueueItem lQItem in _queue)
+            lock (locker)
             {
-                if ((lQItem != null) && (lQItem.QID == pQID))
+                foreach (cModemQueueItem lQItem in _queue)
                 {
-                    lResponse = lQItem.ModemResponse;
-                    break;
+                    if ((lQItem != null) && (lQItem.QID == pQID))
+                    {
+                        lResponse = lQItem.ModemResponse;
+                        break;
+                    }
                 }
             }
             return lResponse;
@@ -72,12 +78,15 @@ namespace rendara
         public string GetATCommand(int pQID)
         {
             string lATCommand = string.Empty;
-            foreach (cModemQueueItem lQItem in _queue)
+            lock (locker)
             {
-                if ((lQItem != null) && (lQItem.QID == pQID))
+                foreach (cModemQueueItem lQItem in _queue)
                 {
-                    lATCommand = lQItem.ATCommand;
-                    break;
+                    if ((lQItem != null) && (lQItem.QID == pQID))
+                    {
+                        lATCommand = lQItem.ATCommand;
+                        break;
+                    }
                 }
             }
             return lATCommand;
@@ -85,11 +94,14 @@ namespace rendara
 
         public bool GetProcessing(int pQID)
         {
-            foreach (cModemQueueItem lQItem in _queue)
+            lock (locker)
             {
-                if ((lQItem != null) && (lQItem.QID == pQID))
+                foreach (cModemQueueItem lQItem in _queue)
                 {
-                    return lQItem.Processing;
+                    if ((lQItem != null) && (lQItem.QID == pQID))
+                    {
+                        return lQItem.Processing;
+                    }
                 }
             }
             return false;
@@ -97,11 +109,14 @@ namespace rendara
 
         public void SetProcessing(int pQID)
         {
-            foreach (cModemQueueItem lQItem in _queue)
+            lock (locker)
             {
-                if ((lQItem != null) && (lQItem.QID == pQID))
+                foreach (cModemQueueItem lQItem in _queue)
                 {
-                    lQItem.Processing = true;
+                    if ((lQItem != null) && (lQItem.QID == pQID))
+                    {
+                        lQItem.Processing = true;
+                    }
                 }
             }
         }
@@ -109,14 +124,17 @@ namespace rendara
         public int GetTimeout(int pQID)
         {
             int lTimeout = 0;
-            if ((_queue != null) && (_queue.Count > 0))
+            lock (locker)
             {
-                foreach (cModemQueueItem lQItem in _queue)
+                if ((_queue != null) && (_queue.Count > 0))
                 {
-                    if ((lQItem != null) && (lQItem.QID == pQID))
+                    foreach (cModemQueueItem lQItem in _queue)
                     {
-                        lTimeout = (lQItem.Timeout >= 0 ? lQItem.Timeout : 0);
-                        break;
+                        if ((lQItem != null) && (lQItem.QID == pQID))
+                        {
+                            lTimeout = (lQItem.Timeout >= 0 ? lQItem.Timeout : 0);
+                            break;
+                        }
                     }
                 }
             }
@@ -173,32 +191,38 @@ namespace rendara
 
         public void RemoveMessage(int pQID)
         {
-            int lElement = 0;
-            while (lElement < _queue.Count)
+            lock (locker)
             {
-                if (_queue[lElement].QID == pQID)
-                    break;
-                else
-                    lElement++;
-            }
+                int lElement = 0;
+                while (lElement < _queue.Count)
+                {
+                    if (_queue[lElement].QID == pQID)
+                        break;
+                    else
+                        lElement++;
+                }
 
-            if (lElement < _queue.Count)
-            {
-                _queue.RemoveAt(lElement);
+                if (lElement < _queue.Count)
+                {
+                    _queue.RemoveAt(lElement);
+                }
             }
         }
 
         public void Purge()
         {
-            for (int i = 0; i < _queue.Count; )
+            lock (locker)
             {
-                if (_queue[i].CanDiscard == true)
+                for (int i = 0; i < _queue.Count; )
                 {
-                    cLogicLayer.WriteDebugLog("MODEM: Purging queue item: " + _queue[i].ATCommand, cCommon.eDebugLevels.detail);
-                    RemoveMessage(_queue[i].QID);
+                    if (_queue[i].CanDiscard == true)
+                    {
+                        cLogicLayer.WriteDebugLog("MODEM: Purging queue item: " + _queue[i].ATCommand, cCommon.eDebugLevels.detail);
+                        _queue.RemoveAt(i);
+                    }
+                    else
+                        i++;
                 }
-                else
-                    i++;
             }
         }
     }
