@@ -37,11 +37,8 @@ namespace rendara
                         _modemPort.Parity = Parity.None;
                         _modemPort.DataBits = 8;
                         _modemPort.StopBits = StopBits.One;
-                        if (pModemType != cCommon.eModemTypes.iridium)
-                        {
-                            _modemPort.WriteTimeout = 500;
-                            _modemPort.ReadTimeout = 500;
-                        }
+                        _modemPort.WriteTimeout = 500;
+                        _modemPort.ReadTimeout = 500;
                         _modemPort.Handshake = Handshake.None;
                         _modemPort.Encoding = Encoding.ASCII;
                     }
@@ -238,6 +235,7 @@ namespace rendara
                                         pMOMSN = Convert.ToInt32(lParts[1]);
                                         if (Convert.ToInt32(lParts[2]) == 1)
                                             pMTMSN = Convert.ToInt32(lParts[3]);
+                                        pMTLength = Convert.ToInt32(lParts[4]);
                                         pMTQueued = Convert.ToInt32(lParts[5]);
 
                                         // ok, try to clear binary transmit buffer
@@ -329,6 +327,8 @@ namespace rendara
                                 return lLine.Trim();
                             }
                         }
+                        else
+                            return lLine.Trim();
                         lLine = string.Empty;
                     }
                     lLastByte = lNextByte;
@@ -372,11 +372,8 @@ namespace rendara
                         _modemPort.Parity = Parity.None;
                         _modemPort.DataBits = 8;
                         _modemPort.StopBits = StopBits.One;
-                        if (pModemType != cCommon.eModemTypes.iridium)
-                        {
-                            _modemPort.WriteTimeout = 500;
-                            _modemPort.ReadTimeout = 500;
-                        }
+                        _modemPort.WriteTimeout = 500;
+                        _modemPort.ReadTimeout = 500;
                         _modemPort.Handshake = Handshake.None;
                         _modemPort.Encoding = Encoding.ASCII;
                     }
@@ -435,7 +432,8 @@ namespace rendara
         {
             lock (_modemPortLocker)
             {
-                _modemPort.Close();
+                if (_modemPort != null)
+                    _modemPort.Close();
                 _modemPort = null;
             }
         }
