@@ -302,11 +302,11 @@ namespace rendara
         public string SerialNumber = "*";
         public string FirmwareVersion = string.Empty;
         public DateTime Timestamp;
-        public double Battery;
-        public double Temperature;
-        public double Humidity;
-        public double CO2ppm;
-        public double NH3ppm;
+        public double Battery = double.MinValue;
+        public double Temperature = double.MinValue;
+        public double Humidity = double.MinValue;
+        public double CO2ppm = int.MinValue;
+        public double NH3ppm = int.MinValue;
         public bool STELActive;
         public int CO2WarningLevel;
         public int NH3WarningLevel;
@@ -614,13 +614,20 @@ namespace rendara
             Console.WriteLine("WIFI: connection accepted...");
             // Get the socket that handles the client request.
             Socket listener = (Socket)ar.AsyncState;
-            Socket handler = listener.EndAccept(ar);
+            try
+            {
+                Socket handler = listener.EndAccept(ar);
 
-            // Create the state object.
-            StateObject state = new StateObject();
-            state.workSocket = handler;
-            handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None,
-                 new AsyncCallback(ReadCallback), state);
+                // Create the state object.
+                StateObject state = new StateObject();
+                state.workSocket = handler;
+                handler.BeginReceive(state.buffer, 0, StateObject.BufferSize, SocketFlags.None,
+                     new AsyncCallback(ReadCallback), state);
+            }
+            catch (Exception ex)
+            {
+                cLogicLayer.WriteDebugLog("WIFI: Failure in AcceptCallback:\r\n" + ex.ToString(), cCommon.eDebugLevels.enhanced);
+            }
         }
 
         public static void ReadCallback(IAsyncResult ar)
@@ -669,10 +676,13 @@ namespace rendara
                         new AsyncCallback(ReadCallback), state);
                     }
                 }
+                else
+                    handler.Close(); // the client went before its end tag
             }
             catch (Exception ex)
             {
                 cLogicLayer.WriteDebugLog("WIFI: Failure in ReadCallback:\r\n" + ex.ToString(), cCommon.eDebugLevels.enhanced);
+                ((StateObject)ar.AsyncState).workSocket.Close();
             }
         }
 
