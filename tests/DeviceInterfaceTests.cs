@@ -125,6 +125,49 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Contains("<fts><bs></bs><to>" + xTakeoff + "</to><ld></ld><be></be></fts>", PhoneOut);
 	}
 
+	// C8: the message list gives the earliest message; a later one from the server, not given, stays unread
+	[Fact]
+	public void MessageListMarksReadOnlyTheMessageItGives()
+	{
+		cLogicLayer.AddTextMessage("3", cCommon.eFalconMessageTypeFromDevice.SendText, "On my way", false);
+		cToMobileMessage xLater = new cToMobileMessage(cCommon.eReceiveStatus.Read, "FM01.01", 5, cLogicLayer.SatelliteTime.AddMinutes(1))
+			{ MessageType = cCommon.eFalconMessageTypeToMobile.Configuration, Message = "Fuel at YBBN", RawData = new byte[5] };
+		cLogicLayer.ReceivedQueue.AddMessage(xLater);
+		Phone("<fbti id=\"2\"><command type=\"8\">N</command></fbti>");
+		Assert.DoesNotContain("Fuel at YBBN", PhoneOut);
+		Assert.Equal(DateTime.MinValue, xLater.Read);
+	}
+
+	// C8 and the power-up: the phone's status and the post-upgrade report give the running firmware's version
+	[Fact]
+	public void StatusAndUpgradeReportGiveTheRunningFirmwareVersion()
+	{
+		object xSerial = Get("_modemSerial");
+		Set("_fullMessageSent", false);
+		Set("_modemSerial", "01234567SKYFAB0"); // the modem known, as the power up leaves it
+		Phone("<fbti id=\"2\"><command type=\"0\"></command></fbti>");
+		Set("_modemSerial", xSerial);
+		Assert.Contains("<fv>" + cCommon.FirmwareVersion + "</fv>", PhoneOut);
+		cLogicLayer.AddFirmwareUpgradeMessage();
+		Assert.StartsWith(cCommon.FirmwareVersion + "|", Assert.Single(cLogicLayer.OutgoingQueue.Queue).Data);
+	}
+
+	// C8: once an upgrade is prepared, the 5 s tick still answers the phone's files for it
+	[Fact]
+	public void UpgradeFileIsAnsweredAfterThePrepare()
+	{
+		try
+		{
+			Phone("<fbti id=\"3\"><command type=\"13\" dest=\"upgrade\"></command></fbti>");
+			File.AppendAllText("device/phone_in", "<fbti id=\"4\"><command type=\"14\" dest=\"upgrade\" fileName=\"notes.txt\" rights=\"\">48690a</command></fbti>");
+			cLogicLayer.CheckForBluetoothData();
+			cLogicLayer.Handle5000msTick();
+			Assert.Contains("<fbto id='4' type='15' fileName='notes.txt'>OK</fbto>", PhoneOut);
+			Assert.Equal("Hi\n", File.ReadAllText("upgrade/notes.txt"));
+		}
+		finally { Set("_upgrading", false); }
+	}
+
 	// C10: the 500 ms tick writes the colours of the unit's state, at the brightness of the ambient light
 	[Fact]
 	public void LedsFollowTheStateAndTheAmbientLight()
@@ -188,17 +231,20 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.False((bool)Get("_alertMode"));
 	}
 
-	// C12: a reading above the configured excess-G limit queues the excess-G message with its G value; below it nothing
+	// C12: a reading above the configured excess-G limit queues the excess-G message with its G value; below it nothing;
+	// a value past what its byte holds leaves the message unencoded, never sent without it
 	[Fact]
 	public void ExcessGAboveTheLimitOnly()
 	{
-		foreach (string xReading in new[] { "0.0 0.0 1.0", "0.0 0.0 8.5", "0.1 0.2 9.5" })
+		foreach (string xReading in new[] { "0.0 0.0 1.0", "0.0 0.0 8.5", "0.1 0.2 9.5", "0.0 0.0 1.0", "0.0 0.0 13.0" })
 		{
 			Device("accelerometer", xReading);
 			Call("CheckG");
 		}
-		cFromMobileMessage xMsg = Assert.Single(cLogicLayer.OutgoingQueue.Queue);
+		Assert.Equal(2, cLogicLayer.OutgoingQueue.Size);
+		cFromMobileMessage xMsg = cLogicLayer.OutgoingQueue.Queue[0];
 		Assert.Equal(cCommon.eFalconMessageTypeFromMobile.ExcessGPositive, xMsg.MessageType);
 		Assert.Equal("9.5", xMsg.Data);
+		Assert.Empty(cLogicLayer.OutgoingQueue.Queue[1].EncodedMessage); // 13 G is more than its byte holds: no message without its value
 	}
 }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using rendara;
 using Xunit;
 
@@ -134,7 +135,7 @@ public class SatelliteTests : IDisposable
     }
 
     // C6: the modem's fixes make a flight; an event is queued when its notification is 'N' (block), not when '.' (flight),
-    // at the config's speeds; leaving the geofence loaded from config/falcon.geo is reported once
+    // at the config's speeds; leaving the geofence loaded from config/falcon.geo is reported once; the landing ends the flight
     [Fact]
     public void FlightEventsFollowTheConfigAndLeavingTheGeofenceIsReportedOnce()
     {
@@ -158,6 +159,26 @@ public class SatelliteTests : IDisposable
         ((cGeofences)typeof(cLogicLayer).GetField("_geofences", Any).GetValue(null)).Items[0].PositionTimeChecked = DateTime.MinValue;
         Fix("-27.2000 153.1000 900 250 90"); // still out, checked again
         Assert.Equal(1, queued(cCommon.eFalconMessageTypeFromMobile.GeofenceExcursion));
+        Fix("-27.2100 153.1100 300 80 90"); // under the landing speed
+        Assert.False((bool)typeof(cLogicLayer).GetField("_inFlight", Any).GetValue(null));
+    }
+
+    // C6: in cruise the climb is checked once each 30 s against the fix 30 s before; a baseline without a track gives no course change
+    [Fact]
+    public void CruiseClimbIsReportedOnceEachIntervalAndNoTrackIsNoCourseChange()
+    {
+        UseConfig(c => { c.FixedWing = true; c.CruiseNotification = 'N'; c.CruiseMinimumSpeed = 185; c.CruiseMinimumAltitude = 1000; c.RateOfChangeAscent = 100; c.CourseChange = 10; });
+        Set("_inFlight", true);
+        foreach (string field in new[] { "_blockStart", "_blockEnd", "_hoverStart", "_previousPosForCruise" }) Set(field, new cGPSDatum()); // as the power up leaves them
+        DateTime start = cLogicLayer.SatelliteTime;
+        for (int i = -1; i <= 60; i++) // a fix a second at 400 km/h, climbing 600 m/min; the first ones without a track
+        {
+            Set("_previousPos", typeof(cLogicLayer).GetField("_currentPos", Any).GetValue(null));
+            Set("_currentPos", new cGPSDatum(start.AddSeconds(i), -27.4, 153.0, 400, 2000 + 10 * i, i <= 0 ? (double?)null : 90, 1.2, '3', 8));
+            Call("CheckNotifications");
+        }
+        Assert.Equal(2, Outgoing.Queue.Count(m => m.MessageType == cCommon.eFalconMessageTypeFromMobile.RateOfAscent));
+        Assert.DoesNotContain(Outgoing.Queue, m => m.MessageType == cCommon.eFalconMessageTypeFromMobile.ChangeOfCourse);
     }
 
     // a fence to stay inside is broken outside it and above its ceiling; one to stay out of, inside it
@@ -231,6 +252,7 @@ public class SatelliteTests : IDisposable
         byte[] current = (byte[])Call("ConfigToBytes");
         byte[] update = (byte[])current.Clone();
         update[1] = update[2] = 0x44; // the four tracking intervals to mapping 4, 60 s
+        update[17] |= 0x10; // the rate of change notification to N
         File.WriteAllText(_dir + "/modem_inbox", "128 5 text ?\n128 1 text " + cCommon.ByteArrayToString(update) + "\n");
         Call("CheckForIncomingSatellite");
         for (int i = 0; i < 4; i++) Call("ProcessIncomingMessagesSatellite");
@@ -239,5 +261,14 @@ public class SatelliteTests : IDisposable
         foreach (string name in new[] { "Stationary", "Taxi", "Critical", "Cruise" })
             Assert.Contains("<trackingInterval" + name + ">60</trackingInterval" + name + ">", cfg);
         Assert.Equal(cCommon.ByteArrayToString(update), cCommon.ByteArrayToString((byte[])Call("ConfigToBytes")));
+    }
+
+    // C4: the GPS listener of a SignalGenerics modem stops when the power down asks it to
+    [Fact]
+    public void GpsListenerStopsWhenAsked()
+    {
+        Set("_satelliteLocked", false);
+        cLogicLayer.StartGPSListener();
+        Assert.True(Task.Run(() => cLogicLayer.StopGPSListener()).Wait(5000));
     }
 }

@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using rendara;
 using Xunit;
 
@@ -52,6 +54,16 @@ public class WifiAndLogTests : IDisposable
         Assert.Equal(cCommon.eFalconSubMessageTypeFromMobile.carbonMonoxide2, cLogicLayer.OutgoingQueue.Queue[0].SubMessageType);
 
         Assert.StartsWith("<fbto id='7'", cLogicLayer.ProcessWifiData("10.0.0.6", 13000, "<fbti id=\"7\"><command type=\"1\"></command></fbti>"));
+    }
+
+    // two EMM records in one read, the first with a line break before its end marker: each is answered once
+    [Fact]
+    public void TwoEmmRecordsInOneReadAreEachAnsweredOnce()
+    {
+        string xRecords = Emm("EMM_07002", 0).Replace("}<EOF>", "}\r\n<EOF>") + Emm("EMM_07003", 0);
+        Task<string> xReply = Task.Run(() => cLogicLayer.ProcessWifiData("10.0.0.7", 13000, xRecords));
+        Assert.True(xReply.Wait(10000));
+        Assert.Equal(2, Regex.Matches(xReply.Result, "<EOF>").Count);
     }
 
     // EMM record rules: a serial not starting EMM_ is refused before anything is kept; "YES" reads as true

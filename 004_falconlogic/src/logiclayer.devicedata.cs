@@ -28,6 +28,7 @@ namespace rendara
                 var ormMessage = new StringBuilder();
                 var oxqMessage = new StringBuilder();
                 var ocmMessage = new StringBuilder();
+                cToMobileMessage ormSent = null;
                 // Add messages from incoming, rcvd and queues
                 foreach (cToMobileMessage mx in IncomingQueue.Queue)
                 {
@@ -82,13 +83,7 @@ namespace rendara
                                     (mr.RawData.Length + 1).ToString()));
                                 ormMessage.Append(MakeXMLSafe(mr.Message, true));
                                 ormMessage.Append("</m>");
-                                if (mr.Read == DateTime.MinValue)
-                                    // Mark the message as read as we sent it to the app here
-                                {
-                                    mr.Read = SatelliteTime;
-                                    mr.Status = cCommon.eReceiveStatus.Verified;
-                                    // "Read" is new terminology as of 1.0.12.30654 removing need for "Verified" and "Read". For backward compatibility set Verified also.
-                                }
+                                ormSent = mr;
                                 ormReceived = mr.Received;
                             }
                         }
@@ -166,6 +161,13 @@ namespace rendara
                 else if (minTick == ormReceived.Ticks)
                 {
                     objDevice.Append(ormMessage.ToString());
+                    if (ormSent.Read == DateTime.MinValue)
+                        // Mark the message as read as we sent it to the app here
+                    {
+                        ormSent.Read = SatelliteTime;
+                        ormSent.Status = cCommon.eReceiveStatus.Verified;
+                        // "Read" is new terminology as of 1.0.12.30654 removing need for "Verified" and "Read". For backward compatibility set Verified also.
+                    }
                 }
                 else if (minTick == oxQueued.Ticks)
                 {

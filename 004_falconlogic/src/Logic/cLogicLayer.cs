@@ -88,6 +88,16 @@ namespace rendara
 		}
 
 		/// <summary>
+		/// Refuses an upgrade path that leads out of the working folder.
+		/// </summary>
+		/// <param name="pPath">The path under the working folder.</param>
+		private static void CheckUpgradePath(string pPath)
+		{
+			if (!Path.GetFullPath(Environment.CurrentDirectory + "/" + pPath).StartsWith(Environment.CurrentDirectory + "/"))
+				throw new Exception("Upgrade path outside " + Environment.CurrentDirectory + ": " + pPath);
+		}
+
+		/// <summary>
 		/// Process preparing for an upgrade.
 		/// </summary>
 		/// <param name="pDeviceMsgID">Device message ID.</param>
@@ -98,6 +108,7 @@ namespace rendara
 			// Encode and queue the message
 			StringBuilder _sb = new StringBuilder();
 
+			CheckUpgradePath(pPath);
 			_upgrading = true;
 
 			// Delete any existing files in the upgrade path
@@ -129,13 +140,14 @@ namespace rendara
 
 			try
 			{
+				CheckUpgradePath(pPath + "/" + pFilename);
 				byte[] _bytes = cCommon.HexStringToByteArray(pFileContents);
 				File.WriteAllBytes(Environment.CurrentDirectory + "/" + pPath + "/" + pFilename, _bytes);
 
 				// Set the rights (filename will have %20 where space exists).
 				if (pRights != string.Empty)
 				{
-					Process.Start("chmod", pRights + " \"" + (Environment.CurrentDirectory + "/" + pPath + "/" + pFilename).Replace("\"", "\\\"") + "\"");
+					Process.Start("chmod", "-- '" + pRights.Replace("'", "'\\''") + "' '" + (Environment.CurrentDirectory + "/" + pPath + "/" + pFilename).Replace("'", "'\\''") + "'");
 				}
 
 				// Send a confirmation back
@@ -158,6 +170,7 @@ namespace rendara
 			// Encode and queue the message
 			StringBuilder _sb = new StringBuilder();
 
+			CheckUpgradePath(pPath);
 			_sb.Append("<fbto id='" + pDeviceMsgID + "' type='" +
 					   ((int)cCommon.eFalconMessageTypeToDevice.UpgradeCompletedtoServer).ToString() + "'>");
 

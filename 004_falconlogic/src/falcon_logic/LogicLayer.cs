@@ -25,8 +25,9 @@ namespace rendara
                 else
                     _intervalsForCruise = 5;
 
-                // If we have passed the required interval we set a new baseline
-                if ((_currentPos.Time - _previousPosForCruise.Time).TotalSeconds >= _intervalsForCruise)
+                // If we have passed the required interval we set a new baseline (once the cruise is checked against the old one)
+                bool _newBaseline = (_currentPos.Time - _previousPosForCruise.Time).TotalSeconds >= _intervalsForCruise;
+                if (_newBaseline)
                 {
                     if ((_currentPos.Speed == null) || ((_currentPos.Speed != null) && (_currentPos.Speed < 5)))
                         _flightPhase = cCommon.eFlightPhase.Stationary; // We will only trigger on niteresting phases: cruise, climb and descent.
@@ -44,9 +45,6 @@ namespace rendara
                                 _flightPhase = cCommon.eFlightPhase.Decent;
                         }
                     }
-
-
-                    _previousPosForCruise.CopyFrom(_currentPos);
                 }
                 
 
@@ -170,6 +168,8 @@ namespace rendara
                                 }
                             }
                         }
+                        else if ((_previousPos.Speed >= Config.LandingSpeed) && (_currentPos.Speed < Config.LandingSpeed))
+                            _inFlight = false; // landed, with flight notifications off
                     }
                 }
 
@@ -308,9 +308,9 @@ namespace rendara
 
                 if (Config.CruiseNotification != cCommon.eNotificationType.None)
                 {
-                    if (_flightPhase == cCommon.eFlightPhase.Cruise)
+                    if (_newBaseline && _flightPhase == cCommon.eFlightPhase.Cruise)
                     {
-                        double _rateOfAscent = (_currentPos.Altitude.Value - _previousPosForCruise.Altitude.Value) / (_currentPos.Time - _previousPosForCruise.Time).TotalMinutes;
+                        double _rateOfAscent = ((_currentPos.Altitude - _previousPosForCruise.Altitude) ?? double.NaN) / (_currentPos.Time - _previousPosForCruise.Time).TotalMinutes;
 
                         string _val3 = Math.Round(_rateOfAscent, 2) + " m/min";
 
@@ -342,7 +342,7 @@ namespace rendara
                             WriteDebugLog("RATE OF DESCENT TRIGGERED (" + _currentPos.Time + ")", cCommon.eDebugLevels.notification);
                         }
 
-                        if (Config.CourseChange != 0 && Math.Abs(_previousPosForCruise.Track.Value - _currentPos.Track.Value) >= Config.CourseChange)
+                        if (Config.CourseChange != 0 && _previousPosForCruise.Track != null && _currentPos.Track != null && Math.Abs(_previousPosForCruise.Track.Value - _currentPos.Track.Value) >= Config.CourseChange)
                         {
                             if (Config.CruiseNotification != cCommon.eNotificationType.None)
                             {
@@ -355,6 +355,9 @@ namespace rendara
                         }
                     }
                 }
+
+                if (_newBaseline)
+                    _previousPosForCruise.CopyFrom(_currentPos);
             }
         }
 

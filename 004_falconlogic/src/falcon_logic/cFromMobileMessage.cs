@@ -200,7 +200,7 @@ namespace rendara
             catch(Exception eException)
             {
                 Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " cFromMobileMessage.EncodeMessage error: " + eException.ToString());
-                return _message;
+                return new byte[0];
             }
         }
         private byte[] EncodePosition()

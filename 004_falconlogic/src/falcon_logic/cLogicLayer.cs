@@ -353,13 +353,13 @@ namespace rendara {
 								if (!Int32.TryParse(responseFields[4], out _currentBeam))
 									WriteDebugLog("ERROR: Parsing satellite current beam: (AT%EVNT=3,16): " + responseFields[4], cCommon.eDebugLevels.SATELLITE);
 
-								WriteDebugLog("MODEM: Satellite Doppler frequency: " + responseFields[16], cCommon.eDebugLevels.SATELLITE);
-								if (!Int32.TryParse(responseFields[16], out _currentDoppler))
-									WriteDebugLog("ERROR: Parsing satellite current beam: (AT%EVNT=3,16): " + responseFields[16], cCommon.eDebugLevels.SATELLITE);
+								WriteDebugLog("MODEM: Satellite Doppler frequency: " + responseFields.ElementAtOrDefault(16), cCommon.eDebugLevels.SATELLITE);
+								if (!Int32.TryParse(responseFields.ElementAtOrDefault(16), out _currentDoppler))
+									WriteDebugLog("ERROR: Parsing satellite current beam: (AT%EVNT=3,16): " + responseFields.ElementAtOrDefault(16), cCommon.eDebugLevels.SATELLITE);
 
-								WriteDebugLog("MODEM: Satellite traffic channel ID: " + responseFields[20], cCommon.eDebugLevels.SATELLITE);
-								if (!Int32.TryParse(responseFields[20], out _currentTrafficChannelId))
-									WriteDebugLog("ERROR: Parsing satellite traffic channel ID: (AT%EVNT=3,16): " + responseFields[20], cCommon.eDebugLevels.SATELLITE);
+								WriteDebugLog("MODEM: Satellite traffic channel ID: " + responseFields.ElementAtOrDefault(20), cCommon.eDebugLevels.SATELLITE);
+								if (!Int32.TryParse(responseFields.ElementAtOrDefault(20), out _currentTrafficChannelId))
+									WriteDebugLog("ERROR: Parsing satellite traffic channel ID: (AT%EVNT=3,16): " + responseFields.ElementAtOrDefault(20), cCommon.eDebugLevels.SATELLITE);
 							}
 						}
 					}

@@ -927,6 +927,7 @@ namespace rendara
                 c.ExcessGNegative += ((b & 0x3) << 5);
                 c.ExcessGNegative = c.ExcessGNegative / 10;
                 c.SendEmail = ((b & 0x4) == 0x4);
+                c.RateOfChangeNotification = ((b & 0x10) == 0x10) ? 'N' : ((b & 0x8) == 0x8) ? 'L' : '.';
                 c.AltitudeChange = GetMappingAltitudeChange((b >> 5));
 
                 Config = c;

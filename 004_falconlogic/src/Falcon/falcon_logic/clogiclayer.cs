@@ -98,7 +98,7 @@ namespace rendara
                         message.Status = Common.eWifiBufferStatus.Complete;
                         result = result + ProcessEMMData(message);
                         message.Status = Common.eWifiBufferStatus.Processed;
-                        pIncoming = pIncoming.Replace(message.Request + "<EOF>", string.Empty).Trim();
+                        pIncoming = pIncoming.Substring(pIncoming.IndexOf("<EOF>") + "<EOF>".Length).Trim();
                         WriteDebugLog("WIFI EMM RX: pIncoming(2)=" + pIncoming, Common.eDebugLevels.diagWiFi);
                     }
                 }

@@ -41,6 +41,7 @@ namespace rendara
 
         public const int SUICIDE_TIMEOUT = 300000;
         private static Thread iridiumGPSListener;
+        private static volatile bool _stopGPSListener;
 
         /// <summary>
         /// If the debug flag is one (1) - then there is debug logging output to a unique date named file in the logs folder.  

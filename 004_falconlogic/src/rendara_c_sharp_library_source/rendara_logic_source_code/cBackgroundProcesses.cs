@@ -680,7 +680,7 @@ namespace rendara
 
             if (_fullMessageSent == false)
             {
-                sb.Append(string.Format("<fv>{0}</fv>", "1.0.13"));
+                sb.Append(string.Format("<fv>{0}</fv>", cCommon.FirmwareVersion));
             }
 
             if (_fullMessageSent == false)

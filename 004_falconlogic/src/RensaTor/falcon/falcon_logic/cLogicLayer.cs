@@ -139,6 +139,8 @@ namespace rendara
                         ProcessBluetoothQueue();
                     }
                 }
+                else if (_upgrading && _powerMode == cCommon.ePowerMode.mains)
+                    ProcessBluetoothQueue(); // the upgrade's files and its completion come from the phone
             }
             catch (Exception ex)
             {
@@ -572,7 +574,7 @@ namespace rendara
         public static void AddFirmwareUpgradeMessage()
         {
             StringBuilder returnValue = new StringBuilder();
-            returnValue.Append("1.0.13" + "|");
+            returnValue.Append(cCommon.FirmwareVersion + "|");
             returnValue.Append(Config.HardwareVersion + "|");
             returnValue.Append(_modemFirmwareRevision + "|");
             returnValue.Append(_modemHardwareRevision + "|");

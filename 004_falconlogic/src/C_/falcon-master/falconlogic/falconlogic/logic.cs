@@ -198,6 +198,7 @@ namespace rendara
         {
             WriteDebugLog("QUAKE Iridium Modem confirmed - starting GPS listener thread...", cCommon.eDebugLevels.Basic);
 
+            _stopGPSListener = false;
             iridiumGPSListener = new Thread(IridiumGPSListener);
             iridiumGPSListener.IsBackground = true;
             iridiumGPSListener.Start();
@@ -207,6 +208,7 @@ namespace rendara
             if (iridiumGPSListener != null && iridiumGPSListener.IsAlive)
             {
                 WriteDebugLog("QUAKE Iridium Modem confirmed - stopping GPS listener thread...", cCommon.eDebugLevels.Basic);
+                _stopGPSListener = true;
                 iridiumGPSListener.Join();
             }
         }
@@ -215,7 +217,7 @@ namespace rendara
         {
             try
             {
-                while (true)
+                while (!_stopGPSListener)
                 {
                     try
                     {
