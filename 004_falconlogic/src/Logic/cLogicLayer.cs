@@ -710,7 +710,7 @@ namespace rendara
 										}
 									}
 									else if (_entry.Key == "ERROR" &&
-											_entry.Value.Contains("ATS?80") &&
+											_entry.Value.Contains("ATS80?") &&
 											_entry.Value.Contains("102"))
 								   {
 									   WriteDebugLog(

@@ -251,7 +251,7 @@ namespace rendara
                     _cmd = pCommand.Substring(0, pCommand.IndexOf(" "));
                     _args = pCommand.Substring(pCommand.IndexOf(" ") + 1);
                 }
-                System.Diagnostics.Process.Start(_cmd, _args);
+                System.Diagnostics.Process.Start(_cmd, _args)?.Dispose();
             }
             catch (Exception eException)
             {

@@ -836,8 +836,8 @@ namespace rendara {
 			try
 			{
 				// don't check in raspberri pi - only the falcon board has this sdcard
-				if (!Directory.Exists("/mount/sdcard") && Directory.Exists("/home/falcon"))
-					return "NO SD CARD PATH";
+				if (!Directory.Exists("/mount/sdcard"))
+					return Directory.Exists("/home/falcon") ? "NO SD CARD PATH" : String.Empty;
 
 				var d = new DriveInfo("/mount/sdcard");
 				if (!d.IsReady)

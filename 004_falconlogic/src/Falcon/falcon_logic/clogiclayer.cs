@@ -322,8 +322,6 @@ namespace rendara
             {
                 var geofence = _geofences.Items[x];
 
-                anyViolation |= (geofence.ViolationReported != DateTime.MinValue);
-
                 if ((_currentPos.Time - geofence.PositionTimeChecked).TotalSeconds > 60)
                 {
                     WriteDebugLog("Checking geofence : " + geofence.Name + " (" + x.ToString() + " of " + _geofences.Length.ToString() + ") against position " + _currentPos.Time.ToString(), Common.eDebugLevels.diagGeofence);
@@ -354,6 +352,8 @@ namespace rendara
 
                     geofence.PositionTimeChecked = _currentPos.Time;
                 }
+
+                anyViolation |= (geofence.ViolationReported != DateTime.MinValue);
             }
 
             _geofenceViolation = anyViolation;

@@ -657,7 +657,7 @@ namespace rendara
                 // ensure that the value is best-efforted into the file up to 3 times
                 int l_i = 0;
                 WriteDebugLog("CONFIG: Saving the configuration from set method.", cCommon.eDebugLevels.CONFIG);
-                while (!cCommon.ConfigSave(_config, "Config_set method") && l_i < 3) { l_i++; }
+                while (l_i < 3 && !cCommon.ConfigSave(_config, "Config_set method")) { l_i++; }
 
                 // if the file save failed on the 3rd attempt... restore the config from the backup if its available
                 if (l_i == 3 && System.IO.File.Exists(cCommon.CONFIG_PATH + @"/falcon.bak"))

@@ -228,7 +228,11 @@ namespace rendara
                             cGPSDatum gps = DecodeGPSString(result);
                             if (gps.Valid && gps.Time > _iridiumPos.Time)
                             {
-                                _iridiumPos.CopyFrom(gps);
+                                // a new datum each time, so a reader never copies one half written
+                                cGPSDatum merged = new cGPSDatum();
+                                merged.CopyFrom(_iridiumPos);
+                                merged.CopyFrom(gps);
+                                _iridiumPos = merged;
                             }
                         }
 
@@ -563,7 +567,7 @@ namespace rendara
                                     WriteDebugLog("Got speed " + speed + " from " + sections[7], cCommon.eDebugLevels.GPS);
                                 }
 
-                                if (sections[8] != string.Empty && !double.TryParse(sections[8], out knots))
+                                if (sections[8] == string.Empty || !double.TryParse(sections[8], out knots))
                                 {
                                     WriteDebugLog("ERROR: Parsing track " + sections[8], cCommon.eDebugLevels.GPS);
                                     course = null;
