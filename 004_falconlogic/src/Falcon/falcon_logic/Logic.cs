@@ -84,7 +84,7 @@ namespace rendara
 
 					// reset config before loading it
 					_config = new cCommon.sConfig(false);
-					cCommon.LoadConfigDefaults(false);
+					_config = cCommon.LoadConfigDefaults(false);
 
 					// set last pressed times to initial values
 					_lastAlertPressed = System.DateTime.MinValue;
