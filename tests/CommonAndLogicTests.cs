@@ -135,20 +135,26 @@ public class CommonAndLogicTests
             cCommon.sConfig config = new cCommon.sConfig(true);
             config.ModemPort = modem.StandardOutput.ReadLine();
             cLogicLayer.Config = config;
+            cModemSingleton.Instance.ResetModem(); // the port is opened once: this stand-in's terminal now
             MethodInfo queue = typeof(cLogicLayer).GetMethod("QueueATCommand", BindingFlags.NonPublic | BindingFlags.Static);
             Func<string, bool, int, Task<string>> send = (command, removeDuplicates, timeout) =>
                 Task.Run(() => (string)queue.Invoke(null, new object[] { command, false, removeDuplicates, timeout }));
 
-            // nothing takes the queue yet: the older duplicate is skipped, the newer one times out
-            Task<string> older = send("AT%UTC", true, 1);
-            System.Threading.Thread.Sleep(300);
-            Task<string> newer = send("AT%UTC", true, 1);
-            Assert.Equal("skipped", older.Result);
-            Assert.Equal("timeout", newer.Result);
+            // while another caller works the queue: the older duplicate is skipped, the newer one times out
+            object busy = typeof(cLogicLayer).GetField("_modemProcessLocker", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            System.Threading.Monitor.Enter(busy);
+            try
+            {
+                Task<string> older = send("AT%UTC", true, 1);
+                System.Threading.Thread.Sleep(300);
+                Task<string> newer = send("AT%UTC", true, 1);
+                Assert.Equal("skipped", older.Result);
+                Assert.Equal("timeout", newer.Result);
+            }
+            finally { System.Threading.Monitor.Exit(busy); }
 
-            // the modem timer hands the next command to the modem and its answer back
-            using (new System.Threading.Timer(_ => cLogicLayer.ProcessModemQueue(), null, 0, 200))
-                Assert.Contains("+GMM: IsatData Pro", send("AT+GMM", false, 10).Result);
+            // with no modem timer (stopped before Shutdown sends AT%OFF) the caller hands its command to the modem and gets the answer
+            Assert.Contains("+GMM: IsatData Pro", send("AT+GMM", false, 10).Result);
         }
         finally
         {

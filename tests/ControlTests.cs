@@ -123,14 +123,18 @@ public class ControlTests
 			catch (SocketException) when (i < 50) { Thread.Sleep(100); }
 	}
 
-	// C3: a modem that does not answer fails the diagnostics (the power up stops there)
+	// C3: a modem port that can't be opened fails the diagnostics (the power up stops there)
 	[Fact]
-	public void SilentModemFailsTheDiagnostics()
+	public void UnreachableModemFailsTheDiagnostics()
 	{
 		cLogicLayer.PassthruMode = false;
 		if (cLogicLayer.ReceivedQueue == null) cLogicLayer.ReceivedQueue = new cToMobileMessageQueue(0);
+		cCommon.sConfig xConfig = cLogicLayer.Config;
+		xConfig.ModemPort = "/dev/falcon_no_modem";
+		cLogicLayer.Config = xConfig;
+		cModemSingleton.Instance.ResetModem();
 		int xResult = (int)Call(typeof(cLogicLayer), "RunDiagnostics");
-		Assert.Equal((int)cCommon.eDiagnosticError.ModemSerialNo, xResult);
+		Assert.Equal((int)cCommon.eDiagnosticError.ModemConfig, xResult);
 		FieldInfo xDiag = typeof(cLogicLayer).GetField("_diagResult", Any);
 		try
 		{
@@ -139,6 +143,6 @@ public class ControlTests
 			xDiag.SetValue(null, (int)cCommon.eDiagnosticError.AllOK);
 			Assert.True(cLogicLayer.DiagnosticsOK);
 		}
-		finally { xDiag.SetValue(null, 0); }
+		finally { xDiag.SetValue(null, 0); cModemSingleton.Instance.ResetModem(); }
 	}
 }

@@ -957,6 +957,7 @@ public class FalconControl
                         // manage modem timer
                         if (!tmModemActive && !cLogicLayer.ShutdownComplete)
                         {
+                            if (tmModem != null) tmModem.Dispose();
                             tmModem = new System.Threading.Timer(_modemCallBack, null, 0, 500);
                             tmModemActive = true;
                             cLogicLayer.WriteDebugLog("Starting modem timer...", cCommon.eDebugLevels.timer);

@@ -490,7 +490,7 @@ namespace rendara
         private static readonly object _modemProcessLocker = new object();
 
         /// <summary>
-        /// Adds an AT command to the modem queue and waits for ProcessModemQueue to hand back the modem's response.
+        /// Adds an AT command to the modem queue and waits for ProcessModemQueue (run here or by the modem timer) to hand back the modem's response.
         /// Returns "skipped" when a newer duplicate replaced the command in the queue, "timeout" when it was not answered within pTimeout seconds.
         /// </summary>
         private static string QueueATCommand(string pATCommand, bool pCanDiscard, bool pRemoveOlderDuplicates, int pTimeout)
@@ -523,6 +523,7 @@ namespace rendara
                         return "timeout";
                     }
                 }
+                ProcessModemQueue(); // works the queue when no modem timer does (Shutdown's AT%OFF comes after it is stopped)
                 Thread.Sleep(100);
             }
         }
