@@ -102,7 +102,7 @@ public class SatelliteTests : IDisposable
         Assert.Contains("(O) " + position.MessageType, log);
     }
 
-    // refused by the modem (AT%MGRT ERROR): sent again under a new name; past the attempts, moved to completed as failed
+    // refused by the modem (AT%MGRT ERROR, system error 105): sent again under a new name; past the attempts, moved to completed as failed
     [Fact]
     public void RefusedMessageIsResentUnderANewNameThenGivenUp()
     {
@@ -112,6 +112,9 @@ public class SatelliteTests : IDisposable
         for (int i = 0; i < 3; i++) Call("ProcessOutgoingMessagesSatellite");
         Assert.Equal(2, ModemRecord.Split('\n').Where(l => l.Contains("AT%MGRT=")).Select(l => l.Split(',')[0]).Distinct().Count());
         Assert.Equal(new object[] { cCommon.eTransmitStatus.eERROR, 1 }, new object[] { message.Status, message.TxAttempts });
+        FieldInfo systemError = typeof(cLogicLayer).GetField("_transmitSystemError", Any);
+        Assert.True((bool)systemError.GetValue(null)); // error 105: the satellite LED goes red
+        systemError.SetValue(null, false);
         message.TxAttempts = 3;
         Call("ProcessOutgoingMessagesSatellite");
         Assert.Same(message, cLogicLayer.CompletedQueue.Queue.Single());
@@ -163,18 +166,19 @@ public class SatelliteTests : IDisposable
         Assert.False((bool)typeof(cLogicLayer).GetField("_inFlight", Any).GetValue(null));
     }
 
-    // C6: in cruise the climb is checked once each 30 s against the fix 30 s before; a baseline without a track gives no course change
+    // C6: in cruise the climb is checked once each 30 s against the fix 30 s before; a baseline without a track gives no
+    // course change, nor does a turn of 10 degrees across north (355 to 5)
     [Fact]
     public void CruiseClimbIsReportedOnceEachIntervalAndNoTrackIsNoCourseChange()
     {
-        UseConfig(c => { c.FixedWing = true; c.CruiseNotification = 'N'; c.CruiseMinimumSpeed = 185; c.CruiseMinimumAltitude = 1000; c.RateOfChangeAscent = 100; c.CourseChange = 10; });
+        UseConfig(c => { c.FixedWing = true; c.CruiseNotification = 'N'; c.CruiseMinimumSpeed = 185; c.CruiseMinimumAltitude = 1000; c.RateOfChangeAscent = 100; c.CourseChange = 20; });
         Set("_inFlight", true);
         foreach (string field in new[] { "_blockStart", "_blockEnd", "_hoverStart", "_previousPosForCruise" }) Set(field, new cGPSDatum()); // as the power up leaves them
         DateTime start = cLogicLayer.SatelliteTime;
         for (int i = -1; i <= 60; i++) // a fix a second at 400 km/h, climbing 600 m/min; the first ones without a track
         {
             Set("_previousPos", typeof(cLogicLayer).GetField("_currentPos", Any).GetValue(null));
-            Set("_currentPos", new cGPSDatum(start.AddSeconds(i), -27.4, 153.0, 400, 2000 + 10 * i, i <= 0 ? (double?)null : 90, 1.2, '3', 8));
+            Set("_currentPos", new cGPSDatum(start.AddSeconds(i), -27.4, 153.0, 400, 2000 + 10 * i, i <= 0 ? (double?)null : i <= 30 ? 355 : 5, 1.2, '3', 8));
             Call("CheckNotifications");
         }
         Assert.Equal(2, Outgoing.Queue.Count(m => m.MessageType == cCommon.eFalconMessageTypeFromMobile.RateOfAscent));

@@ -810,7 +810,7 @@ namespace rendara
 								break;
 							case "ERROR":
 								// Mark as failed for now
-								string _detailedError = QueueATCommand("ATS80?", false, false, 10);
+								string _detailedError = QueueATCommand("ATS80?", false, false, 10).Replace("\r", string.Empty).Replace("\n", string.Empty); // the echo and the number on one line: ATS80?105
 								pMsg.Status = cCommon.eTransmitStatus.Failed;
 								WriteDebugLog(
 									"TX: Failed to transmit message " + pMsg.MessageID + " " + entry.Key + ": " +

@@ -342,7 +342,7 @@ namespace rendara
                             WriteDebugLog("RATE OF DESCENT TRIGGERED (" + _currentPos.Time + ")", cCommon.eDebugLevels.notification);
                         }
 
-                        if (Config.CourseChange != 0 && _previousPosForCruise.Track != null && _currentPos.Track != null && Math.Abs(_previousPosForCruise.Track.Value - _currentPos.Track.Value) >= Config.CourseChange)
+                        if (Config.CourseChange != 0 && _previousPosForCruise.Track != null && _currentPos.Track != null && 180 - Math.Abs(180 - Math.Abs(_previousPosForCruise.Track.Value - _currentPos.Track.Value)) >= Config.CourseChange) // the turn's angle, across north too
                         {
                             if (Config.CruiseNotification != cCommon.eNotificationType.None)
                             {
