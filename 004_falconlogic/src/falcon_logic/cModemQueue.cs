@@ -46,13 +46,11 @@ namespace rendara
         {
             int lQID = 0;
             lock (locker)
+            foreach (cModemQueueItem lQItem in _queue)
             {
-                foreach (cModemQueueItem lQItem in _queue)
+                if ((lQItem != null) && (lQItem.ModemResponse == string.Empty) && (lQItem.Processing == false))
                 {
-                    if ((lQItem != null) && (lQItem.ModemResponse == string.Empty) && (lQItem.Processing == false))
-                    {
-                        return lQItem.QID;
-                    }
+                    return lQItem.QID;
                 }
             }
             return lQID;
@@ -62,14 +60,12 @@ namespace rendara
         {
             string lResponse = "not found";
             lock (locker)
+            foreach (cModemQueueItem lQItem in _queue)
             {
-                foreach (cModemQueueItem lQItem in _queue)
+                if ((lQItem != null) && (lQItem.QID == pQID))
                 {
-                    if ((lQItem != null) && (lQItem.QID == pQID))
-                    {
-                        lResponse = lQItem.ModemResponse;
-                        break;
-                    }
+                    lResponse = lQItem.ModemResponse;
+                    break;
                 }
             }
             return lResponse;
@@ -79,14 +75,12 @@ namespace rendara
         {
             string lATCommand = string.Empty;
             lock (locker)
+            foreach (cModemQueueItem lQItem in _queue)
             {
-                foreach (cModemQueueItem lQItem in _queue)
+                if ((lQItem != null) && (lQItem.QID == pQID))
                 {
-                    if ((lQItem != null) && (lQItem.QID == pQID))
-                    {
-                        lATCommand = lQItem.ATCommand;
-                        break;
-                    }
+                    lATCommand = lQItem.ATCommand;
+                    break;
                 }
             }
             return lATCommand;
@@ -95,13 +89,11 @@ namespace rendara
         public bool GetProcessing(int pQID)
         {
             lock (locker)
+            foreach (cModemQueueItem lQItem in _queue)
             {
-                foreach (cModemQueueItem lQItem in _queue)
+                if ((lQItem != null) && (lQItem.QID == pQID))
                 {
-                    if ((lQItem != null) && (lQItem.QID == pQID))
-                    {
-                        return lQItem.Processing;
-                    }
+                    return lQItem.Processing;
                 }
             }
             return false;
@@ -110,13 +102,11 @@ namespace rendara
         public void SetProcessing(int pQID)
         {
             lock (locker)
+            foreach (cModemQueueItem lQItem in _queue)
             {
-                foreach (cModemQueueItem lQItem in _queue)
+                if ((lQItem != null) && (lQItem.QID == pQID))
                 {
-                    if ((lQItem != null) && (lQItem.QID == pQID))
-                    {
-                        lQItem.Processing = true;
-                    }
+                    lQItem.Processing = true;
                 }
             }
         }
@@ -125,16 +115,14 @@ namespace rendara
         {
             int lTimeout = 0;
             lock (locker)
+            if ((_queue != null) && (_queue.Count > 0))
             {
-                if ((_queue != null) && (_queue.Count > 0))
+                foreach (cModemQueueItem lQItem in _queue)
                 {
-                    foreach (cModemQueueItem lQItem in _queue)
+                    if ((lQItem != null) && (lQItem.QID == pQID))
                     {
-                        if ((lQItem != null) && (lQItem.QID == pQID))
-                        {
-                            lTimeout = (lQItem.Timeout >= 0 ? lQItem.Timeout : 0);
-                            break;
-                        }
+                        lTimeout = (lQItem.Timeout >= 0 ? lQItem.Timeout : 0);
+                        break;
                     }
                 }
             }
