@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Emit;
 using rendara;
 using Xunit;
 
@@ -76,6 +77,33 @@ public class SetupTests
 			Assert.Equal(new FileInfo(xV2).Length, new FileInfo(xDir + "/falcon_b.dll").Length);
 			Assert.True(File.Exists(xDir + "/falcon_c.dll"));
 		});
+	}
+
+	// S5: an upgrade in uploads/ of a running assembly under its own name goes to bin/, then replaces the running copy
+	[Fact]
+	public void UploadedNewerVersionOfTheRunningAssemblyIsTaken()
+	{
+		InFolder(xDir =>
+		{
+			string xUploads = "/home/falcon/uploads";	// the step reads this folder (absolute): it must hold no upgrade
+			Directory.CreateDirectory(xUploads);
+			Assert.Empty(Directory.GetFiles(xUploads));
+			Emit(xDir, "1.0.0"); Emit(xUploads, "1.0.1");
+			FieldInfo xModem = typeof(FalconSetup).GetField("_modemType", BindingFlags.NonPublic | BindingFlags.Static);
+			xModem.SetValue(null, cCommon.eModemTypes.SKYWAVE_IDP);
+			try { Assert.True((bool)Call("UpgradeFoundAndProcessed")); }
+			finally { xModem.SetValue(null, cCommon.eModemTypes.NONE); }
+			Call("CheckRunningVersion");
+			Assert.Equal(new Version(1, 0, 1, 0), AssemblyName.GetAssemblyName(xDir + "/falcon_upgrade.dll").Version);
+		});
+	}
+
+	static void Emit(string pDir, string pVersion)
+	{
+		AssemblyName xName = new AssemblyName("falcon_upgrade") { Version = new Version(pVersion) };
+		AssemblyBuilder xBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(xName, AssemblyBuilderAccess.Save, pDir);
+		xBuilder.DefineDynamicModule(xName.Name, "falcon_upgrade.dll");
+		xBuilder.Save("falcon_upgrade.dll");
 	}
 
 	// S5: the third start of an upgrade that never ran puts the backed-up version back, running too

@@ -459,8 +459,8 @@ namespace rendara
 						if(xFile.Name.Contains(".exe") || xFile.Name.Contains(".dll"))
 						{
 							// Version file must have a newer version
-							Version xOldVersion = File.Exists(Environment.CurrentDirectory + "/" + xFile.Name) ? Assembly.LoadFile(Environment.CurrentDirectory + "/" + xFile.Name).GetName().Version : new Version(0, 0);	// a new file: none running yet
-							Version xVersion = Assembly.LoadFile(xFile.FullName).GetName().Version;
+							Version xOldVersion = File.Exists(Environment.CurrentDirectory + "/" + xFile.Name) ? AssemblyName.GetAssemblyName(Environment.CurrentDirectory + "/" + xFile.Name).Version : new Version(0, 0);	// a new file: none running yet
+							Version xVersion = AssemblyName.GetAssemblyName(xFile.FullName).Version;
 							WriteDebug("Checking file " + xFile.Name + " version: " + xOldVersion.ToString() + " vs " + xVersion.ToString(), cCommon.eDebugLevels.ALL);
 							if(xVersion > xOldVersion)
 							{
@@ -818,8 +818,8 @@ namespace rendara
               if(xFile.Name.ToUpper().Contains(".EXE") || xFile.Name.ToUpper().Contains(".DLL"))
               {
                 // Version file must have a newer version
-                Version xVersion = Assembly.LoadFile(xFile.FullName).GetName().Version;
-                Version xOldVersion = File.Exists(Environment.CurrentDirectory + "/" + xFile.Name) ? Assembly.LoadFile(Environment.CurrentDirectory + "/" + xFile.Name).GetName().Version : new Version(0, 0);	// a new file: none running yet
+                Version xVersion = AssemblyName.GetAssemblyName(xFile.FullName).Version;
+                Version xOldVersion = File.Exists(Environment.CurrentDirectory + "/" + xFile.Name) ? AssemblyName.GetAssemblyName(Environment.CurrentDirectory + "/" + xFile.Name).Version : new Version(0, 0);	// a new file: none running yet
                 if(xVersion > xOldVersion)
                 {
                   WriteDebug("copying " + xFile.FullName + " to " + Environment.CurrentDirectory + "/bin/" + xFile.Name, cCommon.eDebugLevels.ALL);
