@@ -149,7 +149,7 @@ namespace rendara
 				if(_fail)
 				{
 					// Turn LEDs orange if a catastrophic failure occurred
-					rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE);
+					rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE, cCommon.eLEDColors.COLOR_ORANGE);
 					System.Threading.Thread.Sleep(5000);       // Keep system at startup state
 					rendara.cHardwareAPI.StopLEDs();
 					// Clean up
@@ -159,7 +159,7 @@ namespace rendara
 				}else
 				{
 					// Turn the status LED white to indicate setup is running
-					rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+					rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 
 					WriteDebug("Checking button states...", cCommon.eDebugLevels.ALL);
 					rendara.cHardwareAPI.InitButtons(31);
@@ -176,9 +176,9 @@ namespace rendara
 					{
 						WriteDebug("Setting debug mode options...", cCommon.eDebugLevels.ALL);
 						System.IO.File.WriteAllText(Environment.CurrentDirectory + "/debug.opt", "ALL STREAM\r\n");
-						rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE);
+						rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE);
 						System.Threading.Thread.Sleep(3000);
-						rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+						rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 					}else if((xButtonState & 16) == 16)
 					{
 						WriteDebug("Displaying version number...", cCommon.eDebugLevels.ALL);
@@ -223,7 +223,7 @@ namespace rendara
 						if(xChangesMade && !xIDPUpgrade)
 						{
 							// Flash red on the statuses to indicate success
-							rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED);
+							rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED);
 							System.Threading.Thread.Sleep(500);
 						}
 	
@@ -243,7 +243,7 @@ namespace rendara
 					}else
 					{
 						// Update was found and performed - red with purple status
-						rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_PURPLE);
+						rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_RED, cCommon.eLEDColors.COLOR_PURPLE);
 						System.Threading.Thread.Sleep(2000);
 						
 						// Clean up
@@ -274,7 +274,7 @@ namespace rendara
 			int xVersionBuild = xVersion.Build;
 			while(xVersionMajor > 0 || xVersionMinor > 0 || xVersionBuild > 0)
 			{
-				rendara.cHardwareAPI.SetLEDs(100, (xVersionMajor > 0 ? cCommon.eLEDColors.COLOR_PURPLE : cCommon.eLEDColors.COLOR_NONE), (xVersionMinor > 0 ? cCommon.eLEDColors.COLOR_PURPLE : cCommon.eLEDColors.COLOR_NONE), (xVersionBuild > 0 ? cCommon.eLEDColors.COLOR_PURPLE : cCommon.eLEDColors.COLOR_NONE), cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE);
+				rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, (xVersionMajor > 0 ? cCommon.eLEDColors.COLOR_PURPLE : cCommon.eLEDColors.COLOR_NONE), (xVersionMinor > 0 ? cCommon.eLEDColors.COLOR_PURPLE : cCommon.eLEDColors.COLOR_NONE), (xVersionBuild > 0 ? cCommon.eLEDColors.COLOR_PURPLE : cCommon.eLEDColors.COLOR_NONE), cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE);
 				if(xVersionMajor > 0){
 					xVersionMajor--;
 				}
@@ -285,7 +285,7 @@ namespace rendara
 					xVersionBuild--;
 				}
 				System.Threading.Thread.Sleep(500);
-				rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE);
+				rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE);
 				System.Threading.Thread.Sleep(500);
 			}
 		}
@@ -313,7 +313,7 @@ namespace rendara
 				if(xFiles.Length > 0)
 				{
 					// Display status to indicate update in progress (flashing cyan)
-					rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_CYAN, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+					rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_CYAN, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 				}
 				foreach(FileInfo xFile in xFiles)
 				{
@@ -450,7 +450,7 @@ namespace rendara
 				if(xFiles.Length > 0)
 				{
 					// Display status to indicate update in progress (flashing light blue)
-					rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_LIGHTBLUE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+					rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_LIGHTBLUE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 				}
 				foreach(FileInfo xFile in xFiles)
 				{
@@ -471,7 +471,7 @@ namespace rendara
 						}
 					}
 				}
-				rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+				rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 			}catch(Exception ex)
 			{
 				Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Error in CheckRunningVersion: " + ex.ToString());
@@ -488,7 +488,7 @@ namespace rendara
 					// restore the defaults
 					ResetToFactory();
 					File.Delete(Environment.CurrentDirectory + "/factoryrestore.txt");
-					rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+					rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 				}
 			}catch(Exception ex)
 			{
@@ -956,7 +956,7 @@ namespace rendara
 			
 			StreamReader xCommands = null;
 			try{
-        cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_YELLOW, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+        cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_YELLOW, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 
 				// search for command file
 				if(File.Exists(pScriptPath + "/falcon.cmd")){
@@ -1009,7 +1009,7 @@ namespace rendara
 					}
 				}
 
-				rendara.cHardwareAPI.SetLEDs(100, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
+				rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
 
 				xCommands.Close();
 				xCommands.Dispose();
