@@ -172,20 +172,20 @@ namespace rendara
 					}
 					WriteDebug("Clearing debug options...", cCommon.eDebugLevels.ALL);
 					
-					if((xButtonState & 1) == 1 && (xButtonState & 16) == 16)
+					if((xButtonState & (int)cCommon.eButtonStates.AlertPressed) == (int)cCommon.eButtonStates.AlertPressed && (xButtonState & (int)cCommon.eButtonStates.PowerPressed) == (int)cCommon.eButtonStates.PowerPressed)
 					{
 						WriteDebug("Setting debug mode options...", cCommon.eDebugLevels.ALL);
 						System.IO.File.WriteAllText(Environment.CurrentDirectory + "/debug.opt", "ALL STREAM\r\n");
 						rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE, cCommon.eLEDColors.COLOR_BLUE);
 						System.Threading.Thread.Sleep(3000);
 						rendara.cHardwareAPI.SetLEDs(cCommon.LED_LEVEL_BRIGHT, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_NONE, cCommon.eLEDColors.COLOR_WHITE);
-					}else if((xButtonState & 16) == 16)
+					}else if((xButtonState & (int)cCommon.eButtonStates.PowerPressed) == (int)cCommon.eButtonStates.PowerPressed)
 					{
 						WriteDebug("Displaying version number...", cCommon.eDebugLevels.ALL);
 						DisplayVersionNumber();
 					}
 					
-					if((xButtonState & 2) == 2 && (xButtonState & 8) == 8)
+					if((xButtonState & (int)cCommon.eButtonStates.SatelliteSignalPressed) == (int)cCommon.eButtonStates.SatelliteSignalPressed && (xButtonState & (int)cCommon.eButtonStates.BluetoothPressed) == (int)cCommon.eButtonStates.BluetoothPressed)
 					{
 						WriteDebug("Triggering factory reset from buttons...", cCommon.eDebugLevels.BTN);
 						File.CreateText(Environment.CurrentDirectory + "/factoryrestore.txt").Close();
