@@ -239,7 +239,7 @@ namespace rendara
 						WriteDebug("Disconnected USB...", cCommon.eDebugLevels.FILE);
 						// Return with special code if we should attempt alarm process
 						WriteDebug("Returning code " + (!_passthruMode ? cCommon.eExitCodes.NORMAL : cCommon.eExitCodes.PASSTHRU).ToString(), cCommon.eDebugLevels.ALL);
-						Environment.Exit(!_passthruMode ? 0 : 4);
+						Environment.Exit((int)(!_passthruMode ? cCommon.eExitCodes.NORMAL : cCommon.eExitCodes.PASSTHRU));
 					}else
 					{
 						// Update was found and performed - red with purple status
@@ -261,7 +261,7 @@ namespace rendara
 				rendara.cHardwareAPI.StopLEDs();
 				WriteDebug("Error in FalconSetup startup: " + ex.ToString(), cCommon.eDebugLevels.ALL);
 				WriteDebug("Returning code " + cCommon.eExitCodes.ERROR.ToString(), cCommon.eDebugLevels.ALL);
-				Environment.Exit(2);
+				Environment.Exit((int)cCommon.eExitCodes.ERROR);
 			}
 		}
 		
