@@ -351,7 +351,7 @@ namespace rendara
 						Directory.CreateDirectory("/home/falcon/uploads");
 					}
 					
-					cCommon.mount ("/dev/sda1", "/mount/usb", "vfat", (UIntPtr)1024, IntPtr.Zero);
+					cCommon.mount ("/dev/sda1", "/mount/usb", "vfat", (UIntPtr)cCommon.MS_NOATIME, IntPtr.Zero);
 					if(File.Exists("/mount/usb/setup.bak")){
 						File.Delete("/mount/usb/setup.bak");
 					}
@@ -389,7 +389,7 @@ namespace rendara
 						Directory.CreateDirectory("/home/falcon/uploads");
 					}
 
-					cCommon.mount ("/dev/sda", "/mount/usb", "vfat", (UIntPtr)1024, IntPtr.Zero);
+					cCommon.mount ("/dev/sda", "/mount/usb", "vfat", (UIntPtr)cCommon.MS_NOATIME, IntPtr.Zero);
 					WriteDebug("USB mounted successfully.", cCommon.eDebugLevels.ALL);
 					
 					// Check for upgrade directory/files
@@ -641,7 +641,7 @@ namespace rendara
 			string xResponse = string.Empty;
 			SerialPort xPort = new SerialPort();
 			xPort.PortName = "/dev/ttySAC1";
-			xPort.BaudRate = 9600;
+			xPort.BaudRate = cCommon.BAUD_9600;
 			xPort.Parity = Parity.None;
 			xPort.DataBits = 8;
 			xPort.StopBits = StopBits.One;
