@@ -941,7 +941,7 @@ namespace rendara
 			// Default if nothing done.
 			bool xConfigChanges = false;
 			
-			// PasS are comma or LF delimited strings to allow factory testing to push post upgrade scripts for analysis flight testing
+			// Scripts are comma or LF delimited strings to allow factory testing to push post upgrade scripts for analysis flight testing
 			// Format:		~<command>~<parameter 1>~<parameter 2>~<etc>~....~<lf>~<command>~<parameter 1>~<parameter 2>~<etc>~....~<lf>~<command>~<parameter 1>~<parameter 2>~<etc>~...~
 			
 			// List of available commands:
