@@ -1,4 +1,4 @@
-// falcon_setup (005): its jobs through FalconSetup's own private methods, each in a temporary working folder.
+// falcon_setup: its jobs through FalconSetup's own private methods, each in a temporary working folder.
 using System;
 using System.IO;
 using System.Reflection;
@@ -22,7 +22,7 @@ public class SetupTests
 		finally { Environment.CurrentDirectory = xOld; Directory.Delete(xDir, true); }
 	}
 
-	// S4: a script's lines: a command word, its parameter on the next line; unknown words are passed over
+	// a script's lines: a command word, its parameter on the next line; unknown words are passed over
 	[Fact]
 	public void ScriptLinesRunCommandsAndPassthru()
 	{
@@ -40,7 +40,7 @@ public class SetupTests
 		});
 	}
 
-	// S3: factoryrestore.txt puts back the factory falcon_* programs (running and bin/) and falcon.def as falcon.cfg
+	// factoryrestore.txt puts back the factory falcon_* programs (running and bin/) and falcon.def as falcon.cfg
 	[Fact]
 	public void FactoryRestorePutsBackFactoryCopies()
 	{
@@ -62,7 +62,7 @@ public class SetupTests
 		});
 	}
 
-	// S5: a file in bin/ replaces the running one only when its assembly version is newer
+	// a file in bin/ replaces the running one only when its assembly version is newer
 	[Fact]
 	public void RunningVersionTakesOnlyNewerFiles()
 	{
@@ -79,7 +79,7 @@ public class SetupTests
 		});
 	}
 
-	// S5: an upgrade in uploads/ of a running assembly under its own name goes to bin/, then replaces the running copy
+	// an upgrade in uploads/ of a running assembly under its own name goes to bin/, then replaces the running copy
 	[Fact]
 	public void UploadedNewerVersionOfTheRunningAssemblyIsTaken()
 	{
@@ -106,7 +106,7 @@ public class SetupTests
 		xBuilder.Save("falcon_upgrade.dll");
 	}
 
-	// S5: the third start of an upgrade that never ran puts the backed-up version back, running too
+	// the third start of an upgrade that never ran puts the backed-up version back, running too
 	[Fact]
 	public void ThirdFailedUpgradeStartRollsBack()
 	{
