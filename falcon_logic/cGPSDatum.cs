@@ -34,7 +34,7 @@ namespace rendara
             this.Altitude = pAltitude;
             if ((pAltitude.HasValue) && (pAltitude > 10000))
             {
-                cLogicLayer.WriteDebugLog("ALTITUDE ERROR: Exceeded 10000m AMSL",cCommon.eDebugLevels.Custom1);
+                cLogicLayer.WriteDebugLog("ALTITUDE ERROR: Exceeded 10000m AMSL",cCommon.eDebugLevels.GPS);
             }
             this.Track = pTrack;
             this.DOP = pDOP;
@@ -57,7 +57,7 @@ namespace rendara
             if (pGPS.Altitude.HasValue) this.Altitude = pGPS.Altitude;
             if ((Altitude.HasValue) && (Altitude > 10000))
             {
-                cLogicLayer.WriteDebugLog("ALTITUDE ERROR: (" + Altitude.ToString()+") Exceeded 10000m AMSL", cCommon.eDebugLevels.Custom1);
+                cLogicLayer.WriteDebugLog("ALTITUDE ERROR: (" + Altitude.ToString()+") Exceeded 10000m AMSL", cCommon.eDebugLevels.GPS);
             }
 
             if (pGPS.Track.HasValue) this.Track = pGPS.Track;

@@ -283,13 +283,13 @@ namespace rendara
         private static void ShowBluetoothQueue()
         {
             if (BluetoothQueue == null || BluetoothQueue.Queue.Length == 0)
-                WriteDebugLog("RX: No items in the Bluetooth queue...", cCommon.eDebugLevels.Bluetoothy);
+                WriteDebugLog("RX: No items in the Bluetooth queue...", cCommon.eDebugLevels.Bluetooth);
             else
             {
                 foreach (cBluetoothMessage msg in BluetoothQueue.Queue)
                 {
                     if (msg.Status != cCommon.eBluetoothBufferStatus.Empty)
-                        WriteDebugLog("RX: Message ID " + msg.Id + " req [" + msg.Request + "] resp [" + msg.Response + "] status " + msg.Status, cCommon.eDebugLevels.Bluetoothy);
+                        WriteDebugLog("RX: Message ID " + msg.Id + " req [" + msg.Request + "] resp [" + msg.Response + "] status " + msg.Status, cCommon.eDebugLevels.Bluetooth);
                 }
             }
         }

@@ -644,7 +644,7 @@ namespace rendara
 					throw new System.Exception("Unable to find device " + r.SerialNumber);
 				}//if(d == null)
 
-				WriteDebugLog("WIFI: found device " + r.SerialNumber + " in array of " + EMMDevices.Size + " items...", cCommon.eDebugLevels.Serial1);
+				WriteDebugLog("WIFI: found device " + r.SerialNumber + " in array of " + EMMDevices.Size + " items...", cCommon.eDebugLevels.Wifi);
 
 				// before adding, check whether this will be the first record (which mobile should be monitoring)
 				first = (d.Records.Length == 0);
@@ -652,7 +652,7 @@ namespace rendara
 				// add to the array
 				d.AddRecord(r);
 
-				WriteDebugLog("WIFI: completed processing record for " + r.SerialNumber, cCommon.eDebugLevels.Serial1);
+				WriteDebugLog("WIFI: completed processing record for " + r.SerialNumber, cCommon.eDebugLevels.Wifi);
 
 				ok = true;
 			}//try

@@ -884,7 +884,7 @@ namespace rendara {
                 else
                     volts += _voltages[i].ToString() + ",";
             }
-            WriteDebugLog("VOLTS: " + volts, cCommon.eDebugLevels.EXTREME);
+            WriteDebugLog("VOLTS: " + volts, cCommon.eDebugLevels.Voltage);
 
             volts = string.Empty;
 

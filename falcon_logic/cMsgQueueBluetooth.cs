@@ -146,7 +146,7 @@ namespace rendara
             {
                 if ((_queue[i].Id != -1) && (_queue[i].RequestType == pType))
                 {
-                    cLogicLayer.WriteDebugLog("BT: found message " + _queue[i].Id.ToString() + " of type " + pType.ToString() + " with timestamp " + _queue[i].Received.ToString(), cCommon.eDebugLevels.historylocation);
+                    cLogicLayer.WriteDebugLog("BT: found message " + _queue[i].Id.ToString() + " of type " + pType.ToString() + " with timestamp " + _queue[i].Received.ToString(), cCommon.eDebugLevels.Bluetooth);
                     return _queue[i].Received;
                 }
             }
