@@ -271,7 +271,7 @@ namespace rendara
             Failed=6,
             InProcess = Buffering, Unread = Buffering,
             Complete = Ready,
-            eQUEUED = Processed, eWifiBufferStatusWaiting = Processed, esWaiting = Processed
+            eQUEUED = Processed, eWifiBufferStatusWaiting = Processed
         }
         public class sConfig
         {

@@ -126,7 +126,7 @@ namespace rendara
 
                 for (int i = 0; i < _queue.Length; i++)
                 {
-                    if (_queue[i] != null && _queue[i].Status == cCommon.eWifiBufferStatus.esWaiting)
+                    if (_queue[i] != null && _queue[i].Status == cCommon.eWifiBufferStatus.Processed)
                     {
                         lWaiting++;
                     }
