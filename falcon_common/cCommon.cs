@@ -2533,7 +2533,7 @@ namespace rendara
         public static class eNotificationType
         {
             public const char None = '.';
-            public const char GPS = 'N';
+            public const char Send = 'N';
         }
 
         public enum eConnectedDeviceType

@@ -66,7 +66,7 @@ namespace rendara
                                 }
                                 else
                                 {
-                                    if (Config.BlockNotification == cCommon.eNotificationType.GPS)
+                                    if (Config.BlockNotification == cCommon.eNotificationType.Send)
                                         QueueMessage(cCommon.eFalconMessageTypeFromMobile.BlockStart, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, null, null, cCommon.ePriority.Normal);
 
                                     WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.BlockStart), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -104,7 +104,7 @@ namespace rendara
                                     {
                                         if (Config.BlockNotification != cCommon.eNotificationType.None)
                                         {
-                                            if (Config.BlockNotification == cCommon.eNotificationType.GPS)
+                                            if (Config.BlockNotification == cCommon.eNotificationType.Send)
                                                 QueueMessage(cCommon.eFalconMessageTypeFromMobile.BlockEnd, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, false, _blockEnd, null, null, cCommon.ePriority.Normal);
 
                                             WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.BlockEnd), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -116,7 +116,7 @@ namespace rendara
 
                                         if (Config.BlockNotification != cCommon.eNotificationType.None)
                                         {
-                                            if (Config.BlockNotification == cCommon.eNotificationType.GPS)
+                                            if (Config.BlockNotification == cCommon.eNotificationType.Send)
                                                 QueueMessage(cCommon.eFalconMessageTypeFromMobile.BlockStart, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, false, _blockStart, null, null, cCommon.ePriority.Normal);
 
                                             WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.BlockStart), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -133,7 +133,7 @@ namespace rendara
 
                                 if (Config.FlightNotification != cCommon.eNotificationType.None)
                                 {
-                                    if (Config.FlightNotification == cCommon.eNotificationType.GPS)
+                                    if (Config.FlightNotification == cCommon.eNotificationType.Send)
                                         QueueMessage(cCommon.eFalconMessageTypeFromMobile.TakeOff, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, null, null, cCommon.ePriority.Normal);
                                     
                                     WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.TakeOff), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -155,7 +155,7 @@ namespace rendara
                             {
                                 if ((_previousPos.Speed != _currentPos.Speed))
                                 {
-                                    if (Config.FlightNotification == cCommon.eNotificationType.GPS)
+                                    if (Config.FlightNotification == cCommon.eNotificationType.Send)
                                         QueueMessage(cCommon.eFalconMessageTypeFromMobile.Landing, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, null, null, cCommon.ePriority.Normal);
 
                                     WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.Landing), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -191,7 +191,7 @@ namespace rendara
                             {
                                 if (Config.HoverNotification != cCommon.eNotificationType.None)
                                 {
-                                    if (Config.HoverNotification == cCommon.eNotificationType.GPS)
+                                    if (Config.HoverNotification == cCommon.eNotificationType.Send)
                                     {
                                         QueueMessage(cCommon.eFalconMessageTypeFromMobile.HoverStart, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, false, _hoverStart, null, null, cCommon.ePriority.Normal);
                                         QueueMessage(cCommon.eFalconMessageTypeFromMobile.HoverEnd, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, null, null, cCommon.ePriority.Normal);
@@ -221,7 +221,7 @@ namespace rendara
                                         _blockStart.CopyFrom(_currentPos);
                                     else
                                     {
-                                        if (Config.BlockNotification == cCommon.eNotificationType.GPS)
+                                        if (Config.BlockNotification == cCommon.eNotificationType.Send)
                                             QueueMessage(cCommon.eFalconMessageTypeFromMobile.BlockStart, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, null, null, cCommon.ePriority.Normal);
 
                                         WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.BlockStart), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -262,7 +262,7 @@ namespace rendara
                             {
                                 if (Config.BlockNotification != cCommon.eNotificationType.None)
                                 {
-                                    if (Config.BlockNotification == cCommon.eNotificationType.GPS)
+                                    if (Config.BlockNotification == cCommon.eNotificationType.Send)
                                         QueueMessage(cCommon.eFalconMessageTypeFromMobile.BlockEnd, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, false, _blockEnd, null, null, cCommon.ePriority.Normal);
 
                                     WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.BlockEnd), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -273,7 +273,7 @@ namespace rendara
 
                                 if (Config.BlockNotification != cCommon.eNotificationType.None)
                                 {
-                                    if (Config.BlockNotification == cCommon.eNotificationType.GPS)
+                                    if (Config.BlockNotification == cCommon.eNotificationType.Send)
                                         QueueMessage(cCommon.eFalconMessageTypeFromMobile.BlockStart, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, false, _blockStart, null, null, cCommon.ePriority.Normal);
 
                                     WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.BlockStart), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -290,7 +290,7 @@ namespace rendara
 
                         if (Config.FlightNotification != cCommon.eNotificationType.None)
                         {
-                            if (Config.FlightNotification == cCommon.eNotificationType.GPS)
+                            if (Config.FlightNotification == cCommon.eNotificationType.Send)
                                 QueueMessage(cCommon.eFalconMessageTypeFromMobile.TakeOff, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, null, null, cCommon.ePriority.Normal);
 
                             WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.TakeOff), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -320,7 +320,7 @@ namespace rendara
                         {
                             if (Config.CruiseNotification != cCommon.eNotificationType.None)
                             {
-                                if (Config.CruiseNotification == cCommon.eNotificationType.GPS)
+                                if (Config.CruiseNotification == cCommon.eNotificationType.Send)
                                     QueueMessage(cCommon.eFalconMessageTypeFromMobile.RateOfAscent, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, _val3, _val3, cCommon.ePriority.Normal);
 
                                 WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.RateOfAscent), _val3, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -333,7 +333,7 @@ namespace rendara
                         {
                             if (Config.CruiseNotification != cCommon.eNotificationType.None)
                             {
-                                if (Config.CruiseNotification == cCommon.eNotificationType.GPS)
+                                if (Config.CruiseNotification == cCommon.eNotificationType.Send)
                                     QueueMessage(cCommon.eFalconMessageTypeFromMobile.RateOfDescent, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, _val3, _val3, cCommon.ePriority.Normal);
 
                                 WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.RateOfDescent), _val3, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
@@ -346,7 +346,7 @@ namespace rendara
                         {
                             if (Config.CruiseNotification != cCommon.eNotificationType.None)
                             {
-                                if (Config.CruiseNotification == cCommon.eNotificationType.GPS)
+                                if (Config.CruiseNotification == cCommon.eNotificationType.Send)
                                     QueueMessage(cCommon.eFalconMessageTypeFromMobile.ChangeOfCourse, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, null, null, cCommon.ePriority.Normal);
 
                                 WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.ChangeOfCourse), "", IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
