@@ -82,7 +82,7 @@ namespace rendara
         public const string BLUETOOTH_AT_COMMAND = "AT";
         public const string BLE_AT_NAME_REQUEST = "AT+NAME?";
         public const string BLE_AT_VERSION_REQUEST = "AT+VERS?";
-        public const string BLE_AT_VERN_REQUEST = "AT+VERR?";
+        public const string BLE_AT_VERR_REQUEST = "AT+VERR?";
         public const string BLE_AT_SERVER_ROLE = "AT+ROLE0";
         public const string BLUETOOTH_NAME_PREFIX = "Falcon";
 

@@ -931,7 +931,7 @@ namespace rendara
 
             Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " 2" + HandleBTATCommand(cCommon.BLE_AT_NAME_REQUEST));
             Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " 3" + HandleBTATCommand(cCommon.BLE_AT_VERSION_REQUEST));
-            Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " 4" + HandleBTATCommand(cCommon.BLE_AT_VERN_REQUEST));
+            Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " 4" + HandleBTATCommand(cCommon.BLE_AT_VERR_REQUEST));
             Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " 5" + HandleBTATCommand (cCommon.BLE_AT_SERVER_ROLE));
 
             while(true)
