@@ -1445,8 +1445,8 @@ namespace rendara
             sConfig result = new sConfig(false);
             try
             {
-                FileInfo constantsPath = new FileInfo(FACTORY_DEFAULTS_PATH + "/falcon.def");
-                if (ConfigRebuild == eConfigRebuildEscalation.BuildFromDefaults && constantsPath.Exists && constantsPath.Length > 0)
+                FileInfo defaultsFile = new FileInfo(FACTORY_DEFAULTS_PATH + "/falcon.def");
+                if (ConfigRebuild == eConfigRebuildEscalation.BuildFromDefaults && defaultsFile.Exists && defaultsFile.Length > 0)
                 {
                     // will rebuild from the copy, but we still need to check the copy...
                     if ((DebugLevels & (int)eDebugLevels.Config) == (int)eDebugLevels.Config)
