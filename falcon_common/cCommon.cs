@@ -1378,8 +1378,7 @@ namespace rendara
 
         public static bool UseLEBluetoothLib(int pHardwareVersion)
         {
-            Boolean result = ((pHardwareVersion & (int)eHardwareOptions.BluetoothLE) == (int)eHardwareOptions.BluetoothLE);
-            return result;
+            return ((pHardwareVersion & (int)eHardwareOptions.BluetoothLE) == (int)eHardwareOptions.BluetoothLE);
         }
 
         public static bool AllowModemReset(int pHardwareVersion)
