@@ -1955,7 +1955,7 @@ namespace rendara
                 String configAsXML = ConfigToXML(pConfig, true);
                 if ((DebugLevels & (int)eDebugLevels.Config) == (int)eDebugLevels.Config)
                 {
-                    Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Saving config file..." + configAsXML.ToString());
+                    Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Saving config file..." + configAsXML);
                 }
                 if (configAsXML.Trim() != String.Empty && File.Exists(CONFIG_PATH + "/falcon.cfg"))
                 {   // if there's a config file, create a backup copy...
