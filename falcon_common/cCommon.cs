@@ -1408,7 +1408,7 @@ namespace rendara
                             streamWriter.Write(pContents);
                         }
                     }
-                    System.Threading.Thread.Sleep(LED_LEVEL_BRIGHT); // force the file system to finish writing the file
+                    System.Threading.Thread.Sleep(100); // force the file system to finish writing the file
                     if ((cCommon.DebugLevels & (int)cCommon.eDebugLevels.File) == (int)cCommon.eDebugLevels.File)
                     {
                         Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Completed writing to file " + pFilepath);
