@@ -118,7 +118,7 @@ public class FalconControl
 
                 if (sData.Trim() != string.Empty)
                 {
-                    cCommon.WriteFile("Startup", cCommon.FACTORY_DEFAULTS_PATH + "/falcon.def", sData.ToString());
+                    cCommon.WriteFile("Startup", cCommon.FACTORY_DEFAULTS_PATH + "/falcon.def", sData);
                 }
             }
 
@@ -137,8 +137,8 @@ public class FalconControl
                 // arguments can be used to turn on debug flags, i.e. GPS, MODEM, VOLT, BT
                 for (int i = 0; i <= args.GetUpperBound(0); i++)
                 {
-                    Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Received command line argument " + (string)args[i]);
-                    _arguments += (string)args[i] + ", ";
+                    Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Received command line argument " + args[i]);
+                    _arguments += args[i] + ", ";
                     switch (args[i].ToUpper())
                     {
                         case "ALL":
