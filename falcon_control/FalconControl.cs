@@ -345,7 +345,7 @@ public class FalconControl
             {
                 cLogicLayer.WriteDebugLog("WIFI: shutting down listener thread...", cCommon.eDebugLevels.wifi);
                 wifiThread.Abort();
-                cLogicLayer.DisconnectWifi(13000);
+                cLogicLayer.DisconnectWifi(cLogicLayer.WIFI_SOCKET_START_PORT);
                 cLogicLayer.WriteDebugLog("WIFI: testing completed...", cCommon.eDebugLevels.wifi);
             }
 
@@ -591,7 +591,7 @@ public class FalconControl
         cLogicLayer.WriteDebugLog("WIFI: shutting down listener thread...", cCommon.eDebugLevels.wifi);
 
         wifiThread.Abort();
-        cLogicLayer.DisconnectWifi(13000);
+        cLogicLayer.DisconnectWifi(cLogicLayer.WIFI_SOCKET_START_PORT);
         cLogicLayer.WriteDebugLog("WIFI: testing completed...", cCommon.eDebugLevels.wifi);
     }
 
@@ -607,7 +607,7 @@ public class FalconControl
             if (cLogicLayer.MonitorWifi)
             {
                 cLogicLayer.WriteDebugLog(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " WiFi initialized - starting listener...", cCommon.eDebugLevels.wifi);
-                endpoint = new IPEndPoint(IPAddress.Any, 13000);
+                endpoint = new IPEndPoint(IPAddress.Any, cLogicLayer.WIFI_SOCKET_START_PORT);
 
                 // listen for incoming data
                 server = new TcpListener(endpoint);
@@ -638,7 +638,7 @@ public class FalconControl
                             // log the response
                             cLogicLayer.WriteDebugLog("Received: " + dataString, cCommon.eDebugLevels.wifi);
 
-                            string sResponse = cLogicLayer.ProcessWifiData(clientIpAddress.ToString(), 13000, dataString);
+                            string sResponse = cLogicLayer.ProcessWifiData(clientIpAddress.ToString(), cLogicLayer.WIFI_SOCKET_START_PORT, dataString);
 
                             // log the response
                             cLogicLayer.WriteDebugLog(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " sending reply: " + sResponse, cCommon.eDebugLevels.wifi);
