@@ -79,7 +79,7 @@ public class FalconControl
     {
         restart:
 
-        bool powerOn = true;
+        bool powerOff = true;
         bool restart = false;
         string log = string.Empty;
 
@@ -100,7 +100,7 @@ public class FalconControl
             if (CheckRestart())
             {
                 restart = true;
-                powerOn = false;
+                powerOff = false;
                 return;
             }
 
@@ -334,7 +334,7 @@ public class FalconControl
                     tmModem.Dispose();
                     Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Timers disposed...");
 
-                    powerOn = cLogicLayer.ShutdownMode;
+                    powerOff = cLogicLayer.ShutdownMode;
                     throw new Exception("Commit suicide after " + 300.ToString() + " seconds...");
                 }
                 System.Threading.Thread.Sleep(1000);
@@ -419,7 +419,7 @@ public class FalconControl
                 {
                     File.Copy(cCommon.CONFIG_PATH + "/falcon.bak", cCommon.CONFIG_PATH + "/falcon.cfg", true);
                     restart = true;
-                    powerOn = false;
+                    powerOff = false;
                     goto restart;
                 }
             }
@@ -442,7 +442,7 @@ public class FalconControl
             }
             catch { }
 
-            if (powerOn)
+            if (powerOff)
             {
                 Process.Start("poweroff");
             }
