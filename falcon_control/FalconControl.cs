@@ -901,7 +901,7 @@ public class FalconControl
                         cLogicLayer.WriteDebugLog("Checking 5000ms timer: " + tm5000msActive.ToString() + " vs " + cLogicLayer.ShutdownComplete.ToString(), cCommon.eDebugLevels.timer);
                         if (!tm5000msActive && !cLogicLayer.ShutdownComplete)
                         {
-                            tm5000ms = new System.Threading.Timer(_5000msCallBack, null, 0, 5000);
+                            tm5000ms = new System.Threading.Timer(_5000msCallBack, null, 0, cCommon.QUEUE_MS);
                             tm5000msActive = true;
                             cLogicLayer.WriteDebugLog("Starting 5000ms timer...", cCommon.eDebugLevels.timer);
                         }
