@@ -81,7 +81,7 @@ public class FalconControl
 
         bool powerOff = true;
         bool restart = false;
-        string log = string.Empty;
+        string stage = string.Empty;
 
         try
         {
@@ -315,7 +315,7 @@ public class FalconControl
             if (cLogicLayer.ModemType == cCommon.eModemTypes.SignalGenerics) cLogicLayer.StartGPSListener();
 
             cLogicLayer.WriteDebugLog("HEARTBEAT: starting monitoring loop...**************************************************************************************", cCommon.eDebugLevels.normal);
-            log = "monitoring loop start";
+            stage = "monitoring loop start";
             while (!cLogicLayer.ShutdownComplete || cLogicLayer.PassthruMode)
             {
                 // while the control process is running, hang about
@@ -349,7 +349,7 @@ public class FalconControl
                 cLogicLayer.WriteDebugLog("WIFI: testing completed...", cCommon.eDebugLevels.wifi);
             }
 
-            log = "monitoring loop exit";
+            stage = "monitoring loop exit";
             cLogicLayer.WriteDebugLog("MAIN LOOP STOPPED: " + cLogicLayer.ShutdownComplete.ToString(), cCommon.eDebugLevels.normal);
 
             // shut down the 1000ms system timer
@@ -358,7 +358,7 @@ public class FalconControl
             if (tm1000ms != null) tm1000ms.Dispose();
 
             // start the shutdown countdown
-            log = "countdown";
+            stage = "countdown";
             Console.WriteLine(cLogicLayer.ShutdownMode.ToString() + " - shutting down in...");
             for (int i = 5; i > 0; i--)
             {
@@ -374,7 +374,7 @@ public class FalconControl
             }
 
             // complete the shutdown procedure - switch off the power management timer
-            log = "shutdown";
+            stage = "shutdown";
             tmPowerActive = false;
             if (tmPower != null) tmPower.Dispose();
 
@@ -394,20 +394,20 @@ public class FalconControl
 
             // delete the modem timer
             cLogicLayer.WriteDebugLog("Stopping modem timer...", cCommon.eDebugLevels.normal);
-            log = "disposal";
+            stage = "disposal";
             tmModemActive = false;
             if (tmModem != null)
             {
                 tmModem.Dispose();
 
                 // start the hardware shutdown
-                log = "end";
+                stage = "end";
                 cLogicLayer.Shutdown();
             }
         }
         catch (Exception e)
         {
-            Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Error in Main: [" + log + "]" + e.ToString());
+            Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Error in Main: [" + stage + "]" + e.ToString());
 
             // intercept startup failures if they are due to a corrupt config file - restore from the filesystem backup if it is valid
             if (e.ToString().Contains("System.Xml.XmlException: Document element did not appear") &&
