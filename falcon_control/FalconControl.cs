@@ -697,14 +697,14 @@ public class FalconControl
 
                 // checking power switching
                 cLogicLayer.WriteDebugLog("Checking external power from tmPowerCallback...", cCommon.eDebugLevels.power);
-                bool _externalPowerNow = cLogicLayer.ExternalPower;
-                cLogicLayer.WriteDebugLog("Power state checked... " + _externalPowerNow.ToString() + " vs " + _externalPower.ToString(), cCommon.eDebugLevels.power);
+                bool externalPowerNow = cLogicLayer.ExternalPower;
+                cLogicLayer.WriteDebugLog("Power state checked... " + externalPowerNow.ToString() + " vs " + _externalPower.ToString(), cCommon.eDebugLevels.power);
 
                 // if the power is not switched but we are in the shutdown state then run the power switch anyway to enable shutdown
-                if (!cLogicLayer.ShutdownComplete && _externalPowerNow != _externalPower)
+                if (!cLogicLayer.ShutdownComplete && externalPowerNow != _externalPower)
                 {
                     tmPowerActive = false;
-                    PowerSwitched(_externalPowerNow);
+                    PowerSwitched(externalPowerNow);
                     tmPowerActive = true;
                 }
                 else if (cLogicLayer.ShutdownComplete)
@@ -719,7 +719,7 @@ public class FalconControl
                 }
 
                 // store the saved power state
-                _externalPower = _externalPowerNow;
+                _externalPower = externalPowerNow;
 
                 // run power tick stuff
                 cLogicLayer.HandlePowerTick();
