@@ -1,4 +1,4 @@
-// falcon_control (002) with falcon_logic: the power jobs through their own code, the device files in a temporary working folder.
+// falcon_control with falcon_logic: the power handling through their own code, the device files in a temporary working folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +22,7 @@ public class ControlTests
 		cLogicLayer.GetVoltages();
 	}
 
-	// C13: falcon_control's power tick decides on the external power over 5 seconds, then runs the power down;
+	// falcon_control's power tick decides on the external power over 5 seconds, then runs the power down;
 	// the power back (as the countdown sees it) runs the power up again, and the power tick that sees it switched
 	// replaces its timer
 	[Fact]
@@ -87,7 +87,7 @@ public class ControlTests
 		}
 	}
 
-	// C9: a client that drops its connection (a reset) leaves the WiFi listener answering the next one
+	// a client that drops its connection (a reset) leaves the WiFi listener answering the next one
 	[Fact]
 	public void WifiListenerAnswersTheNextClientAfterOneDrops()
 	{
@@ -123,7 +123,7 @@ public class ControlTests
 			catch (SocketException) when (i < 50) { Thread.Sleep(100); }
 	}
 
-	// C3: a modem port that can't be opened fails the diagnostics (the power up stops there)
+	// a modem port that can't be opened fails the diagnostics (the power up stops there)
 	[Fact]
 	public void UnreachableModemFailsTheDiagnostics()
 	{
