@@ -248,11 +248,11 @@ namespace rendara
 								Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Modem Type: " + kvp.Value);
 								break;
 							case cCommon.MODEM_AT_RESPONSE_VERSION :
-								string[] coordinates = kvp.Value.Split(',');
-								Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Modem Firmware Revision: " + coordinates[0]);
-								Double.TryParse(coordinates[0], out cCommon.ModemFirmwareVersion);
-								Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Modem Hardware Revision: " + coordinates[1]);
-								Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Modem AT protocol Revision: " + coordinates[2]);
+								string[] revisions = kvp.Value.Split(',');
+								Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Modem Firmware Revision: " + revisions[0]);
+								Double.TryParse(revisions[0], out cCommon.ModemFirmwareVersion);
+								Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Modem Hardware Revision: " + revisions[1]);
+								Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Modem AT protocol Revision: " + revisions[2]);
 								break;
 							case cCommon.MODEM_AT_RESPONSE_OKAY:
 								break;
@@ -353,8 +353,8 @@ namespace rendara
                             Console.WriteLine("Received: {0}", data);
                             string reply = ProcessData(data);
                             Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " sending reply: " + reply);
-                            Byte[] incoming = Encoding.ASCII.GetBytes(reply);
-                            stream.Write(incoming, 0, incoming.Length);
+                            Byte[] outgoing = Encoding.ASCII.GetBytes(reply);
+                            stream.Write(outgoing, 0, outgoing.Length);
                         }                        
                         client.Close();
                         Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Completed wifi loop...");
@@ -703,7 +703,7 @@ namespace rendara
             return results;
         }
 
-        private static string HandleModemCommand(bool pATCommand,string pData)
+        private static string HandleModemCommand(bool pIsATCommand,string pData)
         {
             string result = string.Empty;
             SerialPort port = new SerialPort();
@@ -727,7 +727,7 @@ namespace rendara
                 {
                     if (port.IsOpen == false)
                         port.Open();
-                    if (pATCommand == true)
+                    if (pIsATCommand == true)
                     {
                         port.Write(pData + "\r");
                     }
