@@ -708,7 +708,7 @@ namespace rendara
             string result = string.Empty;
             SerialPort port = new SerialPort();
             port.PortName = "/dev/ttySAC1";
-            port.BaudRate = 9600;
+            port.BaudRate = cCommon.BAUD_9600;
             port.Parity = Parity.None;
             port.DataBits = 8;
             port.StopBits = StopBits.One;
