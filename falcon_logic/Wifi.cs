@@ -274,11 +274,11 @@ namespace rendara
         public cEMMDevice(string pSerialNumber)
         {
             SerialNumber = pSerialNumber;
-            ReportingInterval = 300;
-            CO2STEL = 30000f;
-            NH3STEL = 25f;
-            CO2TWA = 15000f;
-            NH3TWA = 15f;
+            ReportingInterval = cCommon.EMM_INTERVAL;
+            CO2STEL = cCommon.CO2STEL;
+            NH3STEL = cCommon.NH3STEL;
+            CO2TWA = cCommon.CO2TWA;
+            NH3TWA = cCommon.NH3TWA;
             Records = new cEMMDataRecord[0];
         }
 
@@ -568,10 +568,10 @@ namespace rendara
 
         public static void StartListening()
         {
-            Console.WriteLine("WIFI: StartListening on 192.168.1.10 port " + 443.ToString());
+            Console.WriteLine("WIFI: StartListening on 192.168.1.10 port " + cLogicLayer.WIFI_SOCKET_HTTPS.ToString());
             // Establish the local endpoint for the socket.
             IPAddress ipAddress = IPAddress.Parse("192.168.1.10");
-            IPEndPoint localEndPoint = new IPEndPoint(ipAddress, 443);
+            IPEndPoint localEndPoint = new IPEndPoint(ipAddress, cLogicLayer.WIFI_SOCKET_HTTPS);
 
             // Create a TCP/IP socket.
             Socket listener = new Socket(ipAddress.AddressFamily,
@@ -662,7 +662,7 @@ namespace rendara
                         IPAddress t = ((IPEndPoint)handler.RemoteEndPoint).Address;
 
                         // currently just calls back to logic once full message has been received 
-                        string response = cLogicLayer.ProcessWifiData(t.ToString(), 443, content);
+                        string response = cLogicLayer.ProcessWifiData(t.ToString(), cLogicLayer.WIFI_SOCKET_HTTPS, content);
 
                         // send back a response if needed (e.g. ACK or NACK for device pairing)
                         cLogicLayer.WriteDebugLog("WIFI: Sending response:\r\n" + response, cCommon.eDebugLevels.enhanced);

@@ -56,7 +56,7 @@ namespace rendara
         //Data comms
         private static string _modemSerial = string.Empty;
         private static cCommon.eModemTypes _modemType = cCommon.eModemTypes.None;
-        private static int _modemBaudRate = 9600;
+        private static int _modemBaudRate = cCommon.BAUD_9600;
         private static string _modemFirmwareRevision = string.Empty;
         private static string _modemHardwareRevision = string.Empty;
         private static string _modemDetails = string.Empty;
@@ -149,7 +149,7 @@ namespace rendara
         private static int _sessionMessageNumber = 1;
 
         //2016-09-15
-        private static int _ledBrightnessLevel = 100;
+        private static int _ledBrightnessLevel = cCommon.LED_LEVEL_BRIGHT;
 
         //New LED interface
         private static cCommon.sLED1Alert _led1Alert = new cCommon.sLED1Alert();

@@ -224,7 +224,7 @@ namespace rendara
                         if (_satelliteLocked && ModemPhase.Contains("GPS"))
                         {
                             // this will wait here for a response, ensuring only one string is listened for at a time
-                            string result = cModemSingleton.Instance.GetIridiumGPSData(cCommon.eModemTypes.Iridium, 9600);
+                            string result = cModemSingleton.Instance.GetIridiumGPSData(cCommon.eModemTypes.Iridium, cCommon.BAUD_9600);
                             cGPSDatum gps = DecodeGPSString(result);
                             if (gps.Valid && gps.Time > _iridiumPos.Time)
                             {
@@ -300,7 +300,7 @@ namespace rendara
             //  device on or off multiple times
             if (_alertMode && _lastAlertHoldEvent != DateTime.MinValue)
             {
-                if ((DateTime.UtcNow - _lastAlertHoldEvent).TotalMilliseconds <= 5000)
+                if ((DateTime.UtcNow - _lastAlertHoldEvent).TotalMilliseconds <= cCommon.ALERT_DEBOUNCE)
                     return;
             }
             

@@ -155,16 +155,16 @@ namespace rendara
         {
             get
             {
-                return _modemType == cCommon.eModemTypes.IridiumModem ? (_modemBaudRate == 9600 ? "GPS" : "SBD") + " at " + _modemBaudRate : "Not Applicable";
+                return _modemType == cCommon.eModemTypes.IridiumModem ? (_modemBaudRate == cCommon.BAUD_9600 ? "GPS" : "SBD") + " at " + _modemBaudRate : "Not Applicable";
             }
             set
             {
                 if (_modemType != cCommon.eModemTypes.IridiumModem) return;
 
                 WriteDebugLog("Changing Quake Iridium phase to " + value + " with current baud " + _modemBaudRate, cCommon.eDebugLevels.MODEM);
-                if (value == "GPS" && _modemBaudRate != 9600)
+                if (value == "GPS" && _modemBaudRate != cCommon.BAUD_9600)
                 {
-                    _modemBaudRate = 9600;
+                    _modemBaudRate = cCommon.BAUD_9600;
                 }
                 else if (value == "SBD" && _modemBaudRate != 19200)
                 {
@@ -215,7 +215,7 @@ namespace rendara
                 }
 
                 // if we're in alert mode then the minimum position interval is overridden to 30 seconds
-                return (_alertMode && l_interval > 30) ? 30 : l_interval;
+                return (_alertMode && l_interval > cCommon.ALERT_INTERVAL) ? cCommon.ALERT_INTERVAL : l_interval;
             }
         }
 
@@ -672,13 +672,13 @@ namespace rendara
 
         public static int NextReport { get { return _nextPositionTrigger; } }
 
-        public static uint HeartBeatInterval { get { return 500; } }
+        public static uint HeartBeatInterval { get { return cCommon.HEARTBEAT_MS; } }
 
-        public static uint QueueInterval { get { return 5000; } }
+        public static uint QueueInterval { get { return cCommon.QUEUE_MS; } }
 
-        public static uint RefreshInterval { get { return 1000; } }
+        public static uint RefreshInterval { get { return cCommon.REFRESH_MS; } }
 
-        public static uint GForceInterval { get { return 200; } }
+        public static uint GForceInterval { get { return cCommon.GFORCE_MS; } }
 
         #endregion
 

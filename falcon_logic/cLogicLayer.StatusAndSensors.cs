@@ -648,7 +648,7 @@ namespace rendara {
 				// daytime in bright daylight - brightness is 100%
 				// daytime - brightness is 50%
 				// night - minimal brightness
-				_ledBrightnessLevel = _isDaytime && _ambientLightLevel > 0 ? (_ambientLightLevel <= 100 ? 50 : 100) : 1;
+				_ledBrightnessLevel = _isDaytime && _ambientLightLevel > 0 ? (_ambientLightLevel <= 100 ? cCommon.LED_LEVEL_NORMAL : cCommon.LED_LEVEL_BRIGHT) : cCommon.LED_LEVEL_DIM;
 
 				WriteDebugLog("AMBIENT: " + _ambientLightLevel.ToString() + " (DAYTIME " + _isDaytime.ToString() + ":) BRIGHTNESS SET: " + _ledBrightnessLevel.ToString(), cCommon.eDebugLevels.BRIGHTNESS);
 			}

@@ -164,12 +164,12 @@ namespace rendara
         public static void CheckForUSB()
         {
             WriteDebugLog("Waiting for USB to mount...", cCommon.eDebugLevels.usb);
-            if (System.IO.File.Exists("/dev/sda1"))
+            if (System.IO.File.Exists(cCommon.USB_DEVICE_PATH))
             {
                 WriteDebugLog("CheckForUSB: USB found", cCommon.eDebugLevels.usb);
                 try
                 {
-                    cCommon.mount("/dev/sda1", "/mount/usb", "vfat", (UIntPtr)1024, IntPtr.Zero);
+                    cCommon.mount(cCommon.USB_DEVICE_PATH, cCommon.USB_MOUNT_PATH, "vfat", (UIntPtr)cCommon.MS_NOATIME, IntPtr.Zero);
                     USBMounted = true;
 
                     WriteDebugLog("USB mounted successfully.", cCommon.eDebugLevels.usb);
@@ -185,13 +185,13 @@ namespace rendara
                     throw ex;
                 }
             }
-            else if ((System.IO.File.Exists("/dev/sda")))
+            else if ((System.IO.File.Exists(cCommon.USB_DEVICE_BACKUP_PATH)))
             {
                 // Pendrives formatted RAW (no partition table).
                 WriteDebugLog("CheckForUSB: USB found", cCommon.eDebugLevels.usb);
                 try
                 {
-                    cCommon.mount("/dev/sda", "/mount/usb", "vfat", (UIntPtr)1024, IntPtr.Zero);
+                    cCommon.mount(cCommon.USB_DEVICE_BACKUP_PATH, cCommon.USB_MOUNT_PATH, "vfat", (UIntPtr)cCommon.MS_NOATIME, IntPtr.Zero);
                     USBMounted = true;
 
                     WriteDebugLog("USB mounted successfully.", cCommon.eDebugLevels.usb);
@@ -640,7 +640,7 @@ namespace rendara
         {
             // Split a message up into it's chunks of 6300.
             StringBuilder returnValue = new StringBuilder();
-            int messageParts = Convert.ToInt32(Math.Ceiling(Convert.ToDouble(pMessage.Length) / Convert.ToDouble(6300)));
+            int messageParts = Convert.ToInt32(Math.Ceiling(Convert.ToDouble(pMessage.Length) / Convert.ToDouble(cCommon.MAX_MESSAGE_PART_SIZE)));
             if (messageParts > 1)
             {
                 WriteDebugLog("TX: Queueing text message in " + messageParts.ToString() + "parts.", cCommon.eDebugLevels.evstr);
@@ -696,11 +696,11 @@ namespace rendara
 
                     if (i < messageParts)
                     {
-                        returnValue.Append(pMessage.Substring((i - 1) * 6300, 6300));
+                        returnValue.Append(pMessage.Substring((i - 1) * cCommon.MAX_MESSAGE_PART_SIZE, cCommon.MAX_MESSAGE_PART_SIZE));
                     }
                     else
                     {
-                        returnValue.Append(pMessage.Substring((i - 1) * 6300));
+                        returnValue.Append(pMessage.Substring((i - 1) * cCommon.MAX_MESSAGE_PART_SIZE));
                     }
                     WriteDebugLog("TX: Queueing text message part " + i.ToString() + " " + (!pInclPosition ? string.Empty : "(with position)") + " data: " + returnValue.ToString(), cCommon.eDebugLevels.evstr);
 
