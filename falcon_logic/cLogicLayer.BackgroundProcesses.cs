@@ -634,7 +634,7 @@ namespace rendara
         {
             ChangeAlertStatus(pDeviceMsgID);
             StringBuilder sb = new StringBuilder();
-            sb.Append("<fbto id='" + pDeviceMsgID + "' type='" + "10" + "'>");
+            sb.Append("<fbto id='" + pDeviceMsgID + "' type='" + ((int)cCommon.eFalconMessageTypeToDevice.AlertResponse).ToString() + "'>");
             sb.Append("OK");
             sb.Append("</fbto>");
             return sb.ToString();
@@ -647,7 +647,7 @@ namespace rendara
             }
             StringBuilder sb = new StringBuilder();
 
-            sb.Append("<fbto id='" + pDeviceMsgID + "' type='" + "1" + "'>");
+            sb.Append("<fbto id='" + pDeviceMsgID + "' type='" + ((int)cCommon.eFalconMessageTypeToDevice.StatusResponse).ToString() + "'>");
             sb.Append(string.Format("<st>{0}</st>", SatelliteTime.ToString("dd MMM yyyy HH:mm:ss")));
             if (_fullMessageSent == false)
             {
@@ -690,7 +690,7 @@ namespace rendara
 
             if (_fullMessageSent == false)
             {
-                sb.Append(string.Format("<av>{0}</av>", "1.0.9"));
+                sb.Append(string.Format("<av>{0}</av>", cCommon.MINIMUM_APP_VERSION));
             }
 
             if (_fullMessageSent == false)

@@ -454,7 +454,7 @@ namespace rendara
             if (_nextPositionTrigger < 0) _nextPositionTrigger = (int) ActiveTrackingInterval*1000;
                 // It was busy with something so instruct it to send a position the next time round
             QueueMessage(cCommon.eFalconMessageTypeFromMobile.Config, cCommon.eFalconSubMessageTypeFromMobile.NA,
-                (cCommon.eFalconMessageTypeFromDevice) (-1), pDeviceMsgID, true, true, _currentPos, string.Empty,
+                cCommon.eFalconMessageTypeFromDevice.Unknown, pDeviceMsgID, true, true, _currentPos, string.Empty,
                 cCommon.ByteArrayToString(ConfigToBytes()), cCommon.ePriority.Force);
             var objDevice = new StringBuilder();
             objDevice.Append("<fbto id='" + pDeviceMsgID + "' type='" +

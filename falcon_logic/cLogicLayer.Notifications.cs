@@ -177,7 +177,7 @@ namespace rendara
                 if (Config.FixedWing == false)
                 {
                     //handle hover start
-                    if (_inFlight == true && _inHover == false && _currentPos.Valid && _currentPos.Speed != null && _currentPos.Speed <= 5)
+                    if (_inFlight == true && _inHover == false && _currentPos.Valid && _currentPos.Speed != null && _currentPos.Speed <= cCommon.HELICOPTER_HOVER_SPEED_MINIMUM)
                     {
                         _hoverStart.CopyFrom(_currentPos);
                         _inHover = true;
@@ -185,7 +185,7 @@ namespace rendara
                     else
                     {
                         //handle hover end
-                        if (_inFlight == true && _inHover == true && _currentPos.Valid && _currentPos.Speed != null && _currentPos.Speed > 5)
+                        if (_inFlight == true && _inHover == true && _currentPos.Valid && _currentPos.Speed != null && _currentPos.Speed > cCommon.HELICOPTER_HOVER_SPEED_MINIMUM)
                         {
                             if ((_currentPos.Time - _hoverStart.Time).TotalSeconds > Config.HoverInterval)
                             {
@@ -252,7 +252,7 @@ namespace rendara
                     if (_inFlight == false && _currentPos.Valid && _previousPos.Valid &&
                         ((_currentPos.Altitude != 0 || _currentPos.Altitude == null) &&
                         (_previousPos.Altitude != 0 || _previousPos.Altitude == null) &&
-                        (_currentPos.Altitude - _previousPos.Altitude) > 50 ||
+                        (_currentPos.Altitude - _previousPos.Altitude) > cCommon.HELICOPTER_TAKEOFF_ALTITUDE_CHANGE ||
                         (_previousPos.Speed <= Config.TakeoffSpeed && _currentPos.Speed > Config.TakeoffSpeed)))
                     {
                         //if we are landing we have already flown so we need to send any pending BlockStart/Blockend start times before the takeoff.

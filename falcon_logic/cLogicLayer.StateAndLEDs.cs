@@ -257,7 +257,7 @@ namespace rendara
                         _previousVoltageTimestamp = l_now;
                     }
                     // if we had external power before and still have it
-                    if (_previousVoltage.External > 9 && _currentVoltage.External > 9)
+                    if (_previousVoltage.External > cCommon.SHUTDOWN_EXTERNAL_VOLTAGE && _currentVoltage.External > cCommon.SHUTDOWN_EXTERNAL_VOLTAGE)
                     {
                         _previousVoltageTimestamp = l_now;
                         _previousVoltage = _currentVoltage;
@@ -265,7 +265,7 @@ namespace rendara
                         return true;
                     }
                     // if we had external power before 
-                    else if (_previousVoltage.External > 9 && _currentVoltage.External <= 9)
+                    else if (_previousVoltage.External > cCommon.SHUTDOWN_EXTERNAL_VOLTAGE && _currentVoltage.External <= cCommon.SHUTDOWN_EXTERNAL_VOLTAGE)
                     {
                         // we've lost power , so reset the recorded power
                         WriteDebugLog("POWER: Possible loss of power resetting previous: " + _currentVoltage.External + " " + _previousVoltage.External, cCommon.eDebugLevels.POWER);
@@ -274,7 +274,7 @@ namespace rendara
                         return true;
                     }
                     // if we don't have power and the recorded voltage has no power either
-                    else if (_previousVoltage.External <= 9 && _currentVoltage.External <= 9)
+                    else if (_previousVoltage.External <= cCommon.SHUTDOWN_EXTERNAL_VOLTAGE && _currentVoltage.External <= cCommon.SHUTDOWN_EXTERNAL_VOLTAGE)
                     {
                         // we might have had a temporary power loss
                         // wait 5 seconds
@@ -331,7 +331,7 @@ namespace rendara
                     WriteDebugLog("EXTERNAL POWER: " + _currentVoltage.External + " " + _voltages[0] + " " + _voltages[1] + " " + _voltages[2] + " AVG: " + l_voltage.ToString("00.0") + " INTERNAL VOLTAGE: " + _currentVoltage.Internal.ToString("00.0"), cCommon.eDebugLevels.POWER);
 
                     // we have power if the voltage is greater than 9 volts - no discrimination around network voltages
-                    return l_voltage > 9;
+                    return l_voltage > cCommon.SHUTDOWN_EXTERNAL_VOLTAGE;
                 }
             }
         }
@@ -965,7 +965,7 @@ namespace rendara
         {
             get
             {
-                if (_powerMode == cCommon.ePowerMode.Shutdown && _currentVoltage.External > 9)
+                if (_powerMode == cCommon.ePowerMode.Shutdown && _currentVoltage.External > cCommon.SHUTDOWN_EXTERNAL_VOLTAGE)
                 {
                     _led5Power.State = cCommon.eLED5State.ChargingPile;
                 }

@@ -1018,7 +1018,7 @@ namespace rendara {
             }
 
             // low voltage: the voltage fell below the configured limit from a start above it, while there is still external power (over 9 volts)
-            if (!_warnedVoltage && _startVoltage > Config.LowVoltage && average < Config.LowVoltage && average > 9)
+            if (!_warnedVoltage && _startVoltage > Config.LowVoltage && average < Config.LowVoltage && average > cCommon.SHUTDOWN_EXTERNAL_VOLTAGE)
             {
                 _warnedVoltage = true;
                 WriteDebugLog("LOW VOLTAGE TRIGGERED (" + average.ToString("0.0") + " Vdc < " + Config.LowVoltage.ToString() + ")", cCommon.eDebugLevels.POWER);
