@@ -284,8 +284,7 @@ namespace rendara
 
         public void AddRecord(cEMMDataRecord pRecord)
         {
-            DateTime n = DateTime.UtcNow;
-            Console.WriteLine(n.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Adding record to array of size " + Records.Length.ToString());
+            Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Adding record to array of size " + Records.Length.ToString());
             Array.Resize(ref Records, Records.Length + 1);
             Records[Records.Length - 1] = pRecord;
             Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " Device " + SerialNumber + " now has " + Records.Length.ToString() + " records... ");

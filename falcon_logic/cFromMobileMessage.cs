@@ -241,10 +241,10 @@ namespace rendara
                 _position[3] = System.Convert.ToByte(_fieldValue);   //5
                 _byteNumberDebug = 3;
                 _fieldValue = (System.Convert.ToInt32(_dblDegrees) & 63) >> 2;
-                _fieldValue += (System.Convert.ToInt32(_intLatDegrees) & 15) << 4;
+                _fieldValue += (_intLatDegrees & 15) << 4;
                 _position[4] = System.Convert.ToByte(_fieldValue);   //6
                 _byteNumberDebug = 4;
-                _fieldValue = (System.Convert.ToInt32(_intLatDegrees) & 127) >> 4;
+                _fieldValue = (_intLatDegrees & 127) >> 4;
                 if (Position.Latitude <= 0) { _fieldValue += 8; }
                 //Longitude - first encode to Degrees, Minutes, .01 minutes
                 int _intLongDegrees = System.Convert.ToInt32(System.Math.Abs(System.Math.Truncate(Position.Longitude)));
@@ -265,10 +265,10 @@ namespace rendara
                 _byteNumberDebug = 6;
                 _fieldValue = (System.Convert.ToInt32(_dblMinutes) & 63) >> 5;
                 _fieldValue += (System.Convert.ToInt32(_dblDegrees) & 63) << 1;
-                _fieldValue += (System.Convert.ToInt32(_intLongDegrees) & 1) << 7;
+                _fieldValue += (_intLongDegrees & 1) << 7;
                 _position[7] = System.Convert.ToByte(_fieldValue);   //9
                 _byteNumberDebug = 7;
-                _fieldValue = (System.Convert.ToInt32(_intLongDegrees) & 255) >> 1;
+                _fieldValue = (_intLongDegrees & 255) >> 1;
                 if (Position.Longitude <= 0) { _fieldValue += 128; }
                 _position[8] = System.Convert.ToByte(_fieldValue);   //A
                 _byteNumberDebug = 8;

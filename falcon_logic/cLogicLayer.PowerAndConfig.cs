@@ -126,8 +126,7 @@ namespace rendara
 					}
 					catch(System.Exception ex)
 					{
-						System.DateTime debugTimestamp = System.DateTime.UtcNow;
-						System.Console.WriteLine(debugTimestamp.ToString("dd MMM yyyy HH:mm:ss.ffff") + " CONFIG: Error loading initial config\r\n" + ex.ToString());
+						System.Console.WriteLine(System.DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " CONFIG: Error loading initial config\r\n" + ex.ToString());
 					}
 
 					// enable the proximity lock if a distance is configured
@@ -741,7 +740,7 @@ namespace rendara
                 c.TextLimit = GetMappingTextLimit(b >> 5);
 
                 b = pConfig[1];
-                c.TrackingIntervalStationary = GetMappingTrackingInterval(System.Convert.ToInt32(b & 0xF));
+                c.TrackingIntervalStationary = GetMappingTrackingInterval(b & 0xF);
                 c.TrackingIntervalTaxi = GetMappingTrackingInterval(b >> 4);
 
                 b = pConfig[2];

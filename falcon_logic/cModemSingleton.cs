@@ -345,8 +345,7 @@ namespace rendara
             {
                 if (ex is TimeoutException)
                 {
-                    DateTime lNow = DateTime.UtcNow;
-                    Console.WriteLine(lNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " MODEM: Timeout.");
+                    Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " MODEM: Timeout.");
                 }
                 else if ((ex is SystemException) && (ex.Message.Contains("temporarily unavailable")))
                     Console.WriteLine(DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss.ffff") + " MODEM: Temporarily unavailable.");
