@@ -529,8 +529,8 @@ namespace rendara
 
             cLogicLayer.WriteDebugLog("WIFI: EMM data logging for " + SerialNumber + " date " + Timestamp.ToString("dd-MMM-yyyy"),cCommon.eDebugLevels.basic);
 
-            string t = cCommon.EMM_PATH + "/" + SerialNumber + "_" + Timestamp.ToString("dd-MMM-yyyy") + ".emm";
-            string f = SerialNumber + "\t" +
+            string fileName = cCommon.EMM_PATH + "/" + SerialNumber + "_" + Timestamp.ToString("dd-MMM-yyyy") + ".emm";
+            string line = SerialNumber + "\t" +
                         FirmwareVersion + "\t" +
                         Timestamp.ToString("HH:mm:ss") + "\t" +
                         Battery.ToString() + "\t" +
@@ -542,7 +542,7 @@ namespace rendara
                         NH3WarningLevel.ToString() + "\t" +
                         (WiFiConnected == false ? "0" : "1");
 
-            cLogicLayer.WriteLineToFile(t, f);
+            cLogicLayer.WriteLineToFile(fileName, line);
 
 
         }
@@ -658,10 +658,10 @@ namespace rendara
                     {
 
                         // determine IP address of the sender
-                        IPAddress t = ((IPEndPoint)handler.RemoteEndPoint).Address;
+                        IPAddress clientAddress = ((IPEndPoint)handler.RemoteEndPoint).Address;
 
                         // currently just calls back to logic once full message has been received 
-                        string response = cLogicLayer.ProcessWifiData(t.ToString(), cLogicLayer.WIFI_SOCKET_HTTPS, content);
+                        string response = cLogicLayer.ProcessWifiData(clientAddress.ToString(), cLogicLayer.WIFI_SOCKET_HTTPS, content);
 
                         // send back a response if needed (e.g. ACK or NACK for device pairing)
                         cLogicLayer.WriteDebugLog("WIFI: Sending response:\r\n" + response, cCommon.eDebugLevels.enhanced);

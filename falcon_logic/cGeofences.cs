@@ -124,11 +124,11 @@ namespace rendara
                             double cosAngle = Math.Cos(Angle);
                             double sinAngle = Math.Sin(Angle);
 
-                            double thing1 = Math.Pow(cosAngle * (pLongitude - aX) + sinAngle * (pLatitude - aY), 2);
-                            double thing2 = Math.Pow(sinAngle * (pLongitude - aX) - cosAngle * (pLatitude - aY), 2);
+                            double xSquared = Math.Pow(cosAngle * (pLongitude - aX) + sinAngle * (pLatitude - aY), 2);
+                            double ySquared = Math.Pow(sinAngle * (pLongitude - aX) - cosAngle * (pLatitude - aY), 2);
 
                             // test for whether inside ellipse
-                            double tResult = thing1 / Math.Pow(bX, 2) + thing2 / Math.Pow(bY, 2);
+                            double tResult = xSquared / Math.Pow(bX, 2) + ySquared / Math.Pow(bY, 2);
 
                             return ((tResult <= 1) ? (Permission == cCommon.eGeofencePermission.Outside) : (Permission == cCommon.eGeofencePermission.Inside));
                             #endregion

@@ -158,8 +158,8 @@ namespace rendara
                                     MoveMessageToReceived(IncomingQueue.Queue[i], true);
                                     break;
                                 case cCommon.eFalconMessageTypeToMobile.eDeviceDataRequestPendingResponse:   // device wants our pending message requests
-                                    string configJSON = cCommon.ByteArrayToString(ConfigToBytes());
-                                    QueueMessage(cCommon.eFalconMessageTypeFromMobile.eSerialisedMobileConfig, cCommon.eFalconSubMessageTypeFromMobile.NONE, cCommon.eFalconMessageTypeFromDevice.NONE, string.Empty, true, true, _currentPos, string.Empty, configJSON);
+                                    string configHex = cCommon.ByteArrayToString(ConfigToBytes());
+                                    QueueMessage(cCommon.eFalconMessageTypeFromMobile.eSerialisedMobileConfig, cCommon.eFalconSubMessageTypeFromMobile.NONE, cCommon.eFalconMessageTypeFromDevice.NONE, string.Empty, true, true, _currentPos, string.Empty, configHex);
                                     MoveMessageToReceived(IncomingQueue.Queue[i], true);
                                     break;
                                 case cCommon.eFalconMessageTypeToMobile.eDeviceDataMapMarkersResponse:

@@ -106,7 +106,7 @@ namespace rendara
         private static DateTime _lastBluetoothPressed = DateTime.MinValue;
         private static DateTime _lastPowerPressed = DateTime.MinValue;
         private static int _pressCountAlert = 0;
-        private static int _pressCountWifiSignal = 0;
+        private static int _pressCountSatelliteSignal = 0;
         private static int _pressCountWifi = 0;
         private static int _pressCountBluetooth = 0;
         private static int _pressCountPower = 0;

@@ -425,7 +425,7 @@ namespace rendara
                 char? fixType = null;
                 int? satellites = null;
 
-                bool locked = false;
+                bool noFix = false;
 
                 string[] sections = pGPSLine.Split(',');
                 
@@ -521,7 +521,7 @@ namespace rendara
                                             _isDaytime = (hourAdjust >= 6 && hourAdjust < 18);
                                     }
 
-                                    if (fixType != null && (int)fixType == 0x2F) locked = true;
+                                    if (fixType != null && (int)fixType == 0x2F) noFix = true;
                                 }
                             }
                             break;
@@ -621,13 +621,13 @@ namespace rendara
                 // for Skywave and QUAKE, reset the modem if GPS has gone too long without a fix
                 if (_modemType == cCommon.eModemTypes.Skywave || _modemType == cCommon.eModemTypes.QUAKE)
                 {
-                    if (!locked)
+                    if (!noFix)
                     {
                         if (_reInitModemGPS > 0)
                             WriteDebugLog("MODEM: GPS acquired...", cCommon.eDebugLevels.GPS);
                         _reInitModemGPS = 0;
                     }
-                    else if (locked && MillisecondsSinceStart > 120000)
+                    else if (noFix && MillisecondsSinceStart > 120000)
                     {
                         if (_reInitModemGPS == 0)
                         {

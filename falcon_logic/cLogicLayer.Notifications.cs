@@ -312,18 +312,18 @@ namespace rendara
                     {
                         double _rateOfAscent = ((_currentPos.Altitude - _previousPosForCruise.Altitude) ?? double.NaN) / (_currentPos.Time - _previousPosForCruise.Time).TotalMinutes;
 
-                        string _val3 = Math.Round(_rateOfAscent, 2) + " m/min";
+                        string _rateOfChange = Math.Round(_rateOfAscent, 2) + " m/min";
 
-                        WriteDebugLog("Rate of change: " + _val3 + "\r\nCurrent Alt: " + _currentPos.Altitude + "\r\nPrev Alt: " + _previousPosForCruise.Altitude + "\r\nTimeDelta: " + (_currentPos.Time - _previousPosForCruise.Time).TotalMinutes + "\r\nCurrent Time: " + _currentPos.Time + "\r\nPrev Time: " + _previousPosForCruise.Time, cCommon.eDebugLevels.notification);
+                        WriteDebugLog("Rate of change: " + _rateOfChange + "\r\nCurrent Alt: " + _currentPos.Altitude + "\r\nPrev Alt: " + _previousPosForCruise.Altitude + "\r\nTimeDelta: " + (_currentPos.Time - _previousPosForCruise.Time).TotalMinutes + "\r\nCurrent Time: " + _currentPos.Time + "\r\nPrev Time: " + _previousPosForCruise.Time, cCommon.eDebugLevels.notification);
 
                         if (Config.RateOfChangeAscent != 0 && _rateOfAscent > Config.RateOfChangeAscent)
                         {
                             if (Config.CruiseNotification != cCommon.eNotificationType.None)
                             {
                                 if (Config.CruiseNotification == cCommon.eNotificationType.Send)
-                                    QueueMessage(cCommon.eFalconMessageTypeFromMobile.RateOfAscent, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, _val3, _val3, cCommon.ePriority.Normal);
+                                    QueueMessage(cCommon.eFalconMessageTypeFromMobile.RateOfAscent, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, _rateOfChange, _rateOfChange, cCommon.ePriority.Normal);
 
-                                WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.RateOfAscent), _val3, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
+                                WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.RateOfAscent), _rateOfChange, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
                             }
 
                             WriteDebugLog("RATE OF ASCENT TRIGGERED (" + _currentPos.Time + ")", cCommon.eDebugLevels.notification);
@@ -334,9 +334,9 @@ namespace rendara
                             if (Config.CruiseNotification != cCommon.eNotificationType.None)
                             {
                                 if (Config.CruiseNotification == cCommon.eNotificationType.Send)
-                                    QueueMessage(cCommon.eFalconMessageTypeFromMobile.RateOfDescent, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, _val3, _val3, cCommon.ePriority.Normal);
+                                    QueueMessage(cCommon.eFalconMessageTypeFromMobile.RateOfDescent, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, "", true, true, _currentPos, _rateOfChange, _rateOfChange, cCommon.ePriority.Normal);
 
-                                WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.RateOfDescent), _val3, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
+                                WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.RateOfDescent), _rateOfChange, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
                             }
 
                             WriteDebugLog("RATE OF DESCENT TRIGGERED (" + _currentPos.Time + ")", cCommon.eDebugLevels.notification);

@@ -607,7 +607,7 @@ namespace rendara
 		private static string ProcessEMMData(cWifiMessage pEMMData)
 		{
 			bool first = false;
-			string seri = string.Empty;
+			string serial = string.Empty;
 			bool ok = false;
 			cEMMDevice d = null;
 
@@ -632,7 +632,7 @@ namespace rendara
 					EMMDevices = new cEMMDeviceArray(0);
 
 				// cache our serial number for processing in this method
-				seri = r.SerialNumber;
+				serial = r.SerialNumber;
 
 				// is this a file we know about
 				d = EMMDevices.FindDevice(r.SerialNumber);
@@ -669,13 +669,13 @@ namespace rendara
 				if(first == true)
 				{
 					// JSON inc. Alarm thresholds
-					string response = "{\"sn\":\"" + seri + "\",\"ts\":\"" + SatelliteTime.ToString("dd/MM/yyyy HH:mm:ss") + "\",\"i\":" + d.ReportingInterval.ToString() + ",\"CS\":" + d.CO2STEL.ToString() + ",\"NS\":" + d.NH3STEL.ToString() + "}";
+					string response = "{\"sn\":\"" + serial + "\",\"ts\":\"" + SatelliteTime.ToString("dd/MM/yyyy HH:mm:ss") + "\",\"i\":" + d.ReportingInterval.ToString() + ",\"CS\":" + d.CO2STEL.ToString() + ",\"NS\":" + d.NH3STEL.ToString() + "}";
 					pEMMData.Response = "{\"s\":true,\"msg\":" + response + "}<EOF>";
 				}
 				else
 				{
 					// JSON inc. Alarm thresholds
-					string response = "{\"sn\":\"" + seri + "\",\"ts\":\"" + SatelliteTime.ToString("dd/MM/yyyy HH:mm:ss") + "\",\"i\":" + d.ReportingInterval.ToString() + ",\"CS\":" + d.CO2STEL.ToString() + ",\"CT\":" + d.CO2TWA.ToString() + ",\"NS\":" + d.NH3STEL.ToString() + "}";
+					string response = "{\"sn\":\"" + serial + "\",\"ts\":\"" + SatelliteTime.ToString("dd/MM/yyyy HH:mm:ss") + "\",\"i\":" + d.ReportingInterval.ToString() + ",\"CS\":" + d.CO2STEL.ToString() + ",\"CT\":" + d.CO2TWA.ToString() + ",\"NS\":" + d.NH3STEL.ToString() + "}";
 					pEMMData.Response = "{\"s\":true,\"msg\":" + response + "}<EOF>";
 				}
 				pEMMData.Status = cCommon.eWifiBufferStatus.Sent;

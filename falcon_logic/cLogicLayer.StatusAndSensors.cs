@@ -1074,7 +1074,7 @@ namespace rendara {
 
             if (CheckButton("ALERT", (buttons & (int)cCommon.eButtonStates.AlertPressed) != 0, ref _lastAlertPressed, ref _pressCountAlert, ref _buttonStateAlert) == cCommon.eButtonState.Held)
                 ChangeAlertStatus(string.Empty);
-            CheckButton("SATELLITE", (buttons & (int)cCommon.eButtonStates.SatelliteSignalPressed) != 0, ref _lastSatelliteSignalPressed, ref _pressCountWifiSignal, ref _buttonStateSatelliteSignal);
+            CheckButton("SATELLITE", (buttons & (int)cCommon.eButtonStates.SatelliteSignalPressed) != 0, ref _lastSatelliteSignalPressed, ref _pressCountSatelliteSignal, ref _buttonStateSatelliteSignal);
             CheckButton("WIFI", (buttons & (int)cCommon.eButtonStates.WifiPressed) != 0, ref _lastWifiPressed, ref _pressCountWifi, ref _buttonStateWifi);
             CheckButton("BLUETOOTH", (buttons & (int)cCommon.eButtonStates.BluetoothPressed) != 0, ref _lastBluetoothPressed, ref _pressCountBluetooth, ref _buttonStateBluetooth);
             CheckButton("POWER", (buttons & (int)cCommon.eButtonStates.PowerPressed) != 0, ref _lastPowerPressed, ref _pressCountPower, ref _buttonStatePower);

@@ -225,12 +225,12 @@ namespace rendara
                         if (!_usbLogName.Contains(SatelliteTime.ToString("yyyyMMdd")))
                         {
                             // Set the new file name.
-                            string fromname;
+                            string logText;
                             string newname = _usbLogName + "." + SatelliteTime.ToString("yyyyMMdd");
 
-                            fromname = System.IO.File.ReadAllText("/mount/usb/logs/db_" + _usbLogName + ".log");
-                            fromname = System.Text.RegularExpressions.Regex.Replace(fromname, "<NODATE>", SatelliteTime.ToString("dd MMM yyyy"));
-                            System.IO.File.WriteAllText("/mount/usb/logs/db_" + newname + ".log", fromname);
+                            logText = System.IO.File.ReadAllText("/mount/usb/logs/db_" + _usbLogName + ".log");
+                            logText = System.Text.RegularExpressions.Regex.Replace(logText, "<NODATE>", SatelliteTime.ToString("dd MMM yyyy"));
+                            System.IO.File.WriteAllText("/mount/usb/logs/db_" + newname + ".log", logText);
                             System.IO.File.SetCreationTimeUtc("/mount/usb/logs/db_" + newname + ".log", SatelliteTime.AddMilliseconds(-MillisecondsSinceStart));
                             System.IO.File.Delete("/mount/usb/logs/db_" + _usbLogName + ".log");
 
@@ -431,14 +431,14 @@ namespace rendara
                 {
                     if (result == "ERROR")
                     {
-                        string rStr = QueueATCommand("ATS80?", false, false, 10);
+                        string errorNumber = QueueATCommand("ATS80?", false, false, 10);
                         if (returnValue.ContainsKey("ERROR"))
                         {
-                            returnValue.Add("ERROR" + duplicate++.ToString(), commandResult + " (" + rStr + ")");
+                            returnValue.Add("ERROR" + duplicate++.ToString(), commandResult + " (" + errorNumber + ")");
                         }
                         else
                         {
-                            returnValue.Add("ERROR", commandResult + " (" + rStr + ")");
+                            returnValue.Add("ERROR", commandResult + " (" + errorNumber + ")");
                         }
                     }
                     else

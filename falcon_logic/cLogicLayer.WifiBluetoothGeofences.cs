@@ -28,12 +28,12 @@ namespace rendara
             while (pIncoming != string.Empty)
             {
                 cWifiMessage message = null;
-                cWifiIncomingQueue IncomingQueue = WifiQueues[pClientIP];
-                if (IncomingQueue.Size > 0)
+                cWifiIncomingQueue wifiQueue = WifiQueues[pClientIP];
+                if (wifiQueue.Size > 0)
                 {
-                    if (IncomingQueue.Queue[IncomingQueue.Size - 1].Status == Common.eWifiBufferStatus.InProcess)
+                    if (wifiQueue.Queue[wifiQueue.Size - 1].Status == Common.eWifiBufferStatus.InProcess)
                     {
-                        message = IncomingQueue.Queue[IncomingQueue.Size - 1];
+                        message = wifiQueue.Queue[wifiQueue.Size - 1];
                     }
                     else
                     {
