@@ -516,22 +516,22 @@ namespace rendara {
 			// other modems have to request it specifically
 			else
 			{
-				DateTime pResult = DateTime.MinValue;
+				DateTime lResult = DateTime.MinValue;
 				Dictionary<string, string> responses = SendATCommand("AT%UTC", true, true);
 				foreach (KeyValuePair<string, string> pair in responses)
 				{
 					if (pair.Key != "AT%UTC" && pair.Key != "ERROR" && pair.Key != "OK")
 					{
-						if (!DateTime.TryParse(pair.Value, out pResult))
+						if (!DateTime.TryParse(pair.Value, out lResult))
 							WriteDebugLog("ERROR: Parsing satellite time " + pair.Value, cCommon.eDebugLevels.SATELLITE);
 					}
 				}
 
 				// for first AT satellite check - correct everything when we get it
-				if (pResult != DateTime.MinValue && pResult.Year > 2014 && pResult.Year < 2100 && (!_correctedTime))
-					CorrectTime(pResult, "AT%UTC");
+				if (lResult != DateTime.MinValue && lResult.Year > 2014 && lResult.Year < 2100 && (!_correctedTime))
+					CorrectTime(lResult, "AT%UTC");
 
-				return pResult;
+				return lResult;
 			}
 		}
 
@@ -612,11 +612,11 @@ namespace rendara {
 				foreach (KeyValuePair<string, string> pair in responses)
 				{
 					// check that the returned value is a number
-					double pResult = double.MinValue;
-					if (double.TryParse(pair.Value, out pResult))
+					double lResult = double.MinValue;
+					if (double.TryParse(pair.Value, out lResult))
 					{
 						WriteDebugLog("TEMP: received value " + pair.Value, cCommon.eDebugLevels.GPS);
-						_temperature = pResult / 10;
+						_temperature = lResult / 10;
 						break;
 					}
 				}

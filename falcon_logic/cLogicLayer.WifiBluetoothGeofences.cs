@@ -180,42 +180,42 @@ namespace rendara
 
             WriteDebugLog("RX: Received data " + pIncoming, Common.eDebugLevels.diagSerialPort);
 
-            string pCurrent = pIncoming;
-            cBluetoothMessage pProcessing = null;
+            string lCurrent = pIncoming;
+            cBluetoothMessage lProcessing = null;
             if (BluetoothQueue.Size > 0)
             {
                 if (BluetoothQueue.Queue[BluetoothQueue.Size - 1].Status == Common.eBluetoothBufferStatus.InProcess)
                 {
-                    pProcessing = BluetoothQueue.Queue[BluetoothQueue.Size - 1];
+                    lProcessing = BluetoothQueue.Queue[BluetoothQueue.Size - 1];
                 }
                 else
                 {
-                    pProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
-                    BluetoothQueue.AddMessage(pProcessing);
+                    lProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
+                    BluetoothQueue.AddMessage(lProcessing);
                 }
             }
             else
             {
-                pProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
-                BluetoothQueue.AddMessage(pProcessing);
+                lProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
+                BluetoothQueue.AddMessage(lProcessing);
             }
 
-            pCurrent = pProcessing.Request + pCurrent;
+            lCurrent = lProcessing.Request + lCurrent;
             while (true)
             {
-                WriteDebugLog("RX: pCurrent=" + pCurrent, Common.eDebugLevels.diagSerialPort);
+                WriteDebugLog("RX: pCurrent=" + lCurrent, Common.eDebugLevels.diagSerialPort);
 
-                pCurrent = pCurrent.Contains("<fbti") ? pCurrent.Substring(pCurrent.IndexOf("<fbti")) : string.Empty;
-                if (pCurrent.Contains("</fbti>"))
+                lCurrent = lCurrent.Contains("<fbti") ? lCurrent.Substring(lCurrent.IndexOf("<fbti")) : string.Empty;
+                if (lCurrent.Contains("</fbti>"))
                 {
-                    pProcessing.Request = pCurrent.Substring(0, pCurrent.IndexOf("</fbti>") + "</fbti>".Length);
+                    lProcessing.Request = lCurrent.Substring(0, lCurrent.IndexOf("</fbti>") + "</fbti>".Length);
 
-                    pProcessing.Status = Common.eBluetoothBufferStatus.Complete;
-                    pCurrent = pCurrent.Replace(pProcessing.Request, string.Empty);
-                    if (pCurrent != string.Empty)
+                    lProcessing.Status = Common.eBluetoothBufferStatus.Complete;
+                    lCurrent = lCurrent.Replace(lProcessing.Request, string.Empty);
+                    if (lCurrent != string.Empty)
                     {
-                        pProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
-                        BluetoothQueue.AddMessage(pProcessing);
+                        lProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
+                        BluetoothQueue.AddMessage(lProcessing);
                     }
                 }
                 else
@@ -224,9 +224,9 @@ namespace rendara
                 }
             }
 
-            if (pCurrent != string.Empty)
+            if (lCurrent != string.Empty)
             {
-                pProcessing.Request = pCurrent;
+                lProcessing.Request = lCurrent;
             }
 
             WriteDebugLog("RX: Completed processing incoming bluetooth", Common.eDebugLevels.diagSerialPort);
