@@ -14,7 +14,7 @@ namespace rendara
 					System.Console.WriteLine("Aborting shutdown process...");
 					_shutdownInProgress = false;
 					ShutdownComplete = false;
-				}//if(_shutdownInProas
+				}//if(_shutdownInProgress)
 
 				// set modes to default
 				_powerMode = cCommon.ePowerMode.Normal;
@@ -404,7 +404,7 @@ namespace rendara
 				WriteDebugLog("Error in PowerUpRoutine: " + ex.ToString(), cCommon.eDebugLevels.Minimal);
 				return false;
 			}//catch(System.Exception ex)
-		}//private static bool inPowerUpRoutine()
+		}//private static bool PowerUpRoutine()
 
 		/// <summary>
 		/// Conducts the power down after the external power is lost: the power down messages are queued and given time to
