@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using rendara;
-using Common = rendara.cCommon;
 using Newtonsoft.Json;
 
 namespace rendara
@@ -22,7 +21,7 @@ namespace rendara
                 WifiQueues.Add(pClientIP, new cWifiIncomingQueue(0));
             }
 
-            WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: Received Wifi data " + pIncoming + " from " + pClientIP, Common.eDebugLevels.diagWiFi);
+            WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: Received Wifi data " + pIncoming + " from " + pClientIP, cCommon.eDebugLevels.diagWiFi);
 
             string result = string.Empty;
             while (pIncoming != string.Empty)
@@ -31,27 +30,27 @@ namespace rendara
                 cWifiIncomingQueue wifiQueue = WifiQueues[pClientIP];
                 if (wifiQueue.Size > 0)
                 {
-                    if (wifiQueue.Queue[wifiQueue.Size - 1].Status == Common.eWifiBufferStatus.InProcess)
+                    if (wifiQueue.Queue[wifiQueue.Size - 1].Status == cCommon.eWifiBufferStatus.InProcess)
                     {
                         message = wifiQueue.Queue[wifiQueue.Size - 1];
                     }
                     else
                     {
-                        message = new cWifiMessage(pClientIP, Common.eWifiBufferStatus.InProcess, DateTime.UtcNow);
+                        message = new cWifiMessage(pClientIP, cCommon.eWifiBufferStatus.InProcess, DateTime.UtcNow);
                         WifiQueues[pClientIP].AddMessage(message);
                     }
                 }
                 else
                 {
-                    message = new cWifiMessage(pClientIP, Common.eWifiBufferStatus.InProcess, DateTime.UtcNow);
+                    message = new cWifiMessage(pClientIP, cCommon.eWifiBufferStatus.InProcess, DateTime.UtcNow);
                     WifiQueues[pClientIP].AddMessage(message);
                 }
                 pIncoming = message.Request + pIncoming;
-                WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: pCurrent=" + pIncoming, Common.eDebugLevels.diagWiFi);
+                WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: pCurrent=" + pIncoming, cCommon.eDebugLevels.diagWiFi);
                 bool end = false;
                 if (pIncoming.IndexOf("POST") == 0 || pIncoming.Contains("HTTP/1.1"))
                 {
-                    WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: " + pIncoming, Common.eDebugLevels.diagWiFi);
+                    WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: " + pIncoming, cCommon.eDebugLevels.diagWiFi);
                     if (pIncoming.Contains("<EOF>"))
                     {
                         end = true;
@@ -60,7 +59,7 @@ namespace rendara
                 else
                 {
                     pIncoming = pIncoming.Contains("<fbti") ? pIncoming.Substring(pIncoming.IndexOf("<fbti")) : string.Empty;
-                    WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: pIncoming(1) =" + pIncoming, Common.eDebugLevels.diagWiFi);
+                    WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: pIncoming(1) =" + pIncoming, cCommon.eDebugLevels.diagWiFi);
                     end = pIncoming.Contains("</fbti>");
                 }
 
@@ -70,9 +69,9 @@ namespace rendara
                     {
                         message.Request = pIncoming.Substring(0, pIncoming.IndexOf("</fbti>") + "</fbti>".Length);
                         result = result + ProcessDeviceRequest(message);
-                        message.Status = Common.eWifiBufferStatus.Processed;
+                        message.Status = cCommon.eWifiBufferStatus.Processed;
                         pIncoming = pIncoming.Replace(message.Request, string.Empty);
-                        WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: pIncoming(2)=" + pIncoming, Common.eDebugLevels.diagWiFi);
+                        WriteDebugLog("WIFI (" + pPortNumber.ToString() + ") RX: pIncoming(2)=" + pIncoming, cCommon.eDebugLevels.diagWiFi);
                     }
                     else
                     {
@@ -80,7 +79,7 @@ namespace rendara
                         if (jsonStart < 0)
                         {
                             message.Request = string.Empty;
-                            message.Status = Common.eWifiBufferStatus.Processed;
+                            message.Status = cCommon.eWifiBufferStatus.Processed;
                             pIncoming = pIncoming.Substring(pIncoming.IndexOf("<EOF>") + "<EOF>".Length).Trim();
                             continue;
                         }
@@ -94,12 +93,12 @@ namespace rendara
                         pIncoming = pIncoming.Substring(jsonStart);
                         message.Request = pIncoming.Substring(0, pIncoming.IndexOf("<EOF>") + "<EOF>".Length);
                         message.Request = message.Request.Replace("<EOF>", string.Empty).Trim();
-                        WriteDebugLog("********************************** Have an EMM Message to process: " + message.Request, Common.eDebugLevels.diagWiFi);
-                        message.Status = Common.eWifiBufferStatus.Complete;
+                        WriteDebugLog("********************************** Have an EMM Message to process: " + message.Request, cCommon.eDebugLevels.diagWiFi);
+                        message.Status = cCommon.eWifiBufferStatus.Complete;
                         result = result + ProcessEMMData(message);
-                        message.Status = Common.eWifiBufferStatus.Processed;
+                        message.Status = cCommon.eWifiBufferStatus.Processed;
                         pIncoming = pIncoming.Substring(pIncoming.IndexOf("<EOF>") + "<EOF>".Length).Trim();
-                        WriteDebugLog("WIFI EMM RX: pIncoming(2)=" + pIncoming, Common.eDebugLevels.diagWiFi);
+                        WriteDebugLog("WIFI EMM RX: pIncoming(2)=" + pIncoming, cCommon.eDebugLevels.diagWiFi);
                     }
                 }
                 else
@@ -117,7 +116,7 @@ namespace rendara
 
         public static void InitWifi()
         {
-            WriteDebugLog("WIFI: initialising the access point...", Common.eDebugLevels.diagWiFi);
+            WriteDebugLog("WIFI: initialising the access point...", cCommon.eDebugLevels.diagWiFi);
             if (WifiQueues == null)
             {
                 WifiQueues = new Dictionary<string, cWifiIncomingQueue>();
@@ -128,18 +127,18 @@ namespace rendara
 
         public static void DisconnectWifi(int pPortNumber)
         {
-            WriteDebugLog("WIFI (" + pPortNumber.ToString() + "): disconnecting...", Common.eDebugLevels.diagWiFi);
+            WriteDebugLog("WIFI (" + pPortNumber.ToString() + "): disconnecting...", cCommon.eDebugLevels.diagWiFi);
             _wifiConnect = false;
             if (WifiQueues != null)
             {
                 WifiQueues.Clear();
             }
-            WiFiSetState(Common.eLED3State.Off);
+            WiFiSetState(cCommon.eLED3State.Off);
         }
 
-        public static void WiFiSetState(Common.eLED3State pState)
+        public static void WiFiSetState(cCommon.eLED3State pState)
         {
-            WriteDebugLog("WIFI: LED state " + _led3Wifi.State.ToString() + " -> " + pState.ToString(), Common.eDebugLevels.diagWiFi);
+            WriteDebugLog("WIFI: LED state " + _led3Wifi.State.ToString() + " -> " + pState.ToString(), cCommon.eDebugLevels.diagWiFi);
             _led3Wifi.State = pState;
         }
         #endregion
@@ -147,7 +146,7 @@ namespace rendara
 
         public static void InitBluetooth()
         {
-            WriteDebugLog("BT: initialising bluetooth...", Common.eDebugLevels.diagSerialPort);
+            WriteDebugLog("BT: initialising bluetooth...", cCommon.eDebugLevels.diagSerialPort);
             if (BluetoothQueue == null)
             {
                 BluetoothQueue = new cBluetoothIncomingQueue(0);
@@ -159,7 +158,7 @@ namespace rendara
         {
             if (!cHardwareAPI.BluetoothBusyWriting)
             {
-                WriteDebugLog("RX: Checking for bluetooth data" + (!cHardwareAPI.BluetoothPaired ? " (NOT PAIRED)" : " (PAIRED)"), Common.eDebugLevels.diagSerialPort);
+                WriteDebugLog("RX: Checking for bluetooth data" + (!cHardwareAPI.BluetoothPaired ? " (NOT PAIRED)" : " (PAIRED)"), cCommon.eDebugLevels.diagSerialPort);
 
                 string input = cHardwareAPI.BluetoothRx();
 
@@ -178,43 +177,43 @@ namespace rendara
                 return;
             }
 
-            WriteDebugLog("RX: Received data " + pIncoming, Common.eDebugLevels.diagSerialPort);
+            WriteDebugLog("RX: Received data " + pIncoming, cCommon.eDebugLevels.diagSerialPort);
 
             string lCurrent = pIncoming;
             cBluetoothMessage lProcessing = null;
             if (BluetoothQueue.Size > 0)
             {
-                if (BluetoothQueue.Queue[BluetoothQueue.Size - 1].Status == Common.eBluetoothBufferStatus.InProcess)
+                if (BluetoothQueue.Queue[BluetoothQueue.Size - 1].Status == cCommon.eBluetoothBufferStatus.InProcess)
                 {
                     lProcessing = BluetoothQueue.Queue[BluetoothQueue.Size - 1];
                 }
                 else
                 {
-                    lProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
+                    lProcessing = new cBluetoothMessage(cCommon.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
                     BluetoothQueue.AddMessage(lProcessing);
                 }
             }
             else
             {
-                lProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
+                lProcessing = new cBluetoothMessage(cCommon.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
                 BluetoothQueue.AddMessage(lProcessing);
             }
 
             lCurrent = lProcessing.Request + lCurrent;
             while (true)
             {
-                WriteDebugLog("RX: pCurrent=" + lCurrent, Common.eDebugLevels.diagSerialPort);
+                WriteDebugLog("RX: pCurrent=" + lCurrent, cCommon.eDebugLevels.diagSerialPort);
 
                 lCurrent = lCurrent.Contains("<fbti") ? lCurrent.Substring(lCurrent.IndexOf("<fbti")) : string.Empty;
                 if (lCurrent.Contains("</fbti>"))
                 {
                     lProcessing.Request = lCurrent.Substring(0, lCurrent.IndexOf("</fbti>") + "</fbti>".Length);
 
-                    lProcessing.Status = Common.eBluetoothBufferStatus.Complete;
+                    lProcessing.Status = cCommon.eBluetoothBufferStatus.Complete;
                     lCurrent = lCurrent.Replace(lProcessing.Request, string.Empty);
                     if (lCurrent != string.Empty)
                     {
-                        lProcessing = new cBluetoothMessage(Common.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
+                        lProcessing = new cBluetoothMessage(cCommon.eBluetoothBufferStatus.InProcess, DateTime.UtcNow);
                         BluetoothQueue.AddMessage(lProcessing);
                     }
                 }
@@ -229,7 +228,7 @@ namespace rendara
                 lProcessing.Request = lCurrent;
             }
 
-            WriteDebugLog("RX: Completed processing incoming bluetooth", Common.eDebugLevels.diagSerialPort);
+            WriteDebugLog("RX: Completed processing incoming bluetooth", cCommon.eDebugLevels.diagSerialPort);
 
             ShowBluetoothQueue();
         }
@@ -244,7 +243,7 @@ namespace rendara
                     {
                         foreach (cBluetoothMessage message in BluetoothQueue.Queue)
                         {
-                            if (message.Status == Common.eBluetoothBufferStatus.Transmitted &&
+                            if (message.Status == cCommon.eBluetoothBufferStatus.Transmitted &&
                                 message.Acknowledged == DateTime.MinValue &&
                                 message.Expiry < SatelliteTime)
                             {
@@ -252,11 +251,11 @@ namespace rendara
                                 foreach (cBluetoothMessage m in BluetoothQueue.Queue)
                                 {
                                     if (m.Id != message.Id &&
-                                        m.RequestType == Common.eFalconMessageTypeFromDevice.GetConfiguration &&
+                                        m.RequestType == cCommon.eFalconMessageTypeFromDevice.GetConfiguration &&
                                         m.Received > message.Received)
                                     {
                                         WriteDebugLog("BT: Skipping retransmission of bluetooth response " + message.Id.ToString() +
-                                        " until " + m.Id.ToString() + " is processed...", Common.eDebugLevels.diagSerialPort);
+                                        " until " + m.Id.ToString() + " is processed...", cCommon.eDebugLevels.diagSerialPort);
                                         exists = true;
                                         break;
                                     }
@@ -265,17 +264,17 @@ namespace rendara
                                 if (!exists && message.Received >= BluetoothQueue.LatestOfType(message.RequestType))
                                 {
                                     WriteDebugLog("BT: Reattempting the transmission of bluetooth response " + message.Id.ToString() +
-                                    " after " + (SatelliteTime - message.Expiry).TotalSeconds.ToString() + " seconds", Common.eDebugLevels.diagSerialPort);
+                                    " after " + (SatelliteTime - message.Expiry).TotalSeconds.ToString() + " seconds", cCommon.eDebugLevels.diagSerialPort);
 
                                     if (message.RetryCount < 3)
                                     {
                                         message.RetryCount = message.RetryCount + 1;
-                                        message.Status = Common.eBluetoothBufferStatus.ReadyToTransmit;
+                                        message.Status = cCommon.eBluetoothBufferStatus.ReadyToTransmit;
                                         message.Expiry = SatelliteTime.AddSeconds(15d);
                                     }
                                     else
                                     {
-                                        message.Status = Common.eBluetoothBufferStatus.TransmissionFailed;
+                                        message.Status = cCommon.eBluetoothBufferStatus.TransmissionFailed;
                                     }
                                 }
                                 else
@@ -283,17 +282,17 @@ namespace rendara
                                     ShowBluetoothQueue();
 
                                     WriteDebugLog("BT: Marking bluetooth response " + message.Id.ToString() +
-                                    " as failed due to later request of type  " + message.RequestType.ToString(), Common.eDebugLevels.diagSerialPort);
-                                    message.Status = Common.eBluetoothBufferStatus.TransmissionFailed;
+                                    " as failed due to later request of type  " + message.RequestType.ToString(), cCommon.eDebugLevels.diagSerialPort);
+                                    message.Status = cCommon.eBluetoothBufferStatus.TransmissionFailed;
                                 }
                             }
 
-                            if (message.Status == Common.eBluetoothBufferStatus.Complete)
+                            if (message.Status == cCommon.eBluetoothBufferStatus.Complete)
                             {
                                 ProcessDeviceRequest(message);
                             }
 
-                            if (message.Status == Common.eBluetoothBufferStatus.ReadyToTransmit)
+                            if (message.Status == cCommon.eBluetoothBufferStatus.ReadyToTransmit)
                             {
                                 ProcessBluetoothResponse(message);
                             }
@@ -312,7 +311,7 @@ namespace rendara
             if (_geofences.Length == 0 || !_currentPos.Valid)
             {
                 _geofenceViolation = false;
-                WriteDebugLog("No geofences to check...", Common.eDebugLevels.diagGeofence);
+                WriteDebugLog("No geofences to check...", cCommon.eDebugLevels.diagGeofence);
                 return;
             }
 
@@ -324,7 +323,7 @@ namespace rendara
 
                 if ((_currentPos.Time - geofence.PositionTimeChecked).TotalSeconds > 60)
                 {
-                    WriteDebugLog("Checking geofence : " + geofence.Name + " (" + x.ToString() + " of " + _geofences.Length.ToString() + ") against position " + _currentPos.Time.ToString(), Common.eDebugLevels.diagGeofence);
+                    WriteDebugLog("Checking geofence : " + geofence.Name + " (" + x.ToString() + " of " + _geofences.Length.ToString() + ") against position " + _currentPos.Time.ToString(), cCommon.eDebugLevels.diagGeofence);
                     if (geofence.Violation(_currentPos.Latitude, _currentPos.Longitude, (int)_currentPos.Altitude))
                     {
                         if (geofence.ViolationReported == DateTime.MinValue)
@@ -333,11 +332,11 @@ namespace rendara
                             {
                                 if (Config.GeofenceNotification == 'N')
                                 {
-                                    QueueMessage(Common.eFalconMessageTypeFromMobile.GeofenceExcursion, Common.eFalconSubMessageTypeFromMobile.None, Common.eFalconMessageTypeFromDevice.None, string.Empty, true, true, _currentPos, string.Empty, geofence.Name, Common.ePriority.High);
+                                    QueueMessage(cCommon.eFalconMessageTypeFromMobile.GeofenceExcursion, cCommon.eFalconSubMessageTypeFromMobile.None, cCommon.eFalconMessageTypeFromDevice.None, string.Empty, true, true, _currentPos, string.Empty, geofence.Name, cCommon.ePriority.High);
                                 }
 
-                                WriteDataLog(MessageTypeToString(Common.eFalconMessageTypeFromMobile.GeofenceExcursion), geofence.Name, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
-                                WriteDebugLog("GEOFENCE VIOLATION TRIGGERED (" + _currentPos.Time.ToString() + ") " + geofence.Name + " at " + _currentPos.Latitude.ToString() + ";" + _currentPos.Longitude.ToString() + ";" + _currentPos.Altitude.ToString(), Common.eDebugLevels.diagGeofence);
+                                WriteDataLog(MessageTypeToString(cCommon.eFalconMessageTypeFromMobile.GeofenceExcursion), geofence.Name, IncomingQueue.Size, ReceivedQueue.Size, OutgoingQueue.Size, CompletedQueue.Size, WifiQueueStatus);
+                                WriteDebugLog("GEOFENCE VIOLATION TRIGGERED (" + _currentPos.Time.ToString() + ") " + geofence.Name + " at " + _currentPos.Latitude.ToString() + ";" + _currentPos.Longitude.ToString() + ";" + _currentPos.Altitude.ToString(), cCommon.eDebugLevels.diagGeofence);
                             }
 
                             geofence.ViolationReported = SatelliteTime;
