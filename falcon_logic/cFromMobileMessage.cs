@@ -27,7 +27,7 @@ namespace rendara
         public string Message;
         private string _data;
         private byte[] _encodedMessage;
-        public int SIN = 128;
+        public int SIN = cCommon.SIN;
         public cCommon.eFlightPhase FlightPhase;
         public bool AlertMode;
         public bool Acknowledged;

@@ -593,7 +593,7 @@ namespace rendara
                 pMsg.Status = pMsg.RequestType == cCommon.eFalconMessageTypeFromDevice.eBTAcknowledged ? cCommon.eBluetoothBufferStatus.eACKNOWLEDGED : cCommon.eBluetoothBufferStatus.eSENT;
                 pMsg.Processed = SatelliteTime;
 
-                pMsg.Expiry = pMsg.Processed.AddSeconds(15);
+                pMsg.Expiry = pMsg.Processed.AddSeconds(cCommon.BLUETOOTH_ACKNOWLEDGE_TIMEOUT);
                 WriteDebugLog("TX: Bluetooth msg " + pMsg.Id + " expiry " + pMsg.Expiry, cCommon.eDebugLevels.BLUETOOTH_TX_RX);
             }
             else

@@ -313,7 +313,7 @@ namespace rendara
 
             _quietModeNextBlip = DateTime.MaxValue;
             _quietMode = false;
-            _quietModeTrigger = SatelliteTime.AddSeconds(120);
+            _quietModeTrigger = SatelliteTime.AddSeconds(cCommon.QUIET_MODE_COUNTDOWN);
             cHardwareAPI.SetLEDs(_ledBrightnessLevel, LED1Alert.Color, _led2SatelliteSignal.Color, _led3Wifi.Color, _led4Bluetooth.Color, _led5Power.Color);
 
             if (_alertMode)

@@ -29,7 +29,7 @@ namespace rendara
                 bool _newBaseline = (_currentPos.Time - _previousPosForCruise.Time).TotalSeconds >= _intervalsForCruise;
                 if (_newBaseline)
                 {
-                    if ((_currentPos.Speed == null) || ((_currentPos.Speed != null) && (_currentPos.Speed < 5)))
+                    if ((_currentPos.Speed == null) || ((_currentPos.Speed != null) && (_currentPos.Speed < cCommon.FLIGHT_PHASE_STATIONARY)))
                         _flightPhase = cCommon.eFlightPhase.Stationary; // We will only trigger on niteresting phases: cruise, climb and descent.
                     else
                     {

@@ -1002,7 +1002,7 @@ namespace rendara
                             _led5Power.Color = cCommon.eLEDColors.Off;
 
                             // advance the next blip on by 15 seconds
-                            _quietModeNextBlip = _quietModeNextBlip.AddSeconds(15);
+                            _quietModeNextBlip = _quietModeNextBlip.AddSeconds(cCommon.QUIET_MODE_BLIP);
                         }
                     }
                     else

@@ -587,7 +587,7 @@ namespace rendara {
                     RenameUSBLogfiles();
 
                 //set up the postion sending to quite mode after 120 seconds
-                _quietModeTrigger = SatelliteTime.AddSeconds(120);
+                _quietModeTrigger = SatelliteTime.AddSeconds(cCommon.QUIET_MODE_COUNTDOWN);
 				WriteDebugLog("Set quiet mode trigger to " + _quietModeTrigger.ToString("yyyy MMM dd HH:mm:ss"), cCommon.eDebugLevels.SATELLITE);
 			}
 
@@ -1095,7 +1095,7 @@ namespace rendara {
                 pState = cCommon.eButtonState.Pressed;
                 _quietModeNextBlip = DateTime.MaxValue;
                 _quietMode = false;
-                _quietModeTrigger = SatelliteTime.AddSeconds(120);
+                _quietModeTrigger = SatelliteTime.AddSeconds(cCommon.QUIET_MODE_COUNTDOWN);
             }
             else if (pDown && pState == cCommon.eButtonState.Pressed && (SatelliteTime - pLastPressed).TotalSeconds >= 3)
             {

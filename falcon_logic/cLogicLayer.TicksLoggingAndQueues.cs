@@ -62,7 +62,7 @@ namespace rendara
                     {
                         WriteDebugLog("Entering quiet mode...", cCommon.eDebugLevels.diags);
                         _quietMode = true;
-                        _quietModeNextBlip = SatelliteTime.AddSeconds(15);
+                        _quietModeNextBlip = SatelliteTime.AddSeconds(cCommon.QUIET_MODE_BLIP);
                     }
 
 

@@ -270,7 +270,7 @@ namespace rendara
                                     {
                                         message.RetryCount = message.RetryCount + 1;
                                         message.Status = cCommon.eBluetoothBufferStatus.ReadyToTransmit;
-                                        message.Expiry = SatelliteTime.AddSeconds(15d);
+                                        message.Expiry = SatelliteTime.AddSeconds(cCommon.BLUETOOTH_ACKNOWLEDGE_TIMEOUT);
                                     }
                                     else
                                     {

@@ -13,7 +13,7 @@ namespace rendara
         public byte[] RawData;
         public string ReceivedData;
         public string Message;
-        public int SIN = 128;
+        public int SIN = cCommon.SIN;
         public int SatelliteLength;
         //Constructor for received
         public cToMobileMessage(cCommon.eReceiveStatus pStatus,  string pForwardMessageName, int pLength, DateTime pReceived)
