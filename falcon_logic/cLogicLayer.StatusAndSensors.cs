@@ -688,7 +688,7 @@ namespace rendara {
 			else
 			{
 				WriteDebugLog("MODEM FAILURE: no response.", cCommon.eDebugLevels.STATUS);
-				diagResult = 1;
+				diagResult = (int)cCommon.eDiagnosticError.Modem;
 			}
 
 			Thread.Sleep(1000);
@@ -708,7 +708,7 @@ namespace rendara {
 				if (results != String.Empty)
 				{
 					WriteDebugLog("Battery diagnostic failure: " + results, cCommon.eDebugLevels.STATUS);
-					diagResult = diagResult + 4;
+					diagResult = diagResult + (int)cCommon.eDiagnosticError.Battery;
 				}
 				Thread.Sleep(1000);
 			}
@@ -725,7 +725,7 @@ namespace rendara {
 				if (results != String.Empty)
 				{
 					WriteDebugLog("Internal storage diagnostic failure: " + results, cCommon.eDebugLevels.STATUS);
-					diagResult = diagResult + 8;
+					diagResult = diagResult + (int)cCommon.eDiagnosticError.InternalStorage;
 				}
 				Thread.Sleep(1000);
 			}
@@ -742,7 +742,7 @@ namespace rendara {
 				if (results != String.Empty)
 				{
 					WriteDebugLog("Bluetooth diagnostic failure: " + results, cCommon.eDebugLevels.STATUS);
-					diagResult = diagResult + 16;
+					diagResult = diagResult + (int)cCommon.eDiagnosticError.Bluetooth;
 				}
 				Thread.Sleep(1000);
 			}
@@ -759,7 +759,7 @@ namespace rendara {
 				if (results != String.Empty)
 				{
 					WriteDebugLog("Antenna diagnostic failure: " + results, cCommon.eDebugLevels.STATUS);
-					diagResult = diagResult + 32;
+					diagResult = diagResult + (int)cCommon.eDiagnosticError.Antenna;
 				}
 				Thread.Sleep(1000);
 			}
