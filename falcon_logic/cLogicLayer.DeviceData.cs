@@ -23,7 +23,7 @@ namespace rendara
             if (MonitorBluetooth)
             {
                 DateTime oxReceived = DateTime.MaxValue, ormReceived = DateTime.MaxValue;
-                DateTime oxQueued = DateTime.MaxValue, ocmReceived = DateTime.MaxValue;
+                DateTime oxQueued = DateTime.MaxValue, ocmQueued = DateTime.MaxValue;
                 var oxMessage = new StringBuilder();
                 var ormMessage = new StringBuilder();
                 var oxqMessage = new StringBuilder();
@@ -125,7 +125,7 @@ namespace rendara
                         if ((userGeneratedOnly && !mc.UserGenerated) ||
                             (!userGeneratedOnly && mc.UserGenerated))
                         {
-                            if (mc.Queued < ocmReceived)
+                            if (mc.Queued < ocmQueued)
                             {
                                 ocmMessage = new StringBuilder();
                                 ocmMessage.Append(string.Format("<m t='{0}' d='O' ", 
@@ -142,7 +142,7 @@ namespace rendara
                                     (mc.EncodedMessage.Length + 1).ToString()));
                                 ocmMessage.Append(MakeXMLSafe(mc.Message, true));
                                 ocmMessage.Append("</m>");
-                                ocmReceived = mc.Queued;
+                                ocmQueued = mc.Queued;
                             }
                         }
                     }
@@ -153,7 +153,7 @@ namespace rendara
                 if (minTick > oxReceived.Ticks) minTick = oxReceived.Ticks;
                 if (minTick > ormReceived.Ticks) minTick = ormReceived.Ticks;
                 if (minTick > oxQueued.Ticks) minTick = oxQueued.Ticks;
-                if (minTick > ocmReceived.Ticks) minTick = ocmReceived.Ticks;
+                if (minTick > ocmQueued.Ticks) minTick = ocmQueued.Ticks;
                 if (minTick == oxReceived.Ticks)
                 {
                     objDevice.Append(oxMessage.ToString());
@@ -173,7 +173,7 @@ namespace rendara
                 {
                     objDevice.Append(oxqMessage.ToString());
                 }
-                else if (minTick == ocmReceived.Ticks)
+                else if (minTick == ocmQueued.Ticks)
                 {
                     objDevice.Append(ocmMessage.ToString());
                 }
