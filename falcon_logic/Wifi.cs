@@ -37,17 +37,17 @@ namespace rendara
             get
             {
                 int k = 0;
-                int l = 0;
+                int lWaiting = 0;
 
                 for (k = 0; k < _queue.Length; k++)
                 {
                     if (_queue[k].Status == cCommon.eWifiBufferStatus.eWifiBufferStatusWaiting)
                     {
-                        l++;
+                        lWaiting++;
                     }
                 }
 
-                return l;
+                return lWaiting;
             }
         }
 
