@@ -1,4 +1,4 @@
-// falcon_control's own interfaces through falcon_logic's code (C8 phone over Bluetooth, C10 LEDs, C11 buttons, C12 G-force):
+// falcon_control's own interfaces through falcon_logic's code (the phone over Bluetooth, LEDs, buttons, G-force):
 // the device files of the hardware stand-in in device/ under the working folder; messages go to a queue of their own.
 using System;
 using System.IO;
@@ -67,7 +67,7 @@ public class DeviceInterfaceTests : IDisposable
 		Set("_quietMode", false);
 	}
 
-	// C8: a frame split across two reads is put together, answered in 20-character parts led by its hash
+	// a frame split across two reads is put together, answered in 20-character parts led by its hash
 	[Fact]
 	public void FrameSplitAcrossReadsIsAnsweredInParts()
 	{
@@ -79,7 +79,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Equal(PhoneOut.Substring(2), xMsg.Response);
 	}
 
-	// C8: an unacknowledged response is resent 3 times and then failed; an acknowledged one is not resent
+	// an unacknowledged response is resent 3 times and then failed; an acknowledged one is not resent
 	[Fact]
 	public void UnacknowledgedResponseIsResentThreeTimesThenFailed()
 	{
@@ -96,7 +96,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Equal(cCommon.eBluetoothBufferStatus.eACKNOWLEDGED, cLogicLayer.BluetoothQueue["6"].Status);
 	}
 
-	// C8: an unknown type and a frame without an id are not answered; id 0 clears the queue and is answered
+	// an unknown type and a frame without an id are not answered; id 0 clears the queue and is answered
 	[Fact]
 	public void UnknownTypeAndMissingIdAreNotAnsweredAndIdZeroClearsTheQueue()
 	{
@@ -107,7 +107,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Contains("<fbto id='0'", PhoneOut);
 	}
 
-	// C8: the flight-times request gives the time of each event the flight has recorded, empty until it has happened
+	// the flight-times request gives the time of each event the flight has recorded, empty until it has happened
 	[Fact]
 	public void FlightTimesGiveTheTakeoffTimeAndNothingForEventsNotYetHappened()
 	{
@@ -125,7 +125,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Contains("<fts><bs></bs><to>" + xTakeoff + "</to><ld></ld><be></be></fts>", PhoneOut);
 	}
 
-	// C8: the message list gives the earliest message; a later one from the server, not given, stays unread
+	// the message list gives the earliest message; a later one from the server, not given, stays unread
 	[Fact]
 	public void MessageListMarksReadOnlyTheMessageItGives()
 	{
@@ -138,7 +138,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Equal(DateTime.MinValue, xLater.Read);
 	}
 
-	// C8 and the power-up: the phone's status and the post-upgrade report give the running firmware's version
+	// the phone's status and the post-upgrade report give the running firmware's version
 	[Fact]
 	public void StatusAndUpgradeReportGiveTheRunningFirmwareVersion()
 	{
@@ -152,7 +152,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.StartsWith(cCommon.FirmwareVersion + "|", Assert.Single(cLogicLayer.OutgoingQueue.Queue).Data);
 	}
 
-	// C8: once an upgrade is prepared, the 5 s tick still answers the phone's files for it
+	// once an upgrade is prepared, the 5 s tick still answers the phone's files for it
 	[Fact]
 	public void UpgradeFileIsAnsweredAfterThePrepare()
 	{
@@ -168,7 +168,7 @@ public class DeviceInterfaceTests : IDisposable
 		finally { Set("_upgrading", false); }
 	}
 
-	// C10: the 500 ms tick writes the colours of the unit's state, at the brightness of the ambient light
+	// the 500 ms tick writes the colours of the unit's state, at the brightness of the ambient light
 	[Fact]
 	public void LedsFollowTheStateAndTheAmbientLight()
 	{
@@ -187,7 +187,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.Equal(cCommon.eLEDColors.Yellow, cLogicLayer.LED4Bluetooth.Color);
 	}
 
-	// C10: once past its trigger the 1 s tick enters quiet mode (the LEDs go out); a button press wakes them
+	// once past its trigger the 1 s tick enters quiet mode (the LEDs go out); a button press wakes them
 	[Fact]
 	public void QuietModeAfterItsTriggerAndAButtonPressWakes()
 	{
@@ -206,7 +206,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.False((bool)Get("_quietMode"));
 	}
 
-	// C11: the alert button held 3 s turns alert mode on with its message, held again off; a short press changes nothing
+	// the alert button held 3 s turns alert mode on with its message, held again off; a short press changes nothing
 	[Fact]
 	public void AlertHeldTogglesAlertModeAndAShortPressDoesNot()
 	{
@@ -231,7 +231,7 @@ public class DeviceInterfaceTests : IDisposable
 		Assert.False((bool)Get("_alertMode"));
 	}
 
-	// C12: a reading above the configured excess-G limit queues the excess-G message with its G value; below it nothing;
+	// a reading above the configured excess-G limit queues the excess-G message with its G value; below it nothing;
 	// a value past what its byte holds leaves the message unencoded, never sent without it
 	[Fact]
 	public void ExcessGAboveTheLimitOnly()

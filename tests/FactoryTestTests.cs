@@ -7,7 +7,7 @@ using System.Reflection;
 using rendara;
 using Xunit;
 
-// falcon_factory_test (003): the menu's jobs that run without the console, through MainClass's own methods
+// falcon_factory_test: the menu's jobs that run without the console, through MainClass's own methods
 public class FactoryTestTests
 {
     static readonly Type Program = typeof(factorytest::rendara.cWifiMessage).Assembly.GetType("rendara.MainClass");

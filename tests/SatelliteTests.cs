@@ -1,4 +1,4 @@
-// falcon_control's satellite side (C5, C6, C7, C17) through cLogicLayer's own code (private members by reflection), on
+// falcon_control's satellite side through cLogicLayer's own code (private members by reflection), on
 // the modem stand-in (FALCON_MODEM_EXE, from bash stubs/test) in a state folder of its own; the queues are put back after.
 using System;
 using System.Diagnostics;
@@ -72,7 +72,7 @@ public class SatelliteTests : IDisposable
         cLogicLayer.Config = c;
     }
 
-    // C5: the 1 s tick queues a position, with the time it was queued, at the config's interval; sent (AT%MGRT) once, followed (AT%MGRS) until complete,
+    // the 1 s tick queues a position, with the time it was queued, at the config's interval; sent (AT%MGRT) once, followed (AT%MGRS) until complete,
     // moved to the completed queue; the data log records both
     [Fact]
     public void PositionReportIsQueuedAtTheIntervalSentFollowedAndCompleted()
@@ -137,7 +137,7 @@ public class SatelliteTests : IDisposable
         Call("CheckGPS");
     }
 
-    // C6: the modem's fixes make a flight; an event is queued when its notification is 'N' (block), not when '.' (flight),
+    // the modem's fixes make a flight; an event is queued when its notification is 'N' (block), not when '.' (flight),
     // at the config's speeds; leaving the geofence loaded from config/falcon.geo is reported once; the landing ends the flight
     [Fact]
     public void FlightEventsFollowTheConfigAndLeavingTheGeofenceIsReportedOnce()
@@ -166,7 +166,7 @@ public class SatelliteTests : IDisposable
         Assert.False((bool)typeof(cLogicLayer).GetField("_inFlight", Any).GetValue(null));
     }
 
-    // C6: in cruise the climb is checked once each 30 s against the fix 30 s before; a baseline without a track gives no
+    // in cruise the climb is checked once each 30 s against the fix 30 s before; a baseline without a track gives no
     // course change, nor does a turn of 10 degrees across north (355 to 5)
     [Fact]
     public void CruiseClimbIsReportedOnceEachIntervalAndNoTrackIsNoCourseChange()
@@ -222,7 +222,7 @@ public class SatelliteTests : IDisposable
         Assert.Equal(new[] { "Fuel & Oil", "Gate <3>", "p" }, new[] { markers.Marker1, markers.Marker2, markers.Marker16 });
     }
 
-    // C7: two forward messages, the second compressed, are fetched, decoded and kept until the phone lists them over Bluetooth
+    // two forward messages, the second compressed, are fetched, decoded and kept until the phone lists them over Bluetooth
     [Fact]
     public void ForwardMessagesAreFetchedDecodedAndListedToThePhone()
     {
@@ -248,7 +248,7 @@ public class SatelliteTests : IDisposable
         }
     }
 
-    // C17: the server asks for the configuration (ConfigToBytes goes back), then its update changes falcon.cfg
+    // the server asks for the configuration (ConfigToBytes goes back), then its update changes falcon.cfg
     [Fact]
     public void ConfigFromTheSatelliteIsSentBackAndAnUpdateChangesFalconCfg()
     {
@@ -267,7 +267,7 @@ public class SatelliteTests : IDisposable
         Assert.Equal(cCommon.ByteArrayToString(update), cCommon.ByteArrayToString((byte[])Call("ConfigToBytes")));
     }
 
-    // C4: the GPS listener of a SignalGenerics modem stops when the power down asks it to
+    // the GPS listener of a SignalGenerics modem stops when the power down asks it to
     [Fact]
     public void GpsListenerStopsWhenAsked()
     {

@@ -1,4 +1,4 @@
-// falcon_control's WiFi EMM devices and the logs (C9, C14) through falcon_logic's own code: ProcessWifiData as the listener
+// falcon_control's WiFi EMM devices and the logs through falcon_logic's own code: ProcessWifiData as the listener
 // calls it (its 256-byte reads), the EMM records, the data log names and the archive, in temporary folders.
 using System;
 using System.Collections.Generic;
@@ -38,7 +38,7 @@ public class WifiAndLogTests : IDisposable
         cLogicLayer.EMMAlertMode = false;
     }
 
-    // C9: an EMM record arriving in two reads is answered, kept in emm_logs/ and its warning level queues the EMM alert;
+    // an EMM record arriving in two reads is answered, kept in emm_logs/ and its warning level queues the EMM alert;
     // a device request frame from another client is answered too
     [Fact]
     public void EmmRecordIsAnsweredKeptAndRaisesTheAlertAndADeviceRequestIsAnswered()
@@ -88,7 +88,7 @@ public class WifiAndLogTests : IDisposable
         Assert.StartsWith("<fbto id='9'", cLogicLayer.ProcessWifiData("10.0.0.5", 13000, xFrame.Substring(20)));
     }
 
-    // C14: the data log takes the next number after the highest fd_ log, and the power-up archive moves the others
+    // the data log takes the next number after the highest fd_ log, and the power-up archive moves the others
     [Fact]
     public void DataLogTakesTheNextNumberAndTheOthersAreArchived()
     {
