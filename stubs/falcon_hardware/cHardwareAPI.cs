@@ -45,6 +45,7 @@ namespace rendara
 		private const int ADC_FULL_SCALE_MV = 33000;
 
 		private static bool _busyWriting = false;
+		private static readonly object _phoneInLock = new object();
 
 		public static int HardwareVersion { get; set; }
 
@@ -259,14 +260,17 @@ namespace rendara
 		// what the phone sent since the last read; it is consumed
 		public static string BluetoothRx()
 		{
-			if (!File.Exists(DevicePath("phone_in")))
-				return string.Empty;
-			using (FileStream fs = new FileStream(DevicePath("phone_in"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+			lock (_phoneInLock)
 			{
-				byte[] data = new byte[fs.Length];
-				int read = fs.Read(data, 0, data.Length);
-				fs.SetLength(0);
-				return Encoding.UTF8.GetString(data, 0, read);
+				if (!File.Exists(DevicePath("phone_in")))
+					return string.Empty;
+				using (FileStream fs = new FileStream(DevicePath("phone_in"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+				{
+					byte[] data = new byte[fs.Length];
+					int read = fs.Read(data, 0, data.Length);
+					fs.SetLength(0);
+					return Encoding.UTF8.GetString(data, 0, read);
+				}
 			}
 		}
 
