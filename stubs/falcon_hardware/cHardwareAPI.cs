@@ -45,7 +45,7 @@ namespace rendara
 		private const int ADC_FULL_SCALE_MV = 33000;
 
 		private static bool _busyWriting = false;
-		private static readonly object _phoneInLock = new object();
+		private static readonly object _deviceLock = new object();    // one thread at a time on a device file, as the unit's drivers take it
 
 		public static int HardwareVersion { get; set; }
 
@@ -79,14 +79,20 @@ namespace rendara
 
 		private static void WriteText(string pName, string pText)
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(DevicePath(pName)));
-			File.WriteAllText(DevicePath(pName), pText);
+			lock (_deviceLock)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(DevicePath(pName)));
+				File.WriteAllText(DevicePath(pName), pText);
+			}
 		}
 
 		private static void AppendText(string pName, string pText)
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(DevicePath(pName)));
-			File.AppendAllText(DevicePath(pName), pText);
+			lock (_deviceLock)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(DevicePath(pName)));
+				File.AppendAllText(DevicePath(pName), pText);
+			}
 		}
 
 		private static int OpenDevice()
@@ -260,7 +266,7 @@ namespace rendara
 		// what the phone sent since the last read; it is consumed
 		public static string BluetoothRx()
 		{
-			lock (_phoneInLock)
+			lock (_deviceLock)
 			{
 				if (!File.Exists(DevicePath("phone_in")))
 					return string.Empty;
